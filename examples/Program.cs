@@ -1,0 +1,21 @@
+using System;
+
+namespace Examples
+{
+    /// <summary>
+    /// One short example per library: mono Examples.exe &lt;name&gt; [arguments].
+    /// </summary>
+    internal static class Program
+    {
+        private static int Main(string[] args)
+        {
+            switch (args.Length > 0 ? args[0] : "")
+            {
+                default:
+                    Console.WriteLine("usage: Examples.exe <example> [arguments]");
+                    return 1;
+            }
+            return 0;
+        }
+    }
+}
