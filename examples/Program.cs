@@ -11,6 +11,7 @@ namespace Examples
         {
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "curvefit": CurveFitting.Run(args); break;
                 default:
                     Console.WriteLine("usage: Examples.exe <example> [arguments]");
                     return 1;
