@@ -11,6 +11,8 @@ namespace Examples
         {
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "label": LabelExample.Run(args); break;
+                case "dataexchange": DataExchangeExample.Run(args); break;
                 default:
                     Console.WriteLine("usage: Examples.exe <example> [arguments]");
                     return 1;

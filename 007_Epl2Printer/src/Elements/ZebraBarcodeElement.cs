@@ -53,8 +53,8 @@ namespace Epl2Printer.Elements
         {
             X = 0;
             Y = 0;
-            Rotation = ElementRotation.Normal;
-            Type = BarcodeType.CODE_128_AUTO;
+            Rotation = ElementRotation.NO_ROTATION;
+            Type = BarcodeType.Code_128_auto_A_B_C_modes;
             NarrowBarWidth = 2;
             WideBarWidth = 4;
             Height = 20;
@@ -91,14 +91,14 @@ namespace Epl2Printer.Elements
             {
                 switch (Type)
                 {
-                    case BarcodeType.CODE_128_AUTO:
+                    case BarcodeType.Code_128_auto_A_B_C_modes:
                         // Width is 11 modules per character times the narrow bar width, so "ABCD"
                         // with width 2 gives 4*11*2 = 88 dots.
                         return Data.Length * 11 * NarrowBarWidth;
-                    case BarcodeType.CODE_128_SUBSET_A:
-                    case BarcodeType.CODE_128_SUBSET_B:
+                    case BarcodeType.Code_128_mode_A:
+                    case BarcodeType.Code_128_mode_B:
                         return Data.Length * 11 * NarrowBarWidth;
-                    case BarcodeType.CODE_128_SUBSET_C:
+                    case BarcodeType.Code_128_mode_C:
                         // Subset C packs two digits per symbol, so width halves: 8 digits at width
                         // 2 give 8*11*2/2 = 88.
                         return Data.Length * 11 * NarrowBarWidth / 2;

@@ -17,15 +17,15 @@ namespace Epl2Printer.Elements
         {
             X = 0;
             Y = 0;
-            Rotation = ElementRotation.Normal;
-            Font = StandardFont.Font_3;
+            Rotation = ElementRotation.NO_ROTATION;
+            Font = StandardFont.NORMAL;
             VerticalMultiplier = 1;
             HorizontalMultiplier = 1;
             IsReverse = false;
         }
 
         /// <summary>
-        /// Height in dots per font; any font outside Font_1..Font_5 gives 0, so layout treats it as
+        /// Height in dots per font; any font outside SMALLEST..LARGEST gives 0, so layout treats it as
         /// taking no space.
         /// </summary>
         public override int Height
@@ -34,15 +34,15 @@ namespace Epl2Printer.Elements
             {
                 switch (Font)
                 {
-                    case StandardFont.Font_5:
+                    case StandardFont.LARGEST:
                         return 48;
-                    case StandardFont.Font_4:
+                    case StandardFont.LARGE:
                         return 24;
-                    case StandardFont.Font_3:
+                    case StandardFont.NORMAL:
                         return 20;
-                    case StandardFont.Font_2:
+                    case StandardFont.SMALL:
                         return 16;
-                    case StandardFont.Font_1:
+                    case StandardFont.SMALLEST:
                         return 12;
                 }
 
@@ -59,15 +59,15 @@ namespace Epl2Printer.Elements
             {
                 switch (Font)
                 {
-                    case StandardFont.Font_5:
+                    case StandardFont.LARGEST:
                         return 32;
-                    case StandardFont.Font_4:
+                    case StandardFont.LARGE:
                         return 14;
-                    case StandardFont.Font_3:
+                    case StandardFont.NORMAL:
                         return 12;
-                    case StandardFont.Font_2:
+                    case StandardFont.SMALL:
                         return 10;
-                    case StandardFont.Font_1:
+                    case StandardFont.SMALLEST:
                         return 8;
                 }
 
