@@ -32,14 +32,16 @@ namespace PriviNor.PCR.Glob
         public enum RIPFolderInstrumentType
         {
             MiniOpticon,
-            C1000
+            C1000,
+            Bchv2,
+            Alcedo
         }
 
         
         /// <summary>
         /// Runs a full glob and writes the experiment to outFile only if it succeeds. On failure,
         /// which includes any exception thrown, the error message is written to glob_fail.txt
-        /// inside the RIP folder.
+        /// inside the RIP folder, if that folder exists.
         /// </summary>
         public static PriviNor.Common.Results CreateDatafileFromRIPFolder(
             string ripPath,
@@ -67,7 +69,7 @@ namespace PriviNor.PCR.Glob
                 results.MessageBuilder.AppendLine().Append(e.StackTrace).Append(":").Append("\r\n\r\n").Append(e.Message ).Append("\r\n\r\n").Append( "RIP:").Append(ripPath);
             }
 
-            if (results.IsFailed())
+            if (results.IsFailed() && Directory.Exists(ripPath))
             {
                 string globErrorFile = System.IO.Path.Combine(ripPath, c_GlobErrorFilename);
                 System.IO.File.WriteAllText(globErrorFile, results.Message );
@@ -410,7 +412,7 @@ namespace PriviNor.PCR.Glob
             AuditChangeDetail plateReadsChangeDetail;
             // Reads interpolated on an earlier update are still in the list, so a real read
             // arriving later for the same step and cycle takes that slot in place of the
-            // interpolated one, provided the list is rebuilt.
+            // interpolated one.
             AddInterpolatedPlateReads(ref plateReads, out plateReadsChangeDetail);
 
             edo2.RunData.PlateReadsData = plateReads;
@@ -902,10 +904,7 @@ namespace PriviNor.PCR.Glob
                 noProtocolResults.Message = PriviNor.PCR.Glob.Resources.NonExistentProtocolFile;
                 return noProtocolResults;
             }
-            // The extension comparison here is case sensitive, while GetProtocolFile matched it
-            // ignoring case, so a file with differently cased letters is found and then left
-            // unloaded while the call still succeeds.
-            if (fileInfo.Extension.Substring(1) == PersistenceUtility.ProtocolFileExtension)
+            if (String.Compare(fileInfo.Extension.Substring(1), PersistenceUtility.ProtocolFileExtension, true, System.Globalization.CultureInfo.InvariantCulture) == 0)
             {
                 protocol = (Protocol2)PersistenceUtility.PersistableDataStoreRead(fileInfo.FullName, typeof(Protocol2));
             }
@@ -963,7 +962,7 @@ namespace PriviNor.PCR.Glob
                 noPlateSetupResults.Message = PriviNor.PCR.Glob.Resources.NonExistentPlateSetupFile;
                 return noPlateSetupResults;
             }
-            if (fileInfo.Extension.Substring(1) == PersistenceUtility.PlateSetupFileExtension)
+            if (String.Compare(fileInfo.Extension.Substring(1), PersistenceUtility.PlateSetupFileExtension, true, System.Globalization.CultureInfo.InvariantCulture) == 0)
             {
                 plateSetup = (PlateSetup2)PersistenceUtility.PersistableDataStoreRead(fileInfo.FullName, typeof(PlateSetup2));
             }
@@ -1324,8 +1323,8 @@ namespace PriviNor.PCR.Glob
         /// <summary>
         /// Groups reads by step, lays each step out as an array indexed by cycle number minus one,
         /// and fills every empty slot with a read interpolated from that step's real reads. The
-        /// list is replaced only when at least one read was added; otherwise the caller's list is
-        /// left as it was.
+        /// list is replaced only when at least one read was added or took the slot of another;
+        /// otherwise the caller's list is left as it was.
         /// </summary>
         private static Results AddInterpolatedPlateReads(ref List<PlateRead> plateReads, out AuditChangeDetail plateReadsChangeDetail)
         {
@@ -1344,6 +1343,7 @@ namespace PriviNor.PCR.Glob
 
 
             Dictionary<int, PlateRead[]> stepArrayDictionary = new Dictionary<int, PlateRead[]>();
+            bool HasPlateReadsReplaced = false;
             foreach (int stepNumber in stepDictionary.Keys)
             {
                 int maxCycle = -1;
@@ -1375,6 +1375,7 @@ namespace PriviNor.PCR.Glob
                 {
                     // Two reads with the same step and cycle share one slot, so the later one in
                     // the list wins and the earlier one is dropped if the list is rebuilt.
+                    HasPlateReadsReplaced |= plateReadArray[plateRead.CycleNumber - 1] != null;
                     plateReadArray[plateRead.CycleNumber - 1] = plateRead;
                 }
 
@@ -1417,7 +1418,7 @@ namespace PriviNor.PCR.Glob
                     stepString.AppendFormat("Step - {0} : Cycles - {1}", keyInInteger + 1, cycleIndexString.ToString());
                 }
             }
-            if (!HasInterpolatedPlateReadsAdded)
+            if (!HasInterpolatedPlateReadsAdded && !HasPlateReadsReplaced)
             {
                 return new Results(true);
             }

@@ -1,0 +1,75 @@
+// Stand-in for PriviNor.PCR.Data.ExperimentalData2.ExperimentalData2 of the CFX Manager
+// assemblies: the experiment that a data file holds. It keeps what is set; PersistenceUtility
+// writes and reads it as XML.
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.Serialization;
+using PriviNor.Common.DiagnosticsLogger;
+using PriviNor.Persistence;
+using PriviNor.PCR.Data.PlateSetups;
+using PriviNor.WinCE.Persistence;
+using PriviNor.WinCE.PCR.InstrumentData;
+using PriviNor.WinCE.PCR.RemoteCommands;
+
+namespace PriviNor.PCR.Data.ExperimentalData2
+{
+    public class ExperimentalData2
+    {
+        private FileInfo[] m_FilesInRIP = new FileInfo[0];
+
+        public IPersistableHeader Header { get; set; }
+        public PersistableIdentifier Identifier { get; set; }
+        public PlateSetup2 PlateSetup2Data { get; set; }
+        public Protocol2 Protocol2Data { get; set; }
+        public RunData RunData { get; set; }
+        public Dictionary<string, TADLoadingParameterSet> TADLoadingParameterSets { get; set; }
+        public string OpticalHeadCalibrationInfo { get; set; }
+        public string RunReport { get; set; }
+        public RunInfo RunInfo { get; set; }
+        public WellFactorsCollection WellFactorsCollection { get; set; }
+        public DiagnosticsLogItem[] DiagnosticLogItemsArray { get; set; }
+
+        /// <summary>
+        /// The RIP folder files seen by the last glob; not part of the data file.
+        /// </summary>
+        [IgnoreDataMember]
+        public FileInfo[] FilesInRIP
+        {
+            get { return m_FilesInRIP ?? (m_FilesInRIP = new FileInfo[0]); }
+            set { m_FilesInRIP = value; }
+        }
+
+        // The stand-in keeps no experiment type and no analysis parameters.
+        public void UpdateExperimentalTypeByStepList()
+        {
+        }
+
+        public void CreateDataAnalysisParametersSet()
+        {
+        }
+    }
+
+    public class TADLoadingParameterSet
+    {
+        public TADLoadingParameterSet()
+        {
+        }
+
+        public TADLoadingParameterSet(string wellGroupName)
+        {
+            WellGroupName = wellGroupName;
+        }
+
+        public string WellGroupName { get; set; }
+    }
+
+    public class WellFactorsCollection
+    {
+        public float[] Factors { get; set; }
+
+        public static WellFactorsCollection CreateFromFile(string path)
+        {
+            return (WellFactorsCollection)PersistenceUtility.PersistableDataStoreRead(path, typeof(WellFactorsCollection));
+        }
+    }
+}
