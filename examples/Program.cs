@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Examples
 {
@@ -11,6 +12,7 @@ namespace Examples
         {
             switch (args.Length > 0 ? args[0] : "")
             {
+                case "word": WordBarcodes.Run(args.Skip(1).ToArray()); break;
                 default:
                     Console.WriteLine("usage: Examples.exe <example> [arguments]");
                     return 1;
