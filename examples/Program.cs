@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Examples
 {
@@ -14,6 +15,7 @@ namespace Examples
                 case "curvefit": CurveFitting.Run(args); break;
                 case "label": LabelExample.Run(args); break;
                 case "dataexchange": DataExchangeExample.Run(args); break;
+                case "word": WordBarcodes.Run(args.Skip(1).ToArray()); break;
                 default:
                     Console.WriteLine("usage: Examples.exe <example> [arguments]");
                     return 1;
