@@ -1,7 +1,5 @@
-using Bioer.LineGene.Java;
-using Bioer.LineGene.Models;
-using Bioer.LineGene.Run;
-using Bioer.LineGene.Services;
+using Qualero.LineGene.Models;
+using Qualero.LineGene.Services;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -48,6 +48,7 @@ namespace LG9600Connector
         private void ViewRunWindow_OnLoaded(object sender, RoutedEventArgs e)
         {
             ((vmRunWindow)DataContext).Content = this;
+            TempGraph.DataSource = ((vmRunWindow)DataContext).TempTime;
             TempPlotter.LegendVisible = false;
             RawPlotter.LegendVisible = false;
         }
@@ -174,6 +175,7 @@ namespace LG9600Connector
             try
             {
                 ((vmRunWindow)DataContext).UpdateSamples();
+                UpdateSampleGraphs();
             }
             catch
             {

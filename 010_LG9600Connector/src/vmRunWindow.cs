@@ -50,9 +50,7 @@ namespace LG9600Connector
                     _experiment.Samples.Add(sample);
                     Logger.Log(" Added sample " + fields[1] + " for run.");
                 }
-                // Well indexes 0–95 fit in sbyte. An index outside -128..127 would make ToSByte
-                // throw OverflowException.
-                var well = new Well((short)Convert.ToSByte(GetPosition(fields[0])));
+                var well = _experiment.Plate.Wells[GetPosition(fields[0])];
                 well.SampleId = fields[1];
                 foreach (Detector detector in _experiment.Detectors)
                 {
@@ -61,7 +59,6 @@ namespace LG9600Connector
                         _experiment.Plate.Wells[GetPosition(fields[0])].Tasks.AddAssayTask(assay, AssayTaskType.Std, 0);
                     }
                 }
-                _experiment.Plate.Wells.Add(well);
                 Logger.Log(" Processed well" + GetPosition(fields[0]) + " for sample " + fields[1] + ".");
             }
             string[] gains = args[5].Split('|');
