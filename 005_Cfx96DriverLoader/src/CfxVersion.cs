@@ -6,8 +6,11 @@ namespace Cfx96DriverLoader
         Version2,
         Version3,
         /// <summary>
-        /// Must stay last so the earlier members keep their values.
+        /// New members go after this one, so the earlier members keep their values.
         /// </summary>
-        NotAvailable
+        NotAvailable,
+        Unknown,
+        Unknown3,
+        Cfx96C1000
     }
 }

@@ -27,6 +27,7 @@ using PriviNor.WinCE.PCR.RemoteCommands;
 using PriviNor.Common;
 using PriviNor.Common.Xml;
 using PriviNor.PCR.Machine.Pcr;
+using PriviNor.PCR.UserControls.Analysis;
 using CalculationLib;
 using CommonLib;
 using DeviceDriverLib.RunInfos;
@@ -155,8 +156,11 @@ namespace Cfx96DriverLoader
                     // This must be written before the connect loop. MaybeStartFlagshipServer and
                     // MaybeUpdateEmulation read the "simulation" key back through
                     // ConfigurationManager, and any non-null value switches them to simulated
-                    // instrument folders. Null means real hardware.
-                    ConfigurationSettings.AppSettings["simulation"] = decisionApp;
+                    // instrument folders. Null means real hardware. It is written only when the
+                    // configuration says otherwise: where the settings are read-only (Mono), the
+                    // host's configuration file has to carry it.
+                    if (ConfigurationManager.AppSettings["simulation"] != decisionApp)
+                        ConfigurationSettings.AppSettings["simulation"] = decisionApp;
                     _isInEmulationMode = isInEmulationMode;
                     if (_isInEmulationMode)
                     {
@@ -1462,6 +1466,7 @@ namespace Cfx96DriverLoader
                         {
                             var fluorData = new PriviNorCfx96FluorExperimentData();
                             fluorData.FluorName = data.Fluorophor.FluorName;
+                            fluorData.Threashold = data.Threshold;
                             var fDic = new Dictionary<int, PriviNorCfx96SampleExperimentData>();
                             // Keys are fluor names and plate indexes, so a repeated fluor name, or
                             // a repeated plate index within one fluor, throws ArgumentException.
@@ -1477,11 +1482,13 @@ namespace Cfx96DriverLoader
                                 fluorData.Samples.Add(sampleData);
 
                                 // A series is matched to a sample by plate index. When no series
-                                // matches, FluorValues is left at its default.
+                                // matches, FluorValues, Ct and Color are left at their defaults.
                                 ISeries series = data.SeriesArray.FirstOrDefault(o => o.WellPlateIndex == sample.PlateIndex);
                                 if (series != null)
                                 {
                                     sampleData.FluorValues = series.AmplitudeVector.ScalarArray.ToArray();
+                                    sampleData.Ct = series.Ct;
+                                    sampleData.Color = string.Format("#{0:X8}", series.WellColor.ToArgb());
                                 }
 
                                 fDic.Add(sample.PlateIndex, sampleData);
@@ -1564,7 +1571,7 @@ namespace Cfx96DriverLoader
         {
             if (NeedLog != null)
             {
-                Console.WriteLine(string.Format(" PriviNorCfx96DriverLoader: {0}", message));
+                NeedLog(string.Format("PriviNorCfx96DriverLoader: {0}", message));
             }
         }
 

@@ -242,14 +242,14 @@ namespace Cfx96DriverLoader
         {
             // ODM files load as the same type, so they come back as OPD here, and TAD files come
             // back as PCRD.
-            if (edo is ExperimentalData)
-            {
-                return FileType.OPD;
-            }
-
             if (edo is ExperimentalData2)
             {
                 return FileType.PCRD;
+            }
+
+            if (edo is ExperimentalData)
+            {
+                return FileType.OPD;
             }
 
             return FileType.Unassigned;

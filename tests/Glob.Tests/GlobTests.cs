@@ -116,7 +116,7 @@ public class GlobTests : IDisposable
         new FastZip().CreateZip(runFile, dir, false, null);
         string dataFile = Path.Combine(m_Root, "run.pcrd");
 
-        string[] tempFolders = Directory.GetDirectories(Path.GetTempPath(), "zpcr.*");
+        string[] tempFolders = Directory.GetDirectories(ApplicationPath.TempDirectory, "zpcr.*");
         using (StandAloneRunFileProcessor processor = new StandAloneRunFileProcessor(runFile))
         {
             Assert.Equal("TEMP 95,10;PLATEREAD;GOTO 0,39;END;", processor.GetProtocol().RunDefinition);
@@ -125,7 +125,7 @@ public class GlobTests : IDisposable
             processor.AddDefaultPlateSetup();
             Assert.True(processor.CreateDatafile(dataFile).IsSuccess());
         }
-        Assert.Equal(tempFolders, Directory.GetDirectories(Path.GetTempPath(), "zpcr.*"));
+        Assert.Equal(tempFolders, Directory.GetDirectories(ApplicationPath.TempDirectory, "zpcr.*"));
 
         ExperimentalData2 edo2 = (ExperimentalData2)PersistenceUtility.PersistableDataStoreRead(dataFile, typeof(ExperimentalData2));
         Assert.Equal("HEX", edo2.PlateSetup2Data.Fluors.Single().FluorName);

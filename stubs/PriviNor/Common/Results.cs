@@ -1,9 +1,11 @@
 // Stand-in for PriviNor.Common.Results of the CFX Manager assemblies: the outcome of an
-// operation with its message. A new result starts failed until it is set to success.
+// operation with its message and code. A new result starts failed until it is set to success.
 using System.Text;
 
 namespace PriviNor.Common
 {
+    public enum ResultCode { Success, FileNotFound }
+
     public class Results
     {
         private bool m_Success;
@@ -24,6 +26,8 @@ namespace PriviNor.Common
             get { return m_MessageBuilder.ToString(); }
             set { m_MessageBuilder.Length = 0; m_MessageBuilder.Append(value); }
         }
+
+        public ResultCode ResultCode { get; set; }
 
         public StringBuilder MessageBuilder
         {

@@ -1,7 +1,8 @@
 // Stand-in for the diagnostics log of the CFX Manager assemblies
-// (PriviNor.Common.DiagnosticsLogger): log items, named logs, and the reader of the
-// instrument's run log (runlog.xml, repeated <log lgNm level ts assemblyName sev data tag msgNm msg/>).
+// (PriviNor.Common.DiagnosticsLogger): log items, named logs (debug lines go to the trace
+// listeners), and the reader of the instrument's run log (runlog.xml, repeated <log lgNm level ts assemblyName sev data tag msgNm msg/>).
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -23,6 +24,7 @@ namespace PriviNor.Common.DiagnosticsLogger
     public static class WellKnownLogName
     {
         public const string Globber = "Globber";
+        public const string DiagLoggerConfig = "DiagLoggerConfig";
     }
 
     public class DiagnosticsLog
@@ -37,6 +39,11 @@ namespace PriviNor.Common.DiagnosticsLogger
         public DiagnosticsLogItem GetInfoLogItem(string message)
         {
             return new DiagnosticsLogItem { LogName = m_Name, Level = "Info", TimeStamp = DateTime.Now.ToString("o"), Message = message };
+        }
+
+        public void Debug(string message)
+        {
+            Trace.WriteLine(message, m_Name);
         }
     }
 

@@ -5,6 +5,7 @@ namespace PriviNor.WinCE.Persistence
     public interface IPersistableHeader
     {
         string CreationFullyQualifiedName { get; set; }
+        string FullyQualifiedName { get; set; }
     }
 
     public class PersistableHeader : IPersistableHeader

@@ -1,9 +1,12 @@
 // Stand-in for the plate setup types of the CFX Manager assemblies
-// (PriviNor.PCR.Data.PlateSetups): the plate's size, type, scan mode, fluorophors and well groups.
+// (PriviNor.PCR.Data.PlateSetups): the plate's size, type, scan mode, fluorophors (with the colour
+// of their curves, as ARGB), well groups, and its experiments with their wells and each well's
+// samples by fluorophor. A well's name is its sample name. Every well belongs to every well group.
 // A plate setup file (.pltd) holds one PlateSetup2 in the stand-in's XML format, written and read
 // by PersistenceUtility.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using PriviNor.PCR.Data.ExperimentalData2;
 using PriviNor.WinCE.PCR.RemoteCommands;
 
@@ -12,12 +15,19 @@ namespace PriviNor.PCR.Data.PlateSetups
     public class PlateSetupConventions
     {
         public enum PlateScanMode { AllChannels, Internal }
+        public enum SampleType { Unknown, Std, Quant, Rnastd, Nac, Pos, Neg }
+        public enum ExperimentTypes { Amplification }
+    }
+
+    public interface IPlateSetup
+    {
     }
 
     public class Fluorophor
     {
         public string FluorName { get; set; }
         public int FluorId { get; set; }
+        public int Color { get; set; }
 
         internal static bool IsNamed(Fluorophor fluor, string fluorName)
         {
@@ -35,7 +45,66 @@ namespace PriviNor.PCR.Data.PlateSetups
     {
     }
 
-    public class PlateSetup2
+    public class WellSample
+    {
+        public Fluorophor Fluor { get; set; }
+        public int OldWellIndex { get; set; }
+        public int PlateIndex { get; set; }
+        public PlateSetupConventions.SampleType WellSampleType { get; set; }
+        public string SampleId { get; set; }
+    }
+
+    public class Well
+    {
+        public Well()
+        {
+            WellSamples = new List<WellSample>();
+        }
+
+        public string WellName { get; set; }
+        public int OldWellIndex { get; set; }
+        public int PlateIndex { get; set; }
+        public List<WellSample> WellSamples { get; set; }
+
+        public void AddWellSample(WellSample sample)
+        {
+            WellSamples.Add(sample);
+        }
+    }
+
+    public class Experiment
+    {
+        public Experiment()
+        {
+            Wells = new List<Well>();
+        }
+
+        public string Name { get; set; }
+        public int Number { get; set; }
+        public PlateSetupConventions.ExperimentTypes ExperimentType { get; set; }
+        public Fluorophor[] Fluors { get; set; }
+        public List<Well> Wells { get; set; }
+
+        public void AddWell(Well well)
+        {
+            Wells.Add(well);
+        }
+
+        public void RemoveWells(Well[] wells)
+        {
+            foreach (Well well in wells)
+            {
+                Wells.Remove(well);
+            }
+        }
+    }
+
+    public class PlateGeometry
+    {
+        public int WellCount { get; set; }
+    }
+
+    public class PlateSetup2 : IPlateSetup
     {
         public PlateSetup2()
         {
@@ -52,6 +121,12 @@ namespace PriviNor.PCR.Data.PlateSetups
         public PlateSetupConventions.PlateScanMode PlateScanMode { get; set; }
         public Fluorophor[] Fluors { get; set; }
         public List<WellGroup> WellGroups { get; set; }
+        public List<Experiment> Experiments { get; set; } = new List<Experiment>();
+
+        public PlateGeometry Geometry
+        {
+            get { return new PlateGeometry { WellCount = WellsCount }; }
+        }
 
         public int WellsCount
         {
@@ -66,6 +141,47 @@ namespace PriviNor.PCR.Data.PlateSetups
         public IEnumerable<string> WellGroupNames()
         {
             return WellGroups.ConvertAll(g => g.Name);
+        }
+
+        /// <summary>
+        /// The wells of all experiments, each plate index once.
+        /// </summary>
+        internal IEnumerable<Well> AllWells()
+        {
+            return Experiments.SelectMany(e => e.Wells).GroupBy(w => w.PlateIndex).Select(g => g.First());
+        }
+
+        public Well CreateWell(int oldWellIndex, int plateIndex)
+        {
+            return new Well { OldWellIndex = oldWellIndex, PlateIndex = plateIndex };
+        }
+
+        public WellSample CreateWellSample(int experimentNumber, Fluorophor fluor, int oldWellIndex, int plateIndex, PlateSetupConventions.SampleType sampleType)
+        {
+            return new WellSample { Fluor = fluor, OldWellIndex = oldWellIndex, PlateIndex = plateIndex, WellSampleType = sampleType };
+        }
+
+        public object Clone()
+        {
+            return MemberwiseClone();
+        }
+
+        public string GetWellGroupName(string wellGroupGuid)
+        {
+            WellGroup wellGroup = WellGroups.Find(g => g.Guid == wellGroupGuid);
+            return wellGroup == null ? null : wellGroup.Name;
+        }
+
+        /// <summary>
+        /// Gives the wells at the plate indexes the sample name, in every experiment. The stand-in
+        /// raises no change notice.
+        /// </summary>
+        public void SetSampleCondition(List<int> plateIndexes, string sampleName, bool notify)
+        {
+            foreach (Well well in Experiments.SelectMany(e => e.Wells).Where(w => plateIndexes.Contains(w.PlateIndex)))
+            {
+                well.WellName = sampleName;
+            }
         }
 
         public void CreateNewWellGroupGUIDs()

@@ -1,0 +1,67 @@
+// Stand-in for a connected PCR instrument of the CFX Manager assemblies (PriviNor.PCR.Machine.Pcr):
+// the machine made from an instrument of the enumeration, with its block as the enumeration
+// describes it. The instrument itself is the instrument server's: its run folder is
+// <InstrumentDirectory>\<serial number>, and a message posted to it is left there as a marker file
+// of the message's name.
+using System;
+using System.IO;
+using PriviNor.Common;
+using PriviNor.Common.Enumeration;
+using PriviNor.WinCE.PCR.RemoteCommands;
+
+namespace PriviNor.PCR.Machine.Pcr
+{
+    public class BaseUnitDevice
+    {
+        public int ProductId { get; set; }
+        public AlphaId AlphaId { get; set; }
+        public Blocks BlockType { get; set; }
+        public bool IsRealTimeBlock { get; set; }
+        public RemoteCommand.LidForceOptions LidForce { get; set; }
+        public RemoteCommand.LidPositions LidPosition { get; set; }
+    }
+
+    public class PcrMachine : IMachine
+    {
+        public PcrMachine(ConnectedInstrument instrument)
+        {
+            string productId;
+            instrument.CyclerConnectionParameters.TryGetValue(DeviceContext.Query.c_C1000VidQuery.ToString(), out productId);
+            BaseName = instrument.NodeText;
+            RipDirectory = Path.Combine(ApplicationPath.InstrumentDirectory, instrument.NodeText);
+            CyclerStatus = new CyclerStatus { HasValue = true };
+            BaseUnitDevice = new BaseUnitDevice
+            {
+                ProductId = productId == null ? 0 : int.Parse(productId),
+                AlphaId = new AlphaId(int.Parse(instrument.CyclerConnectionParameters[DeviceContext.Query.c_AlphaIdCyclerQuery.ToString()])),
+                BlockType = instrument.Block,
+                IsRealTimeBlock = instrument.Block == Blocks.c_RealTimeBlock,
+                LidForce = (RemoteCommand.LidForceOptions)Enum.Parse(typeof(RemoteCommand.LidForceOptions), instrument.CyclerConnectionParameters[DeviceContext.Query.c_LidForceQuery.ToString()]),
+                LidPosition = (RemoteCommand.LidPositions)Enum.Parse(typeof(RemoteCommand.LidPositions), instrument.CyclerConnectionParameters[DeviceContext.Query.c_LidPositionQuery.ToString()])
+            };
+        }
+
+        public string BaseName { get; private set; }
+        public string DisplayableName { get { return BaseName; } }
+        public bool IsRunningProtocol { get; set; }
+        public bool IsCalibrating { get; set; }
+        public bool IsSynchronizing { get; set; }
+        public bool IsBusy { get { return IsRunningProtocol || IsCalibrating || IsSynchronizing; } }
+        public CyclerStatus CyclerStatus { get; private set; }
+        public BaseUnitDevice BaseUnitDevice { get; private set; }
+        public string RipDirectory { get; private set; }
+        public string RunDataFile { get; set; }
+
+        public event MachineDataEventHandler MachineDataEvent;
+
+        public void PostMessage(MachineMessage message)
+        {
+            Rip.CreateMarker(Path.Combine(RipDirectory, message.Name));
+        }
+
+        // The machine holds nothing to release.
+        public void Dispose()
+        {
+        }
+    }
+}

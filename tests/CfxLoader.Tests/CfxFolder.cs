@@ -1,0 +1,64 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Cfx96DriverLoader;
+
+// A folder laid out as a CFX Manager install (the stand-in assemblies, the instrument server
+// stand-in, the loader and this test assembly as its host), and the loader created in an AppDomain
+// based there. The host's configuration sets "simulation", which Mono will not let the loader set.
+public sealed class CfxFolder : IDisposable
+{
+    static readonly string[] s_Files = { "PriviNor.dll", "PriviNor.PCR.Glob.dll", "ICSharpCode.SharpZipLib.dll", "CommonLib.dll", "CalculationLib.dll", "DeviceDriverLib.dll", "cfxDataExchange3.dll", "FlagshipServer.exe", "CfxLoader.Tests.dll" };
+
+    public readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cfx." + Guid.NewGuid())).FullName;
+    public readonly AppDomain Domain;
+    public readonly PriviNorCfx96DriverLoader Loader;
+
+    public CfxFolder()
+    {
+        foreach (string file in s_Files)
+        {
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Folder, file));
+        }
+        string config = Path.Combine(Folder, "host.config");
+        File.WriteAllText(config, "<configuration><appSettings><add key=\"simulation\" value=\"true\"/></appSettings></configuration>");
+        Domain = AppDomain.CreateDomain("CFX Manager", null, new AppDomainSetup { ApplicationBase = Folder, ConfigurationFile = config });
+        Loader = (PriviNorCfx96DriverLoader)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverLoader).FullName);
+    }
+
+    public PriviNorCfx96DriverMonitor CreateMonitor()
+    {
+        return (PriviNorCfx96DriverMonitor)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverMonitor).FullName, false, 0, null, new object[] { Loader }, null, null);
+    }
+
+    // Mono names every managed process "mono", so the server is found by its command line.
+    public bool IsServerRunning()
+    {
+        string server = Path.Combine(Folder, "FlagshipServer.exe");
+        return Directory.GetDirectories("/proc").Any(dir =>
+        {
+            try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(server); }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
+        });
+    }
+
+    public void Dispose()
+    {
+        Loader.Stop();
+        AppDomain.Unload(Domain);
+        Directory.Delete(Folder, true);
+    }
+}
+
+public class Listener : MarshalByRefObject
+{
+    readonly List<string> m_Log = new List<string>();
+
+    public List<string> Log { get { lock (m_Log) { return new List<string>(m_Log); } } }
+    public string Finished { get; private set; }
+
+    public void OnLog(string line) { lock (m_Log) { m_Log.Add(line); } }
+    public void OnRunFinished(bool success, string info) { Finished = success + ":" + info; }
+}

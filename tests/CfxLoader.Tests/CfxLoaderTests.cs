@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Cfx96DriverLoader;
+using Cfx96DriverLoader.DataExchange;
+using PriviNor.Common.Xml;
+using PriviNor.Persistence;
+using PriviNor.PCR.Analysis;
+using PriviNor.PCR.Data;
+using PriviNor.PCR.Data.ExperimentalData2;
+using PriviNor.PCR.Data.ExperimentalDataNS;
+using PriviNor.PCR.Data.PlateSetups;
+using PriviNor.PCR.Glob;
+using PriviNor.WinCE.PCR.InstrumentData;
+using Xunit;
+using SampleType = PriviNor.PCR.Data.PlateSetups.PlateSetupConventions.SampleType;
+
+public class CfxLoaderTests : IDisposable
+{
+    readonly CfxFolder m_Cfx = new CfxFolder();
+
+    public void Dispose()
+    {
+        m_Cfx.Dispose();
+    }
+
+    // A data file globbed from a run folder: FAM in A1 (standard), A2 (unknown) and A3 (no template),
+    // HEX in A1 and A3; 40 cycles of reads at step 2 with a rising background, a little noise, and a
+    // curve of 1000 RFU rising at the given cycle in the wells that amplify.
+    string DataFile()
+    {
+        string rip = Directory.CreateDirectory(Path.Combine(m_Cfx.Folder, "rip")).FullName;
+        Fluorophor fam = new Fluorophor { FluorName = "FAM", Color = Color.Lime.ToArgb() };
+        Fluorophor hex = new Fluorophor { FluorName = "HEX", Color = Color.Yellow.ToArgb() };
+        PlateSetup2 plate = new PlateSetup2 { RowsCount = 8, ColumnsCount = 12, Fluors = new[] { fam, hex }, WellGroups = new List<WellGroup> { new WellGroup { Name = "Samples" } } };
+        Experiment experiment = new Experiment { Fluors = plate.Fluors };
+        plate.Experiments.Add(experiment);
+        foreach (var sample in new[] { Tuple.Create(0, fam, SampleType.Std, "S1"), Tuple.Create(1, fam, SampleType.Unknown, "U1"), Tuple.Create(2, fam, SampleType.Nac, "NTC"), Tuple.Create(0, hex, SampleType.Std, "S1"), Tuple.Create(2, hex, SampleType.Nac, "NTC") })
+        {
+            Well well = experiment.Wells.Find(w => w.PlateIndex == sample.Item1);
+            if (well == null)
+            {
+                experiment.AddWell(well = plate.CreateWell(sample.Item1, sample.Item1));
+            }
+            WellSample wellSample = plate.CreateWellSample(1, sample.Item2, sample.Item1, sample.Item1, sample.Item3);
+            wellSample.SampleId = sample.Item4;
+            well.AddWellSample(wellSample);
+        }
+        PersistenceUtility.PersistableDataStoreWrite(plate, Path.Combine(rip, "plate.pltd"), false, typeof(PlateSetup2));
+        PersistenceUtility.PersistableDataStoreWrite(Protocol2.UnserilizeRunDefinition("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,39;END;"), Path.Combine(rip, "qpcr.prcl"), false, typeof(Protocol2));
+        for (int channel = 0; channel < 2; channel++)
+        {
+            PersistenceUtility.PersistableDataStoreWrite(new CalibrationData { FluorName = plate.Fluors[channel].FluorName, RowsCount = 8, ColumnsCount = 12, ChannelsCount = 2, Channel = channel }, Path.Combine(rip, plate.Fluors[channel].FluorName + ".Dcal"), false, typeof(CalibrationData));
+        }
+        double[,] rise = { { 25, 28, 0 }, { 30, 0, 0 } };
+        for (int cycle = 1; cycle <= 40; cycle++)
+        {
+            IO.PlateReadDataBundle bundle = new IO.PlateReadDataBundle { StepNumber = 2, CycleNumber = cycle, ChannelCount = 2, WellsCount = 96, Values = new float[192] };
+            for (int i = 0; i < 192; i++)
+            {
+                double c0 = i % 96 < 3 ? rise[i / 96, i % 96] : 0;
+                bundle.Values[i] = (float)(100 + 0.5 * cycle + ((cycle * 7 + i) % 5 - 2) * 0.4 + (c0 > 0 ? 1000 / (1 + Math.Exp((c0 - cycle) / 1.5)) : 0));
+            }
+            IO.PlateReadFileSerialize(Path.Combine(rip, "Read" + cycle.ToString("00000") + ".Plateread"), bundle);
+        }
+        string dataFile = Path.Combine(m_Cfx.Folder, "run.pcrd");
+        Assert.True(Glob.CreateDatafileFromRIPFolder(rip, dataFile, Glob.RIPFolderInstrumentType.C1000).IsSuccess());
+        return dataFile;
+    }
+
+    [Fact]
+    public void Start_ConnectsToTheSimulatedInstrument_AndStopEndsTheServer()
+    {
+        Listener listener = new Listener();
+        m_Cfx.CreateMonitor().NeedLog += listener.OnLog;
+
+        Assert.True(m_Cfx.Loader.Start(true, null));
+        Assert.True(m_Cfx.Loader.IsDeviceConnected);
+        Assert.Equal(1, m_Cfx.Loader.GetConnectedMachinesCount());
+        Assert.Contains("PriviNorCfx96DriverLoader: Connected to device with serial number \"CFX96-SIM00\".", listener.Log);
+        Assert.True(m_Cfx.IsServerRunning());
+        Assert.Equal("Already started", Assert.Throws<InvalidOperationException>(() => m_Cfx.Loader.Start(true, null)).Message);
+
+        Stopwatch stopwatch = Stopwatch.StartNew();
+        m_Cfx.Loader.Stop();
+        Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(5));
+        while (m_Cfx.IsServerRunning() && stopwatch.Elapsed < TimeSpan.FromSeconds(5))
+        {
+            Thread.Sleep(100);
+        }
+        Assert.False(m_Cfx.IsServerRunning());
+    }
+
+    [Fact]
+    public void ReadExperimentData_GivesEachFluorsSamplesWithTheirCurvesBaselinesOffAndCts()
+    {
+        PriviNorCfx96ExperimentData data = m_Cfx.Loader.ReadExperimentData(DataFile());
+
+        Assert.Equal(8, data.RowCount);
+        Assert.Equal(12, data.ColumnCount);
+        Assert.Equal(new[] { "FAM", "HEX" }, data.Fluors.Select(f => f.FluorName));
+        PriviNorCfx96FluorExperimentData fam = data.Fluors[0];
+        Assert.Equal(new[] { "S1:0:Std", "U1:1:Unknown", "NTC:2:Nac" }, fam.Samples.Select(s => s.SampleId + ":" + s.PlateIndex + ":" + s.SampleType));
+        Assert.Equal(new[] { "S1:0:Std", "NTC:2:Nac" }, data.Fluors[1].Samples.Select(s => s.SampleId + ":" + s.PlateIndex + ":" + s.SampleType));
+
+        // Background 100 + 0.5 per cycle comes off: the early cycles lie about 0, the plateau about 1000.
+        Assert.All(fam.Samples, s => Assert.Equal(40, s.FluorValues.Length));
+        Assert.All(fam.Samples, s => Assert.InRange(s.FluorValues.Take(15).Average(), -1, 1));
+        Assert.InRange(fam.Samples[0].FluorValues[39], 990, 1010);
+        Assert.InRange(fam.Samples[2].FluorValues.Max(), -2, 2);
+
+        // Each curve crosses the fluor's threshold at its Ct; the NTC never does.
+        Assert.InRange(fam.Threashold, 1, 20);
+        foreach (PriviNorCfx96SampleExperimentData sample in fam.Samples.Take(2))
+        {
+            Assert.True(sample.FluorValues[(int)sample.Ct - 1] < fam.Threashold && sample.FluorValues[(int)sample.Ct] >= fam.Threashold, sample.SampleId + " Ct " + sample.Ct);
+        }
+        Assert.InRange(fam.Samples[0].Ct, 15, 25);
+        Assert.InRange(fam.Samples[1].Ct - fam.Samples[0].Ct, 2.5, 3.5);
+        Assert.True(double.IsNaN(fam.Samples[2].Ct));
+        Assert.Equal("#FF00FF00", fam.Samples[0].Color);
+        Assert.Equal("#FFFFFF00", data.Fluors[1].Samples[0].Color);
+    }
+
+    [Fact]
+    public void UpdateDataFileForOpen_NamesThePositionsWellsAndSelectsThem()
+    {
+        string dataFile = DataFile();
+        m_Cfx.Loader.UpdateDataFileForOpen(dataFile, new List<DTMPosition>
+        {
+            new DTMPosition { PositionNum = 1, FullId = "P-1", ReagentName = "R-1" },
+            new DTMPosition { PositionNum = 3, ReagentName = "R-3" }
+        });
+
+        ExperimentalData2 edo2 = (ExperimentalData2)PersistenceUtility.PersistableDataStoreRead(dataFile, typeof(ExperimentalData2));
+        Assert.Equal(new[] { "0:P-1", "1:", "2:R-3" }, edo2.PlateSetup2Data.Experiments.Single().Wells.Select(w => w.PlateIndex + ":" + w.WellName));
+        AnalysisSelection selection = (AnalysisSelection)edo2.ViewSettings["selections"];
+        Assert.Equal(new[] { 0, 2 }, selection.FluorWellSelection.Wells);
+        Assert.Equal(edo2.PlateSetup2Data.Fluors.Select(f => f.FluorId), selection.FluorWellSelection.FluorIds);
+        Assert.Equal(6, ((PersistableData)edo2.ViewSettings["controls"]).Count);
+    }
+
+    [Fact]
+    public void StandAloneAnalyzeFile_QuantifiesTheFile_AndCountsTheStepsThatFail()
+    {
+        string dataFile = DataFile();
+        Assert.Equal(PriviNorCfx96StandaloneAnalyzeEngine.FileType.PCRD, PriviNorCfx96StandaloneAnalyzeEngine.GetFileType(Path.GetExtension(dataFile)));
+        Assert.Equal(PriviNorCfx96StandaloneAnalyzeEngine.FileType.OPD, PriviNorCfx96StandaloneAnalyzeEngine.GetFileType("OPD"));
+        Assert.Equal(PriviNorCfx96StandaloneAnalyzeEngine.FileType.Unassigned, PriviNorCfx96StandaloneAnalyzeEngine.GetFileType(".txt"));
+        Assert.Equal("PCRD", PriviNorCfx96StandaloneAnalyzeEngine.GetFileExtension(PriviNorCfx96StandaloneAnalyzeEngine.FileType.PCRD));
+        object edo = PriviNorCfx96StandaloneAnalyzeEngine.LoadEdo(dataFile);
+        Assert.Equal(PriviNorCfx96StandaloneAnalyzeEngine.FileType.PCRD, PriviNorCfx96StandaloneAnalyzeEngine.GetFileType(edo));
+        Assert.Equal(PriviNorCfx96StandaloneAnalyzeEngine.FileType.OPD, PriviNorCfx96StandaloneAnalyzeEngine.GetFileType(new ExperimentalData()));
+
+        string wellGroup = new DataAccessHelper(edo).WellGroupGuidStrings.Single();
+        int errors = -1;
+        DataAnalysisEngine engine = PriviNorCfx96StandaloneAnalyzeEngine.StandAloneAnalyzeFile(dataFile, wellGroup, 2, -1, ref errors);
+        Assert.Equal(0, errors);
+        Assert.False(((PCRQuant)engine["MyPCRQuant1"]).IsValidDataEmpty);
+
+        engine = PriviNorCfx96StandaloneAnalyzeEngine.StandAloneAnalyzeFile(dataFile, wellGroup, 3, 2, ref errors);
+        Assert.Equal(2, errors);
+        Assert.True(((PCRQuant)engine["MyPCRQuant1"]).IsValidDataEmpty);
+    }
+
+    [Fact]
+    public void Monitor_RelaysTheLoadersEventsAcrossTheAppDomain_AndAVirtualRunFinishesAtOnce()
+    {
+        Listener listener = new Listener();
+        PriviNorCfx96DriverMonitor monitor = m_Cfx.CreateMonitor();
+        monitor.RunFinished += listener.OnRunFinished;
+
+        m_Cfx.Loader.StartVirtualRun();
+
+        Assert.Equal("True:", listener.Finished);
+    }
+}
