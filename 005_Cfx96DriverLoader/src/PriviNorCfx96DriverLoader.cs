@@ -160,7 +160,9 @@ namespace Cfx96DriverLoader
                     // configuration says otherwise: where the settings are read-only (Mono), the
                     // host's configuration file has to carry it.
                     if (ConfigurationManager.AppSettings["simulation"] != decisionApp)
+                    {
                         ConfigurationSettings.AppSettings["simulation"] = decisionApp;
+                    }
                     _isInEmulationMode = isInEmulationMode;
                     if (_isInEmulationMode)
                     {

@@ -4,6 +4,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Xml;
 using PriviNor.Common.Enumeration;
 using PriviNor.PCR.Machine.Pcr;
 
@@ -41,11 +42,20 @@ namespace PriviNor.PCR.Machine
 
         /// <summary>
         /// The enumeration's instruments become the machines from its file: new serial numbers are
-        /// added, the ones it no longer lists are removed and disposed.
+        /// added, the ones it no longer lists are removed and disposed. Text of a file still being
+        /// written changes nothing; the file is read again once written.
         /// </summary>
         public void UpdateConnectedMachines(NewEnumerationInfoEventArgs args)
         {
-            List<ConnectedInstrument> instruments = EnumerationIO.Deserialize(args.m_enumerationInfo);
+            List<ConnectedInstrument> instruments;
+            try
+            {
+                instruments = EnumerationIO.Deserialize(args.m_enumerationInfo);
+            }
+            catch (XmlException)
+            {
+                return;
+            }
             int changes;
             lock (m_Elements)
             {

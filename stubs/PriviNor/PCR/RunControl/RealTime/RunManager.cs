@@ -1,6 +1,6 @@
 // Stand-in for the run manager of the CFX Manager assemblies (PriviNor.PCR.RunControl.RealTime):
 // whether a data file is in use, and the start of a run on the instrument. The stand-in
-// instrument runs no protocol yet.
+// instrument runs no protocol.
 using System;
 using System.IO;
 using PriviNor.Common;
