@@ -496,6 +496,7 @@ namespace RotorGeneBase
 			dirsBeforeStart = null;
 			logsPath = null;
 			analysisLogPath = null;
+			runStopTime = null;
 			if ( Process != null && Process.MainModule != null )
 			{
 				var info = Directory.GetParent( Process.MainModule.FileName );
@@ -643,7 +644,7 @@ namespace RotorGeneBase
 			if ( string.IsNullOrEmpty( readingStr ) )
 				return false;
 
-			if ( readingStr.Split( new[] { '<', '>' }, StringSplitOptions.RemoveEmptyEntries )[1].Split(new char[0]).Length != repCount )
+			if ( readingStr.Split( new[] { '<', '>' }, StringSplitOptions.RemoveEmptyEntries )[1].Split( new char[0], StringSplitOptions.RemoveEmptyEntries ).Length != repCount )
 				return false;
 
 			return true;

@@ -1,0 +1,130 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Microsoft.Win32;
+using RotorGene6000;
+using RotorGeneBase;
+using RotorGeneBase.XmlParsing;
+using Xunit;
+
+public class RotorGeneTests : IDisposable
+{
+    readonly string m_Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rotorgene." + Guid.NewGuid())).FullName;
+
+    public void Dispose()
+    {
+        Directory.Delete(m_Dir, true);
+    }
+
+    // The finish checks, which the driver keeps to itself.
+    class Driver : RotorGene6000LowerDriver
+    {
+        public bool IsFinished(string results)
+        {
+            return CheckIsAnalysisFinishTime(results) && CheckIsAnalysisFinishedExtended(results);
+        }
+    }
+
+    static RunTaskInfo Rotor36()
+    {
+        var info = new RunTaskInfo { UnitIndex = 0, TotalPositionCount = 36 };
+        info.CalibrationPositions.Add("Yellow", 5);
+        return info;
+    }
+
+    [Fact]
+    public void ExperimentKeepsWhatItLoadedWhenSaved()
+    {
+        string saved = Path.Combine(m_Dir, "saved.rex");
+        Experiment.LoadFrom("results.rex").Save(saved);
+        Experiment experiment = Experiment.LoadFrom(saved);
+
+        Sample control = experiment.Samples.Pages[0].Samples[2];
+        Assert.Equal(new object[] { "PC", E_SampleType.PositiveControl, 16711680, 3, true },
+            new object[] { control.Name, control.Type, control.Color, control.TubePosition, control.Selected });
+        Assert.Equal(4, experiment.Samples.Pages[0].Samples.Count);
+        Assert.Equal(1, experiment.Samples.IDFormat);
+        Assert.Equal(2, experiment.Rotor);
+        Assert.Equal("1", experiment.AutoGain.AutoGainChannels.Single().ChannelTypeRef);
+        Assert.Equal(0.1, experiment.Analyses.Single(o => o.RawChannelRef == "Cycling A.Green").Threshold);
+        Assert.Equal(new[] { 4, 4 }, experiment.RawChannels.Select(o => o.Readings.Count));
+        Assert.Equal(12.5, experiment.RawChannels[0].Readings[2].Values[9]);
+        Assert.Equal("Yellow", experiment.GetChannelNameByRawChannelRef("Cycling A.Yellow"));
+        Assert.Equal("Cycling A.Green", experiment.GetRawChannelRefByName("Green"));
+        Assert.Equal("Yellow", experiment.GetChannelNameByChannelTypeRef("2"));
+        // What the model leaves alone stays in the file.
+        XElement file = XDocument.Load(saved).Root;
+        Assert.Equal("10", file.Element("Profile").Element("Cycle").Element("RepeatCount").Value);
+        Assert.Equal("True", file.Element("Analyses").Element("Quantitate").Element("NormalisationSettings").Element("NormaliseEnabled").Value);
+        Assert.Equal("WT", file.Element("Genotypes").Element("Genotype").Element("ShortName").Value);
+    }
+
+    // Points need WPF (their colour goes through System.Windows.Media), so the run info has none.
+    [Fact]
+    public void FillDataSetsEveryTubeOfTheRotor()
+    {
+        ExperimentTemplate template = ExperimentTemplate.LoadFrom("template.ret");
+        template.Rotor = 5;
+        RotorGeneBaseHelper.FillData(template, Rotor36());
+
+        Assert.Equal(Enumerable.Range(1, 36), template.Samples.Pages[0].Samples.Select(o => o.TubePosition));
+        Assert.All(template.Samples.Pages[0].Samples, o => Assert.Equal(new object[] { o.TubePosition.ToString(), E_SampleType.Empty, false },
+            new object[] { o.Name, o.Type, o.Selected }));
+        Assert.Equal(2, template.Rotor);
+        Assert.Equal((int)E_IDFormatType.Text, template.Samples.IDFormat);
+        Assert.Equal(new int?[] { 1, 5 }, template.AutoGain.AutoGainChannels.Select(o => o.TubePosition));
+    }
+
+    [Fact]
+    public void StartRunReturnsWithTheProgramsResults()
+    {
+        // Mono keeps the registry in files; this one is the test's own.
+        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(m_Dir, "registry"));
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Rotor-Gene\Settings"))
+        {
+            key.SetValue("Path", AppDomain.CurrentDomain.BaseDirectory);
+        }
+        ExperimentTemplate template = ExperimentTemplate.LoadFrom("template.ret");
+        RotorGeneBaseHelper.FillData(template, Rotor36());
+        string ret = Path.Combine(m_Dir, "run.ret"), rex = Path.Combine(m_Dir, "run.rex");
+        template.Save(ret);
+
+        var driver = new RotorGene6000LowerDriver();
+        bool started = false;
+        driver.AnalisysStarted += () => started = true;
+        driver.InitializeSecond();
+        Task run = Task.Run(() => driver.StartRun(ret, rex, 0));
+        try
+        {
+            Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "the run did not end");
+        }
+        finally
+        {
+            driver.Shutdown();
+        }
+
+        Assert.True(started);
+        Experiment results = Experiment.LoadFrom(rex);
+        Assert.Equal(new[] { "Cycling A.Green", "Cycling A.Yellow" }, results.RawChannels.Select(o => o.Name));
+        Assert.All(results.RawChannels, o => Assert.Equal(Enumerable.Repeat(10, 36), o.Readings.Select(r => r.Values.Count)));
+    }
+
+    [Fact]
+    public void FinishChecksTellAPartialFromACompleteResultsFile()
+    {
+        string complete = Path.Combine(m_Dir, "complete.rex"), partial = Path.Combine(m_Dir, "partial.rex");
+        Experiment experiment = Experiment.LoadFrom("results.rex");
+        experiment.Save(complete);
+        experiment.RawChannels.ForEach(o => o.Readings.ForEach(r => r.Values.RemoveAt(9)));
+        experiment.Save(partial);
+        string noFinishTime = Path.Combine(m_Dir, "running.rex");
+        File.WriteAllText(noFinishTime, File.ReadAllText(complete).Replace("<FinishTime>2024-01-01 11:10:00</FinishTime>", "<FinishTime></FinishTime>"));
+
+        var driver = new Driver();
+        Assert.True(driver.IsFinished(complete));
+        Assert.False(driver.IsFinished(partial));
+        Assert.False(driver.IsFinished(noFinishTime));
+    }
+}
