@@ -395,7 +395,7 @@ namespace Cfx96DriverBridge
 
         /// <summary>
         /// Waits for the "-&gt;" prompt before writing, then clears the flag so the next command
-        /// waits for a fresh prompt. If the helper's output has ended, the wait stops and the
+        /// waits for a fresh prompt. If the helper has exited, the wait stops and the
         /// command is written anyway. When Start has not run, the command is dropped without
         /// notice.
         /// </summary>
@@ -407,7 +407,7 @@ namespace Cfx96DriverBridge
                 {
                     // Guards against waiting forever after the helper exits, since no new prompt
                     // would arrive.
-                    if (_process.StandardOutput.EndOfStream)
+                    if (_process.HasExited)
                     {
                         break;
                     }
@@ -534,9 +534,9 @@ namespace Cfx96DriverBridge
                                          if (e.Data.Contains("RUN COMPLETED") || e.Data.Contains("RUN CANCELLED"))
                                          {
                                              _isRunning = false;
-                                             // Completion and cancellation both report success
-                                             // with an empty message.
-                                             m_RunFinished(true, "");
+                                             // A cancelled run is reported as not completed, as
+                                             // the loader reports it.
+                                             m_RunFinished(e.Data.Contains("RUN COMPLETED"), "");
                                              if (m_NeedLog != null)
                                                      m_NeedLog(e.Data);
                                          }
@@ -691,7 +691,8 @@ namespace Cfx96DriverBridge
             m_NeedLog(" Sent run command:" + runCommand);
 
             // Set before sending so the output handler already treats the "<- OK" or "<- Error"
-            // reply as a run reply.
+            // reply as a run reply, and the wait below ends only on this run's reply.
+            _canProceedRun = null;
             _isRunning = true;
             WriteCommand(runCommand);
 
@@ -703,8 +704,6 @@ namespace Cfx96DriverBridge
 
             if (_canProceedRun == false)
             {
-                // Reset only on failure; on success it stays true until a later pause, resume or
-                // stop resets it.
                 _canProceedRun = null;
                 // A returned string is an error message; null means the run started.
                 return _runErrorText;
@@ -795,7 +794,7 @@ namespace Cfx96DriverBridge
             }
 
 
-            string exeToStart = Path.Combine(_privinorPath, "cfxBridgeUtil3.exe");
+            string exeToStart = Path.Combine(_privinorPath, "CfxBridgeUtil3.exe");
             if (!File.Exists(exeToStart))
             {
                 ApplicationLogger.Log(string.Format(" File not found {0}", exeToStart));

@@ -5,11 +5,12 @@ using System.Linq;
 using Cfx96DriverLoader;
 
 // A folder laid out as a CFX Manager install (the stand-in assemblies, the instrument server
-// stand-in, the loader and this test assembly as its host), and the loader created in an AppDomain
-// based there. The host's configuration sets "simulation", which Mono will not let the loader set.
+// stand-in, the loader, the bridge's helper and this test assembly as its host), and the loader
+// created in an AppDomain based there. The configuration of both hosts sets "simulation", which Mono
+// will not let the loader set.
 public sealed class CfxFolder : IDisposable
 {
-    static readonly string[] s_Files = { "PriviNor.dll", "PriviNor.PCR.Glob.dll", "ICSharpCode.SharpZipLib.dll", "CommonLib.dll", "CalculationLib.dll", "DeviceDriverLib.dll", "cfxDataExchange3.dll", "FlagshipServer.exe", "CfxLoader.Tests.dll" };
+    static readonly string[] s_Files = { "PriviNor.dll", "PriviNor.PCR.Glob.dll", "ICSharpCode.SharpZipLib.dll", "CommonLib.dll", "CalculationLib.dll", "DeviceDriverLib.dll", "cfxDataExchange3.dll", "FlagshipServer.exe", "CfxBridgeUtil3.exe", "CfxLoader.Tests.dll" };
 
     public readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cfx." + Guid.NewGuid())).FullName;
     public readonly AppDomain Domain;
@@ -21,7 +22,7 @@ public sealed class CfxFolder : IDisposable
         {
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Folder, file));
         }
-        string config = Path.Combine(Folder, "host.config");
+        string config = Path.Combine(Folder, "CfxBridgeUtil3.exe.config");
         File.WriteAllText(config, "<configuration><appSettings><add key=\"simulation\" value=\"true\"/></appSettings></configuration>");
         Domain = AppDomain.CreateDomain("CFX Manager", null, new AppDomainSetup { ApplicationBase = Folder, ConfigurationFile = config });
         Loader = (PriviNorCfx96DriverLoader)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverLoader).FullName);
@@ -32,10 +33,10 @@ public sealed class CfxFolder : IDisposable
         return (PriviNorCfx96DriverMonitor)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverMonitor).FullName, false, 0, null, new object[] { Loader }, null, null);
     }
 
-    // Mono names every managed process "mono", so the server is found by its command line.
-    public bool IsServerRunning()
+    // Mono names every managed process "mono", so a server or the helper is found by its command line.
+    public bool IsServerRunning(string program = "FlagshipServer.exe")
     {
-        string server = Path.Combine(Folder, "FlagshipServer.exe");
+        string server = Path.Combine(Folder, program);
         return Directory.GetDirectories("/proc").Any(dir =>
         {
             try { return File.ReadAllText(Path.Combine(dir, "cmdline")).Contains(server); }

@@ -19,7 +19,7 @@ using PriviNor.WinCE.PCR.InstrumentData;
 using Xunit;
 using SampleType = PriviNor.PCR.Data.PlateSetups.PlateSetupConventions.SampleType;
 
-public class CfxLoaderTests : IDisposable
+public partial class CfxLoaderTests : IDisposable
 {
     readonly CfxFolder m_Cfx = new CfxFolder();
 
