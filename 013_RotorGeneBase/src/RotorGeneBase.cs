@@ -761,10 +761,11 @@ namespace RotorGeneBase
             {
                 new CommonLib.UnknownException(ex);
                 RaiseRunFinished(runInfo, DeviceResultStatus.Fault);
+                return false;
             }
             finally
             {
-                if (String.IsNullOrEmpty(tempAnalisysTemplatePath) && File.Exists(tempAnalisysTemplatePath))
+                if (!String.IsNullOrEmpty(tempAnalisysTemplatePath) && File.Exists(tempAnalisysTemplatePath))
                 {
                     File.Delete(tempAnalisysTemplatePath);
                 }

@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Controls;
-using Utilities.Collections;
 using System.Windows.Threading;
-using Elrevan.Device;
 using CalculationLib;
 using System.Windows;
 using ControlLibrary;
-using Elrevan.CommonTypes;
 
 namespace RotorGeneBase
 {

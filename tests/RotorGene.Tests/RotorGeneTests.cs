@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using CalculationLib;
+using DeviceDriverLib;
 using Microsoft.Win32;
 using RotorGene6000;
 using RotorGeneBase;
@@ -77,8 +79,10 @@ public class RotorGeneTests : IDisposable
         Assert.Equal(new int?[] { 1, 5 }, template.AutoGain.AutoGainChannels.Select(o => o.TubePosition));
     }
 
+    // Through the device model as the host starts a run; its Initialize reaches WPF, so the
+    // program is started as for a second instance.
     [Fact]
-    public void StartRunReturnsWithTheProgramsResults()
+    public void StartRunReturnsWithTheProgramsResultsAndLeavesNoTemplate()
     {
         // Mono keeps the registry in files; this one is the test's own.
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(m_Dir, "registry"));
@@ -86,29 +90,41 @@ public class RotorGeneTests : IDisposable
         {
             key.SetValue("Path", AppDomain.CurrentDomain.BaseDirectory);
         }
-        ExperimentTemplate template = ExperimentTemplate.LoadFrom("template.ret");
-        RotorGeneBaseHelper.FillData(template, Rotor36());
-        string ret = Path.Combine(m_Dir, "run.ret"), rex = Path.Combine(m_Dir, "run.rex");
-        template.Save(ret);
+        string rex = Path.Combine(m_Dir, "run.rex");
+        string[] templates = Directory.GetFiles(Path.GetTempPath(), "*.ret");
 
-        var driver = new RotorGene6000LowerDriver();
-        bool started = false;
-        driver.AnalisysStarted += () => started = true;
-        driver.InitializeSecond();
-        Task run = Task.Run(() => driver.StartRun(ret, rex, 0));
+        var model = new RotorGene_6000();
+        RunInfo info = model.CreateRunInfo(0);
+        info.CalibrationPositions.Add("Yellow", 5);
+        DeviceResultStatus? status = null;
+        model.AnalisysFinished += (device, runInfo, result) => status = result;
+        model.MainInstance.InitializeSecond();
+        Task<bool> run = Task.Run(() => model.StartRun(info, 0, 36, "template.ret", rex));
         try
         {
             Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "the run did not end");
         }
         finally
         {
-            driver.Shutdown();
+            model.Dispose();
         }
 
-        Assert.True(started);
+        Assert.Equal(DeviceResultStatus.Success, status);
+        Assert.Equal(templates, Directory.GetFiles(Path.GetTempPath(), "*.ret"));
         Experiment results = Experiment.LoadFrom(rex);
         Assert.Equal(new[] { "Cycling A.Green", "Cycling A.Yellow" }, results.RawChannels.Select(o => o.Name));
         Assert.All(results.RawChannels, o => Assert.Equal(Enumerable.Repeat(10, 36), o.Readings.Select(r => r.Values.Count)));
+    }
+
+    [Fact]
+    public void StartRunWithoutATemplateFails()
+    {
+        var model = new RotorGene_6000();
+        DeviceResultStatus? status = null;
+        model.RunFinished += (device, runInfo, result) => status = result;
+
+        Assert.False(model.StartRun(model.CreateRunInfo(0), 0, 36, Path.Combine(m_Dir, "none.ret"), Path.Combine(m_Dir, "run.rex")));
+        Assert.Equal(DeviceResultStatus.Fault, status);
     }
 
     [Fact]

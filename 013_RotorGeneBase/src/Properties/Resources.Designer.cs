@@ -42,5 +42,41 @@ namespace RotorGeneBase.Properties {
                 return ResourceManager.GetString("NeedToKillRotorGenesMessage", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Программа Rotor-Gene {0} завершила работу. После закрытия этого сообщения она будет запущена снова.
+        /// </summary>
+        internal static string MainInstanceExitedErrorMessage {
+            get {
+                return ResourceManager.GetString("MainInstanceExitedErrorMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Программа Rotor-Gene завершила работу.
+        /// </summary>
+        internal static string String1MainInstanceExitedErrorCaption {
+            get {
+                return ResourceManager.GetString("String1MainInstanceExitedErrorCaption", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Программа Rotor-Gene {0} сообщила об ошибке: {1}\r\nПосле закрытия этого сообщения она будет запущена снова.
+        /// </summary>
+        internal static string ControlErrorMessage {
+            get {
+                return ResourceManager.GetString("ControlErrorMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Ошибка программы Rotor-Gene.
+        /// </summary>
+        internal static string ControlErrorCaption {
+            get {
+                return ResourceManager.GetString("ControlErrorCaption", resourceCulture);
+            }
+        }
     }
 }
