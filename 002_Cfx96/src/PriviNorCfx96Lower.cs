@@ -214,8 +214,10 @@ namespace Cfx96
 								// fill-up loop below gives them NaN.
 								if (sampleExperimentData == null) continue;
 								calculationCtAndFluorData.Add(point.Position, sampleExperimentData.FluorValues);
-								// Relies on the channel context added above for every copied
-								// point.
+								// Points made by GenerateDebuggerRunInfo get here the context that
+								// copied points got above.
+								if (point.PointResults == null) point.PointResults = new PointContext();
+								if (!point.PointResults.Channels.ContainsKey(channelDesignation)) point.PointResults.Channels.Add(channelDesignation, new ChannelContext());
 								var pointChannelResult = point.PointResults.Channels[channelDesignation];
 								DataProcessingHelper.NormalizeData(sampleExperimentData.FluorValues, point.PointType, pointChannelResult, normalisationParams);
 							}
