@@ -16,6 +16,7 @@ namespace Examples
                 case "label": LabelExample.Run(args); break;
                 case "dataexchange": DataExchangeExample.Run(args); break;
                 case "word": WordBarcodes.Run(args.Skip(1).ToArray()); break;
+                case "devices": DeviceModelHost.Run(args); break;
                 default:
                     Console.WriteLine("usage: Examples.exe <example> [arguments]");
                     return 1;
