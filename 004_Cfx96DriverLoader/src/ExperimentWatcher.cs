@@ -230,12 +230,13 @@ namespace Cfx96DriverLoader
         List<FileInfo> _realTimePlateReadFiles;
         object _engineInitializeLock = new object();
         /// <summary>
-        /// A perkinelmer block maps to Alcedo and every other block to Bchv2. The same type is used
-        /// for globbing, file ordering and analysis input.
+        /// A perkinelmer block maps to Alcedo and every other block to C1000, the run folder of a
+        /// CFX96 block as Glob reads it. The same type is used for globbing, file ordering and
+        /// analysis input.
         /// </summary>
         private Glob.RIPFolderInstrumentType GetInstrumentType()
         {
-            Glob.RIPFolderInstrumentType instrumentType = Glob.RIPFolderInstrumentType.Bchv2;
+            Glob.RIPFolderInstrumentType instrumentType = Glob.RIPFolderInstrumentType.C1000;
             if (_currentExperimentParameters.Machine.BaseUnitDevice.BlockType == Blocks.perkinelmer)
             {
                 instrumentType = Glob.RIPFolderInstrumentType.Alcedo;
@@ -399,13 +400,14 @@ namespace Cfx96DriverLoader
 
         }
         /// <summary>
-        /// Plate index to well label with 12 columns per row, zero-based: 0 gives "A1", 13 gives
-        /// "B2", 95 gives "H12". Past row Z the letters wrap back to A.
+        /// Plate index to well label with the plate's columns per row, zero-based: on a 96-well
+        /// plate 0 gives "A1", 13 gives "B2", 95 gives "H12". Past row Z the letters wrap back to A.
         /// </summary>
         private string GetPosition(int num)
         {
-            int num1 = num / 12 + 1;
-            int num2 = num % 12 + 1;
+            int columns = _realTimeEdo2.PlateSetup2Data.ColumnsCount;
+            int num1 = num / columns + 1;
+            int num2 = num % columns + 1;
             char ch = (char)(65 + ((num1 - 1) % 26));
             return string.Format("{0}{1}", ch, num2);
 
@@ -529,7 +531,7 @@ namespace Cfx96DriverLoader
                 Log(string.Format("PRIVINOR CFX96 OnRunHandler: PreviousState = {0}, CurrentState = {1}",
                                     state.PreviousState, state.CurrentState));
 
-                // A finish is reported only while _finished is false. Completed, cancelled and
+                // A finish is reported once, while _finished is false. Completed, cancelled and
                 // failed all count as finished, but only completed counts as success.
                 if (!_finished)
                 {
@@ -553,6 +555,7 @@ namespace Cfx96DriverLoader
 
                     if (bFinished)
                     {
+                        _finished = true;
 
                         if (RunFinished != null)
                         {

@@ -805,9 +805,10 @@ namespace Cfx96DriverLoader
 
         /// <summary>
         /// The wells of the first Experiment are all removed, then one well is recreated for every
-        /// geometry index from 0 to WellCount-1. Indexes without a matching point get a null sample
-        /// name. ToDictionary throws if two points share a Position. Returns false, and leaves the
-        /// plate untouched, when there is no Experiment.
+        /// geometry index from 0 to WellCount-1, named after the point at Position index + 1
+        /// (positions are 1-based). Indexes without a matching point get a null sample name.
+        /// ToDictionary throws if two points share a Position. Returns false, and leaves the plate
+        /// untouched, when there is no Experiment.
         /// </summary>
         bool FillPlateSetup(PlateRunInfo info, PlateSetup2 plateSetup)
         {
@@ -828,7 +829,7 @@ namespace Cfx96DriverLoader
             {
                 string sampleName = null;
                 PointInfo info2;
-                if (dictionary.TryGetValue(i, out info2))
+                if (dictionary.TryGetValue(i + 1, out info2))
                 {
                     sampleName = info2.Name;
                 }

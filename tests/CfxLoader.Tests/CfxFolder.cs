@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Cfx96DriverLoader;
+using Cfx96DriverLoader.DataExchange;
+using Xunit;
 
 // A folder laid out as a CFX Manager install (the stand-in assemblies, the instrument server
 // stand-in, the loader and this test assembly as its host), and the loader created in an AppDomain
@@ -32,6 +35,20 @@ public sealed class CfxFolder : IDisposable
         return (PriviNorCfx96DriverMonitor)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverMonitor).FullName, false, 0, null, new object[] { Loader }, null, null);
     }
 
+    // A listener of all the run's events.
+    public Listener Listen()
+    {
+        Listener listener = new Listener();
+        PriviNorCfx96DriverMonitor monitor = CreateMonitor();
+        monitor.RunStarted += listener.OnRunStarted;
+        monitor.RunPaused += listener.OnRunPaused;
+        monitor.RunResumed += listener.OnRunResumed;
+        monitor.RunStatusChanged += listener.OnRunStatusChanged;
+        monitor.MeasureDataChanged += listener.OnMeasureDataChanged;
+        monitor.RunFinished += listener.OnRunFinished;
+        return listener;
+    }
+
     // Mono names every managed process "mono", so the server is found by its command line.
     public bool IsServerRunning()
     {
@@ -52,13 +69,30 @@ public sealed class CfxFolder : IDisposable
     }
 }
 
+// The monitor's events as lines ("RunStarted", "Status <data>", ...), the last measure data and the finish.
 public class Listener : MarshalByRefObject
 {
     readonly List<string> m_Log = new List<string>();
 
     public List<string> Log { get { lock (m_Log) { return new List<string>(m_Log); } } }
     public string Finished { get; private set; }
+    public PriviNorCfx96MeasureData Measured { get; private set; }
 
     public void OnLog(string line) { lock (m_Log) { m_Log.Add(line); } }
     public void OnRunFinished(bool success, string info) { Finished = success + ":" + info; }
+
+    public void OnRunStarted(object sender, EventArgs e) { OnLog("RunStarted"); }
+    public void OnRunPaused(object sender, EventArgs e) { OnLog("RunPaused"); }
+    public void OnRunResumed(object sender, EventArgs e) { OnLog("RunResumed"); }
+    public void OnRunStatusChanged(PriviNorCfx96ExperimentStatusData status) { OnLog("Status " + status); }
+    public void OnMeasureDataChanged(PriviNorCfx96MeasureData data) { Measured = data; }
+
+    public void WaitFor(Func<bool> condition)
+    {
+        for (int i = 0; i < 100 && !condition(); i++)
+        {
+            Thread.Sleep(50);
+        }
+        Assert.True(condition());
+    }
 }

@@ -5,8 +5,10 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using CalculationLib;
 using Cfx96DriverLoader;
 using Cfx96DriverLoader.DataExchange;
+using DeviceDriverLib.RunInfos;
 using PriviNor.Common.Xml;
 using PriviNor.Persistence;
 using PriviNor.PCR.Analysis;
@@ -15,6 +17,7 @@ using PriviNor.PCR.Data.ExperimentalData2;
 using PriviNor.PCR.Data.ExperimentalDataNS;
 using PriviNor.PCR.Data.PlateSetups;
 using PriviNor.PCR.Glob;
+using PriviNor.PCR.Machine;
 using PriviNor.WinCE.PCR.InstrumentData;
 using Xunit;
 using SampleType = PriviNor.PCR.Data.PlateSetups.PlateSetupConventions.SampleType;
@@ -177,5 +180,91 @@ public class CfxLoaderTests : IDisposable
         m_Cfx.Loader.StartVirtualRun();
 
         Assert.Equal("True:", listener.Finished);
+    }
+
+    // A run on the simulated instrument: a plate setup of 8 x 12 wells with FAM and HEX, a protocol of the
+    // run definition, and a run info naming positions 1, 2 and 96.
+    string StartRun(string runDefinition, string results)
+    {
+        PlateSetup2 plate = new PlateSetup2 { RowsCount = 8, ColumnsCount = 12, WellGroups = new List<WellGroup> { new WellGroup { Name = "All", Guid = "wg" } } };
+        plate.Fluors = new[] { new Fluorophor { FluorName = "FAM", FluorId = 1 }, new Fluorophor { FluorName = "HEX", FluorId = 3 } };
+        plate.Experiments.Add(new Experiment { Fluors = plate.Fluors });
+        string plateSetup = Path.Combine(m_Cfx.Folder, "plate.pltd");
+        string protocol = Path.Combine(m_Cfx.Folder, "qpcr.prcl");
+        PersistenceUtility.PersistableDataStoreWrite(plate, plateSetup, false, typeof(PlateSetup2));
+        PersistenceUtility.PersistableDataStoreWrite(Protocol2.UnserilizeRunDefinition(runDefinition), protocol, false, typeof(Protocol2));
+        PlateRunInfo info = new PlateRunInfo { RunId = 7 };
+        info.Points.AddRange(new[] { new PointInfo { Position = 1, Name = "S1" }, new PointInfo { Position = 2, Name = "S2" }, new PointInfo { Position = 96, Name = "S96" } });
+        return m_Cfx.Loader.StartRun(info, protocol, plateSetup, results);
+    }
+
+    [Fact]
+    public void StartRun_RunsTheProtocol_ReportingStatusLiveCurvesAndTheDataFile()
+    {
+        Listener listener = m_Cfx.Listen();
+        Assert.True(m_Cfx.Loader.Start(true, null));
+        string results = Path.Combine(m_Cfx.Folder, "run.pcrd");
+
+        Assert.Null(StartRun("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,2;END;", results));
+        listener.WaitFor(() => listener.Finished != null);
+
+        Assert.Equal("True:" + results, listener.Finished);
+        Assert.Equal(new[] { "RunStarted", "Status 3;1;3;1;00:00:10;00:02:00", "Status 3;2;3;1;00:00:30;00:01:50", "Status 3;1;3;2;00:00:10;00:01:20", "Status 3;2;3;2;00:00:30;00:01:10", "Status 3;1;3;3;00:00:10;00:00:40", "Status 3;2;3;3;00:00:30;00:00:30" }, listener.Log);
+        PriviNorCfx96MeasureData measured = listener.Measured;
+        Assert.Equal(192, measured.Series.Count);
+        Assert.Equal(new[] { "FAM_A1", "HEX_H12" }, new[] { measured.Series[0].Description, measured.Series[191].Description });
+        Assert.All(measured.Series, serie => Assert.Equal(measured.CyclesCount, serie.Points.Count));
+
+        ExperimentalData2 edo2 = (ExperimentalData2)PersistenceUtility.PersistableDataStoreRead(results, typeof(ExperimentalData2));
+        Assert.Equal(new[] { "0:S1", "1:S2", "95:S96" }, edo2.PlateSetup2Data.Experiments[0].Wells.Where(w => w.WellName != null).Select(w => w.PlateIndex + ":" + w.WellName));
+        Assert.Equal(new[] { 1, 2, 3 }, edo2.RunData.PlateReadsData.Select(r => r.CycleNumber));
+    }
+
+    [Fact]
+    public void PauseResumeAndStopRun_AreAnsweredByTheInstrument()
+    {
+        Listener listener = m_Cfx.Listen();
+        Assert.True(m_Cfx.Loader.Start(true, null));
+        string results = Path.Combine(m_Cfx.Folder, "run.pcrd");
+        Assert.Null(StartRun("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,39;END;", results));
+
+        Assert.Null(m_Cfx.Loader.PauseRun());
+        listener.WaitFor(() => listener.Log.Contains("RunPaused"));
+        Assert.Null(m_Cfx.Loader.ResumeRun());
+        listener.WaitFor(() => listener.Log.Contains("RunResumed"));
+        Assert.Null(m_Cfx.Loader.StopRun());
+        listener.WaitFor(() => listener.Finished != null);
+
+        Assert.Equal("False:" + results, listener.Finished);
+    }
+
+    [Fact]
+    public void StartRun_IsRefused_WithTheLidOpenOrTheDataFileInUse_AndStartsNothing()
+    {
+        Listener listener = m_Cfx.Listen();
+        Assert.True(m_Cfx.Loader.Start(true, null));
+        string results = Path.Combine(m_Cfx.Folder, "run.pcrd");
+
+        m_Cfx.Domain.DoCallBack(OpenLid);
+        Assert.Equal("Lid Open...", StartRun("TEMP 60,30;PLATEREAD;END;", results));
+        m_Cfx.Domain.DoCallBack(CloseLid);
+        using (new FileStream(results, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Equal("Файл данных уже используется.", StartRun("TEMP 60,30;PLATEREAD;END;", results));
+        }
+        Assert.Empty(listener.Log);
+
+        // Nothing was left behind: the next run starts.
+        Assert.Null(StartRun("TEMP 60,30;PLATEREAD;END;", results));
+    }
+
+    static void OpenLid()
+    {
+        MachineCollection.Instance.GetAllConnectedMachines()[0].Machine.CyclerStatus.IsLidOpen = true;
+    }
+
+    static void CloseLid()
+    {
+        MachineCollection.Instance.GetAllConnectedMachines()[0].Machine.CyclerStatus.IsLidOpen = false;
     }
 }

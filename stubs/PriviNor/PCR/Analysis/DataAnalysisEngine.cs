@@ -2,7 +2,9 @@
 // engine holds its analysis objects by name and runs the scenarios queued on it in order, on a
 // worker thread when an update is forced. A scenario that fails is reported as an error and the
 // next one runs. Scenarios: core (the experiment to analyse), baseline correction of the core,
-// the well group store, quantitation (PCRQuant). No high resolution melt.
+// the well group store, quantitation (PCRQuant). No high resolution melt. A real-time engine (its
+// global data has "RealTime") follows a running instrument: it starts with its quantitation,
+// MyPCRQuant1, which each new core input leaves out of date.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -58,6 +60,7 @@ namespace PriviNor.PCR.Analysis
     public class DataAnalysisEngine : DataAnalysis
     {
         private readonly ListDictionary m_GlobalData;
+        private readonly PCRQuant m_RealTimeQuant;
 
         /// <summary>
         /// The global data holds the experiment ("EDO") and its "DataAccessHelper".
@@ -65,6 +68,11 @@ namespace PriviNor.PCR.Analysis
         public DataAnalysisEngine(ListDictionary globalData)
         {
             m_GlobalData = globalData;
+            if (globalData.Contains("RealTime"))
+            {
+                m_RealTimeQuant = new PCRQuant("MyPCRQuant1");
+                this["MyPCRQuant1"] = m_RealTimeQuant;
+            }
         }
 
         public event EventHandler<ErrorReportingEventArgs> ErrorReportingEvent;
@@ -72,11 +80,21 @@ namespace PriviNor.PCR.Analysis
         public void QueueUpScenario(PCR_Constants.ScenarioID scenarioId, string objectName, object[] args)
         {
             ((ExecutablePriorityQueue)SynchObject).Enqueue(() => RunScenario(scenarioId, objectName, args));
+            if (scenarioId == PCR_Constants.ScenarioID.CoreAnalysisEngine && m_RealTimeQuant != null)
+            {
+                m_RealTimeQuant.OnDataDirty();
+            }
         }
 
+        /// <summary>
+        /// One update runs at a time.
+        /// </summary>
         internal void RunQueuedScenarios()
         {
-            ((ExecutablePriorityQueue)SynchObject).Execute();
+            lock (SynchObject)
+            {
+                ((ExecutablePriorityQueue)SynchObject).Execute();
+            }
         }
 
         private void RunScenario(PCR_Constants.ScenarioID scenarioId, string objectName, object[] args)
@@ -86,9 +104,10 @@ namespace PriviNor.PCR.Analysis
                 switch (scenarioId)
                 {
                     case PCR_Constants.ScenarioID.CoreAnalysisEngine:
-                        // Real-time input comes under key 6; without it the experiment of the global data.
+                        // Real-time input comes under key 6, its experiment with the plate reads of the run
+                        // folder; without it the experiment of the global data.
                         Dictionary<int, object> input = args[0] as Dictionary<int, object>;
-                        this[objectName] = new CoreAnalysis(input != null ? ((RealTimeInputData)input[6]).Edo : (ExperimentalData2)m_GlobalData["EDO"]);
+                        this[objectName] = new CoreAnalysis(input != null ? ((RealTimeInputData)input[6]).LoadPlateReads() : (ExperimentalData2)m_GlobalData["EDO"]);
                         break;
                     case PCR_Constants.ScenarioID.BaselineCorrectionScenario:
                         ((CoreAnalysis)this[objectName]).BaselineMode = (ExperimentalDataConventions.PCRBaseLineMode)args[0];
@@ -97,7 +116,7 @@ namespace PriviNor.PCR.Analysis
                         this[objectName] = args[0];
                         break;
                     case PCR_Constants.ScenarioID.PCRQuantScenario:
-                        PCRQuant quant = this[objectName] as PCRQuant ?? new PCRQuant();
+                        PCRQuant quant = this[objectName] as PCRQuant ?? new PCRQuant(objectName);
                         this[objectName] = quant;
                         quant.Quantify(objectName, (CoreAnalysis)this[PCR_Constants.ScenarioID.CoreAnalysisEngine.ToString()], (int)args[0], (DataAccessHelper)m_GlobalData["DataAccessHelper"]);
                         break;

@@ -46,6 +46,11 @@ namespace PriviNor.PCR.Analysis
         private string m_Name;
         private int m_StepNumber;
 
+        internal PCRQuant(string name)
+        {
+            m_Name = name;
+        }
+
         public event EventHandler<DataChangedEventArgs> DataUpdatedEvent;
         public event EventHandler<DataChangedEventArgs> DataDirtyEvent;
 
@@ -78,11 +83,27 @@ namespace PriviNor.PCR.Analysis
             new QueuedForceDataUpdate(globalData, delegate { }).AsynchUpdate();
         }
 
+        internal void OnDataDirty()
+        {
+            EventHandler<DataChangedEventArgs> handler = DataDirtyEvent;
+            if (handler != null)
+            {
+                handler(this, new DataChangedEventArgs());
+            }
+        }
+
+        /// <summary>
+        /// With no step yet (0, a real-time quantitation) the first step with plate reads.
+        /// </summary>
         internal void Quantify(string name, CoreAnalysis core, int stepNumber, DataAccessHelper dataAccessHelper)
         {
+            ExperimentalData2 edo = core.Edo;
+            if (stepNumber == 0 && edo.RunData.PlateReadsData.Count > 0)
+            {
+                stepNumber = edo.RunData.PlateReadsData.Min(r => r.StepNumber);
+            }
             m_Name = name;
             m_StepNumber = stepNumber;
-            ExperimentalData2 edo = core.Edo;
             PlateSetup2 plate = edo.PlateSetup2Data;
             List<PlateRead> reads = edo.RunData.PlateReadsData.Where(r => r.StepNumber == stepNumber).OrderBy(r => r.CycleNumber).ToList();
             if (reads.Count == 0)
@@ -142,7 +163,7 @@ namespace PriviNor.PCR.Analysis
             double[] deviations = series.SelectMany(s =>
             {
                 double[] values = s.AmplitudeVector.ScalarArray;
-                double mean = baseline.Average(i => values[i]);
+                double mean = baseline.Length == 0 ? 0 : baseline.Average(i => values[i]);
                 return baseline.Select(i => values[i] - mean);
             }).ToArray();
             return deviations.Length == 0 ? 0 : Math.Sqrt(deviations.Sum(d => d * d) / deviations.Length);

@@ -195,6 +195,16 @@ namespace PriviNor.PCR.Machine
         MachineMessage Message { get; }
     }
 
+    public class MachineDataEventArgs : EventArgs, IMachineDataEventArgs
+    {
+        public MachineDataEventArgs(MachineMessage message)
+        {
+            Message = message;
+        }
+
+        public MachineMessage Message { get; private set; }
+    }
+
     public class MachineRunState
     {
         public enum RunState { Idle, Running, Completed, Cancelled, Failed }

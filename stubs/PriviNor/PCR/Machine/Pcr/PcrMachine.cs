@@ -1,12 +1,13 @@
 // Stand-in for a connected PCR instrument of the CFX Manager assemblies (PriviNor.PCR.Machine.Pcr):
 // the machine made from an instrument of the enumeration, with its block as the enumeration
-// describes it. The instrument itself is the instrument server's: its run folder is
-// <InstrumentDirectory>\<serial number>, and a message posted to it is left there as a marker file
-// of the message's name.
+// describes it. The instrument runs the protocol it is given (ProtocolRun) in its run folder,
+// <InstrumentDirectory>\<serial number>; a message posted to it is left there as a marker file of
+// the message's name, which the run answers.
 using System;
 using System.IO;
 using PriviNor.Common;
 using PriviNor.Common.Enumeration;
+using PriviNor.PCR.RunControl;
 using PriviNor.WinCE.PCR.RemoteCommands;
 
 namespace PriviNor.PCR.Machine.Pcr
@@ -23,6 +24,8 @@ namespace PriviNor.PCR.Machine.Pcr
 
     public class PcrMachine : IMachine
     {
+        private ProtocolRun m_Run;
+
         public PcrMachine(ConnectedInstrument instrument)
         {
             string productId;
@@ -43,7 +46,11 @@ namespace PriviNor.PCR.Machine.Pcr
 
         public string BaseName { get; private set; }
         public string DisplayableName { get { return BaseName; } }
-        public bool IsRunningProtocol { get; set; }
+        public bool IsRunningProtocol
+        {
+            get { return m_Run != null && m_Run.IsRunning; }
+        }
+
         public bool IsCalibrating { get; set; }
         public bool IsSynchronizing { get; set; }
         public bool IsBusy { get { return IsRunningProtocol || IsCalibrating || IsSynchronizing; } }
@@ -59,9 +66,27 @@ namespace PriviNor.PCR.Machine.Pcr
             Rip.CreateMarker(Path.Combine(RipDirectory, message.Name));
         }
 
-        // The machine holds nothing to release.
+        internal void StartRun(PrepareRunInstrumentParameters parameters)
+        {
+            m_Run = new ProtocolRun(this, parameters);
+        }
+
+        internal void OnMachineData(MachineMessage message)
+        {
+            MachineDataEventHandler handler = MachineDataEvent;
+            if (handler != null)
+            {
+                handler(this, new MachineDataEventArgs(message));
+            }
+        }
+
+        // A run in progress ends with no more messages.
         public void Dispose()
         {
+            if (m_Run != null)
+            {
+                m_Run.Dispose();
+            }
         }
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for the run manager of the CFX Manager assemblies (PriviNor.PCR.RunControl.RealTime):
-// whether a data file is in use, and the start of a run on the instrument. The stand-in
-// instrument runs no protocol.
-using System;
+// whether a data file is in use, and the start of a run on the instrument.
 using System.IO;
 using PriviNor.Common;
+using PriviNor.PCR.Machine.Pcr;
 using PriviNor.PCR.RunControl;
 
 namespace PriviNor.PCR.RunControl.RealTime
@@ -32,9 +31,15 @@ namespace PriviNor.PCR.RunControl.RealTime
             }
         }
 
+        /// <summary>
+        /// The instrument runs the parameters' protocol and plate, and writes the data file at the
+        /// end; the file names given here are not used.
+        /// </summary>
         public static Results StartRun(PrepareRunInstrumentParameters parameters, string protocolFilename, string plateSetupFilename)
         {
-            throw new NotSupportedException("The stand-in instrument runs no protocol.");
+            ((PcrMachine)parameters.Machine).StartRun(parameters);
+            parameters.RunStarted = true;
+            return new Results(true);
         }
     }
 }
