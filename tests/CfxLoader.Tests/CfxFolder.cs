@@ -36,10 +36,6 @@ public sealed class CfxFolder : IDisposable
         return (PriviNorCfx96DriverMonitor)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverMonitor).FullName, false, 0, null, new object[] { Loader }, null, null);
     }
 
-<<<<<<< HEAD
-    // Mono names every managed process "mono", so a server or the helper is found by its command line.
-    public bool IsServerRunning(string program = "FlagshipServer.exe")
-=======
     // A listener of all the run's events.
     public Listener Listen()
     {
@@ -54,9 +50,8 @@ public sealed class CfxFolder : IDisposable
         return listener;
     }
 
-    // Mono names every managed process "mono", so the server is found by its command line.
-    public bool IsServerRunning()
->>>>>>> run
+    // Mono names every managed process "mono", so a server or the helper is found by its command line.
+    public bool IsServerRunning(string program = "FlagshipServer.exe")
     {
         string server = Path.Combine(Folder, program);
         return Directory.GetDirectories("/proc").Any(dir =>
