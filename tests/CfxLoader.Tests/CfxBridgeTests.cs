@@ -8,6 +8,7 @@ using System.Xml.Serialization;
 using Cfx96DriverBridge;
 using Cfx96DriverLoader;
 using Cfx96DriverLoader.DataExchange;
+using DeviceDriverLib.RunInfos;
 using PriviNor.Persistence;
 using PriviNor.PCR.Data.ExperimentalData2;
 using Xunit;
@@ -17,12 +18,13 @@ using Xunit;
 public partial class CfxLoaderTests
 {
     readonly Listener m_BridgeLog = new Listener();
+    Listener m_BridgeRun;
 
     CfxDriverBridge Bridge()
     {
         CfxDriverBridge bridge = new CfxDriverBridge(CfxVersion.Unknown3, m_Cfx.Folder + "\\");
         bridge.NeedLog += m_BridgeLog.OnLog;
-        new CfxBridgeMonitor(bridge);
+        m_BridgeRun = m_Cfx.Listen(new CfxBridgeMonitor(bridge));
         return bridge;
     }
 
@@ -84,5 +86,36 @@ public partial class CfxLoaderTests
 
         ExperimentalData2 edo2 = (ExperimentalData2)PersistenceUtility.PersistableDataStoreRead(dataFile, typeof(ExperimentalData2));
         Assert.Equal(new[] { "0:P-1", "1:", "2:R-3" }, edo2.PlateSetup2Data.Experiments.Single().Wells.Select(w => w.PlateIndex + ":" + w.WellName));
+    }
+
+    [Fact]
+    public void Bridge_RunsThroughTheHelper_ReportingThroughTheMonitor_AndAStoppedRunFinishesNotCompleted()
+    {
+        CfxDriverBridge bridge = Bridge();
+        Assert.True(bridge.Start(false, null));
+        string results = Path.Combine(m_Cfx.Folder, "run.pcrd");
+
+        Assert.Null(StartRun("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,2;END;", results, bridge));
+        m_BridgeRun.WaitFor(() => m_BridgeRun.Finished != null);
+        Assert.Equal("True:", m_BridgeRun.Finished);
+        Assert.Contains("RunStarted", m_BridgeRun.Log);
+        Assert.Equal(new[] { "Status 3;1;3;1;00:00:10;00:02:00", "Status 3;2;3;1;00:00:30;00:01:50", "Status 3;1;3;2;00:00:10;00:01:20", "Status 3;2;3;2;00:00:30;00:01:10", "Status 3;1;3;3;00:00:10;00:00:40", "Status 3;2;3;3;00:00:30;00:00:30" }, m_BridgeRun.Log.Where(l => l != "RunStarted"));
+        Assert.Equal(192, m_BridgeRun.Measured.Series.Count);
+        Assert.All(m_BridgeRun.Measured.Series, serie => Assert.Equal(m_BridgeRun.Measured.CyclesCount, serie.Points.Count));
+        Assert.Equal(new[] { 1, 2, 3 }, ((ExperimentalData2)PersistenceUtility.PersistableDataStoreRead(results, typeof(ExperimentalData2))).RunData.PlateReadsData.Select(r => r.CycleNumber));
+
+        // After a run, the helper's refusal of the next one is the answer.
+        Assert.NotNull(bridge.StartRun(new PlateRunInfo(), Path.Combine(m_Cfx.Folder, "missing.prcl"), Path.Combine(m_Cfx.Folder, "missing.pltd"), results));
+        Assert.Single(m_BridgeRun.Log, "RunStarted");
+
+        Assert.Null(StartRun("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,39;END;", results, bridge));
+        Assert.Null(bridge.PauseRun());
+        Assert.Null(bridge.ResumeRun());
+        Assert.Null(bridge.StopRun());
+        m_BridgeRun.WaitFor(() => m_BridgeRun.Finished == "False:");
+        Assert.Equal(new[] { "RunStarted", "RunPaused", "RunResumed" }, m_BridgeRun.Log.Where(l => !l.StartsWith("Status")).Skip(1));
+
+        bridge.Stop();
+        Assert.True(Gone("CfxBridgeUtil3.exe"));
     }
 }

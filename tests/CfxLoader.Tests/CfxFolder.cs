@@ -36,11 +36,11 @@ public sealed class CfxFolder : IDisposable
         return (PriviNorCfx96DriverMonitor)Domain.CreateInstanceAndUnwrap("cfxDataExchange3", typeof(PriviNorCfx96DriverMonitor).FullName, false, 0, null, new object[] { Loader }, null, null);
     }
 
-    // A listener of all the run's events.
-    public Listener Listen()
+    // A listener of all the run's events (of the loader's monitor, or of the one given).
+    public Listener Listen(ICfxDriverMonitor monitor = null)
     {
         Listener listener = new Listener();
-        PriviNorCfx96DriverMonitor monitor = CreateMonitor();
+        monitor = monitor ?? CreateMonitor();
         monitor.RunStarted += listener.OnRunStarted;
         monitor.RunPaused += listener.OnRunPaused;
         monitor.RunResumed += listener.OnRunResumed;

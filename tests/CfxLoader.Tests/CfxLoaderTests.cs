@@ -183,8 +183,8 @@ public partial class CfxLoaderTests : IDisposable
     }
 
     // A run on the simulated instrument: a plate setup of 8 x 12 wells with FAM and HEX, a protocol of the
-    // run definition, and a run info naming positions 1, 2 and 96.
-    string StartRun(string runDefinition, string results)
+    // run definition, and a run info naming positions 1, 2 and 96; through the loader or the manager given.
+    string StartRun(string runDefinition, string results, ICfxDriverManager manager = null)
     {
         PlateSetup2 plate = new PlateSetup2 { RowsCount = 8, ColumnsCount = 12, WellGroups = new List<WellGroup> { new WellGroup { Name = "All", Guid = "wg" } } };
         plate.Fluors = new[] { new Fluorophor { FluorName = "FAM", FluorId = 1 }, new Fluorophor { FluorName = "HEX", FluorId = 3 } };
@@ -195,7 +195,7 @@ public partial class CfxLoaderTests : IDisposable
         PersistenceUtility.PersistableDataStoreWrite(Protocol2.UnserilizeRunDefinition(runDefinition), protocol, false, typeof(Protocol2));
         PlateRunInfo info = new PlateRunInfo { RunId = 7 };
         info.Points.AddRange(new[] { new PointInfo { Position = 1, Name = "S1" }, new PointInfo { Position = 2, Name = "S2" }, new PointInfo { Position = 96, Name = "S96" } });
-        return m_Cfx.Loader.StartRun(info, protocol, plateSetup, results);
+        return (manager ?? m_Cfx.Loader).StartRun(info, protocol, plateSetup, results);
     }
 
     [Fact]
