@@ -23,7 +23,7 @@ public sealed class CfxFolder : IDisposable
     {
         foreach (string file in s_Files)
         {
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Folder, file));
+            File.Copy(Path.Combine(Path.GetDirectoryName(typeof(CfxFolder).Assembly.Location), file), Path.Combine(Folder, file));
         }
         string config = Path.Combine(Folder, "CfxBridgeUtil3.exe.config");
         File.WriteAllText(config, "<configuration><appSettings><add key=\"simulation\" value=\"true\"/></appSettings></configuration>");

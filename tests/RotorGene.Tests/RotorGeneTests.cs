@@ -88,7 +88,7 @@ public class RotorGeneTests : IDisposable
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(m_Dir, "registry"));
         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Rotor-Gene\Settings"))
         {
-            key.SetValue("Path", AppDomain.CurrentDomain.BaseDirectory);
+            key.SetValue("Path", Path.GetDirectoryName(typeof(RotorGeneTests).Assembly.Location));
         }
         string rex = Path.Combine(m_Dir, "run.rex");
         string[] templates = Directory.GetFiles(Path.GetTempPath(), "*.ret");
