@@ -1,5 +1,3 @@
-using System.Windows;
-
 namespace ControlLibrary.Popups
 {
 	/// <summary>
@@ -9,17 +7,13 @@ namespace ControlLibrary.Popups
 	/// </summary>
 	public static class ProgressBarDialog
 	{
-		private static Window _window;
-
 		public static bool IsShown
 		{
-			get { return _window != null && _window.IsVisible; }
+			get { return false; }
 		}
 
 		public static void Hide()
 		{
-			if (_window != null)
-				_window.Hide();
 		}
 	}
 }
