@@ -14,7 +14,6 @@ namespace PriviNor.PCR.Machine.Pcr
 {
     public class BaseUnitDevice
     {
-        public int ProductId { get; set; }
         public AlphaId AlphaId { get; set; }
         public Blocks BlockType { get; set; }
         public bool IsRealTimeBlock { get; set; }
@@ -28,14 +27,11 @@ namespace PriviNor.PCR.Machine.Pcr
 
         public PcrMachine(ConnectedInstrument instrument)
         {
-            string productId;
-            instrument.CyclerConnectionParameters.TryGetValue(DeviceContext.Query.c_C1000VidQuery.ToString(), out productId);
             BaseName = instrument.NodeText;
             RipDirectory = Path.Combine(ApplicationPath.InstrumentDirectory, instrument.NodeText);
             CyclerStatus = new CyclerStatus { HasValue = true };
             BaseUnitDevice = new BaseUnitDevice
             {
-                ProductId = productId == null ? 0 : int.Parse(productId),
                 AlphaId = new AlphaId(int.Parse(instrument.CyclerConnectionParameters[DeviceContext.Query.c_AlphaIdCyclerQuery.ToString()])),
                 BlockType = instrument.Block,
                 IsRealTimeBlock = instrument.Block == Blocks.c_RealTimeBlock,
