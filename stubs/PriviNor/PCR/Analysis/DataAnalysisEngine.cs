@@ -118,7 +118,7 @@ namespace PriviNor.PCR.Analysis
                     case PCR_Constants.ScenarioID.PCRQuantScenario:
                         PCRQuant quant = this[objectName] as PCRQuant ?? new PCRQuant(objectName);
                         this[objectName] = quant;
-                        quant.Quantify(objectName, (CoreAnalysis)this[PCR_Constants.ScenarioID.CoreAnalysisEngine.ToString()], (int)args[0], (DataAccessHelper)m_GlobalData["DataAccessHelper"]);
+                        quant.Quantify((CoreAnalysis)this[PCR_Constants.ScenarioID.CoreAnalysisEngine.ToString()], (int)args[0], (DataAccessHelper)m_GlobalData["DataAccessHelper"]);
                         break;
                     default:
                         throw new NotSupportedException("The PriviNor stand-in has no " + scenarioId + ".");

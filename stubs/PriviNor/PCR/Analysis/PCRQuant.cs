@@ -43,7 +43,7 @@ namespace PriviNor.PCR.Analysis
         private const int c_LastBaselineCycle = 15;
 
         private IPCRData[] m_Data;
-        private string m_Name;
+        private readonly string m_Name;
         private int m_StepNumber;
 
         internal PCRQuant(string name)
@@ -95,14 +95,13 @@ namespace PriviNor.PCR.Analysis
         /// <summary>
         /// With no step yet (0, a real-time quantitation) the first step with plate reads.
         /// </summary>
-        internal void Quantify(string name, CoreAnalysis core, int stepNumber, DataAccessHelper dataAccessHelper)
+        internal void Quantify(CoreAnalysis core, int stepNumber, DataAccessHelper dataAccessHelper)
         {
             ExperimentalData2 edo = core.Edo;
             if (stepNumber == 0 && edo.RunData.PlateReadsData.Count > 0)
             {
                 stepNumber = edo.RunData.PlateReadsData.Min(r => r.StepNumber);
             }
-            m_Name = name;
             m_StepNumber = stepNumber;
             PlateSetup2 plate = edo.PlateSetup2Data;
             List<PlateRead> reads = edo.RunData.PlateReadsData.Where(r => r.StepNumber == stepNumber).OrderBy(r => r.CycleNumber).ToList();
