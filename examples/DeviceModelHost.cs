@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml.Serialization;
 using CalculationLib;
 using Cfx96;
 using Cfx96.CalculationSettings;
@@ -79,14 +78,12 @@ namespace Examples
                 settings.ThreasholdNtc = 1;
                 settings.IsCalculateThreasholdNtc = true;
                 settings.ProcessingParams.CuttedPointsMaxCount = 3;
-                var text = new StringWriter();
-                new XmlSerializer(settings.GetType()).Serialize(text, settings);
                 var methodic = new MethodicProcessingSettings
                 {
                     Id = 1,
                     SrcDataFolderPath = data,
                     Positions = info.Points.Select(o => o.Position).ToList(),
-                    ChannelProcessingSettings = new[] { new MethodicChannelProcessingSettings { ChannelName = channel, CalculationSettings = text.ToString() } }
+                    ChannelProcessingSettings = new[] { new MethodicChannelProcessingSettings { ChannelName = channel, CalculationSettings = settings.ToText() } }
                 };
                 Dictionary<long, RunInfo> processed = model.GetProcessedRunResults(results, new[] { methodic }, false, info);
 

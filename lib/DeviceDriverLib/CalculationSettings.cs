@@ -27,6 +27,18 @@ namespace DeviceDriverLib
 		public MRParameters MRParameters { get; set; } = new MRParameters();
 
 		/// <summary>
+		/// The settings as a methodic stores them: XmlSerializer's text of the device's settings.
+		/// </summary>
+		public string ToText()
+		{
+			using (var writer = new StringWriter())
+			{
+				new XmlSerializer(GetType()).Serialize(writer, this);
+				return writer.ToString();
+			}
+		}
+
+		/// <summary>
 		/// Reads settings written by XmlSerializer; returns null for empty or unreadable text.
 		/// </summary>
 		public static T CreateFromString<T>(string text) where T : CalculationSettings

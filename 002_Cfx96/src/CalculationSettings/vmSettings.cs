@@ -1,6 +1,3 @@
-using System.IO;
-using System.Xml.Serialization;
-
 namespace Cfx96.CalculationSettings
 {
     /// <summary>
@@ -21,14 +18,7 @@ namespace Cfx96.CalculationSettings
         /// </summary>
         public string Text
         {
-            get
-            {
-                using (var writer = new StringWriter())
-                {
-                    new XmlSerializer(typeof(PriviNorCfx96CalculationSettings)).Serialize(writer, _settings);
-                    return writer.ToString();
-                }
-            }
+            get { return _settings.ToText(); }
             set
             {
                 _settings = DeviceDriverLib.CalculationSettings.CreateFromString<PriviNorCfx96CalculationSettings>(value) ?? new PriviNorCfx96CalculationSettings();

@@ -1,6 +1,3 @@
-using System.IO;
-using System.Xml.Serialization;
-
 namespace RotorGeneBase.CalculationSettings
 {
     /// <summary>
@@ -21,14 +18,7 @@ namespace RotorGeneBase.CalculationSettings
         /// </summary>
         public string Text
         {
-            get
-            {
-                using (var writer = new StringWriter())
-                {
-                    new XmlSerializer(typeof(RotorGeneCalculationSettings)).Serialize(writer, _settings);
-                    return writer.ToString();
-                }
-            }
+            get { return _settings.ToText(); }
             set
             {
                 _settings = DeviceDriverLib.CalculationSettings.CreateFromString<RotorGeneCalculationSettings>(value) ?? new RotorGeneCalculationSettings();
