@@ -90,7 +90,7 @@ public class Listener : MarshalByRefObject
 
     public void WaitFor(Func<bool> condition)
     {
-        for (int i = 0; i < 100 && !condition(); i++)
+        for (int i = 0; i < 300 && !condition(); i++)
         {
             Thread.Sleep(50);
         }

@@ -205,11 +205,14 @@ public partial class CfxLoaderTests : IDisposable
         Assert.True(m_Cfx.Loader.Start(true, null));
         string results = Path.Combine(m_Cfx.Folder, "run.pcrd");
 
-        Assert.Null(StartRun("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,2;END;", results));
+        Assert.Null(StartRun("TEMP 95,10;TEMP 60,30;PLATEREAD;GOTO 1,29;END;", results));
         listener.WaitFor(() => listener.Finished != null);
 
         Assert.Equal("True:" + results, listener.Finished);
-        Assert.Equal(new[] { "RunStarted", "Status 3;1;3;1;00:00:10;00:02:00", "Status 3;2;3;1;00:00:30;00:01:50", "Status 3;1;3;2;00:00:10;00:01:20", "Status 3;2;3;2;00:00:30;00:01:10", "Status 3;1;3;3;00:00:10;00:00:40", "Status 3;2;3;3;00:00:30;00:00:30" }, listener.Log);
+        List<string> log = listener.Log;
+        Assert.Equal(61, log.Count);
+        Assert.Equal(new[] { "RunStarted", "Status 3;1;30;1;00:00:10;00:20:00", "Status 3;2;30;1;00:00:30;00:19:50", "Status 3;1;30;2;00:00:10;00:19:20" }, log.Take(4));
+        Assert.Equal("Status 3;2;30;30;00:00:30;00:00:30", log.Last());
         PriviNorCfx96MeasureData measured = listener.Measured;
         Assert.Equal(192, measured.Series.Count);
         Assert.Equal(new[] { "FAM_A1", "HEX_H12" }, new[] { measured.Series[0].Description, measured.Series[191].Description });
@@ -217,7 +220,15 @@ public partial class CfxLoaderTests : IDisposable
 
         ExperimentalData2 edo2 = (ExperimentalData2)PersistenceUtility.PersistableDataStoreRead(results, typeof(ExperimentalData2));
         Assert.Equal(new[] { "0:S1", "1:S2", "95:S96" }, edo2.PlateSetup2Data.Experiments[0].Wells.Where(w => w.WellName != null).Select(w => w.PlateIndex + ":" + w.WellName));
-        Assert.Equal(new[] { 1, 2, 3 }, edo2.RunData.PlateReadsData.Select(r => r.CycleNumber));
+        Assert.Equal(Enumerable.Range(1, 30), edo2.RunData.PlateReadsData.Select(r => r.CycleNumber));
+
+        // The named wells rise, each at its own cycle; an unnamed well stays flat.
+        PriviNorCfx96FluorExperimentData fam = m_Cfx.Loader.ReadExperimentData(results).Fluors[0];
+        double[] cts = new[] { 0, 1, 2 }.Select(i => fam.Samples.Single(s => s.PlateIndex == i).Ct).ToArray();
+        Assert.InRange(cts[0], 18, 30);
+        Assert.InRange(cts[1], 18, 30);
+        Assert.NotEqual(cts[0], cts[1]);
+        Assert.True(double.IsNaN(cts[2]));
     }
 
     [Fact]

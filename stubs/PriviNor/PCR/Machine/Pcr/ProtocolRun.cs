@@ -3,9 +3,10 @@
 // setup and a calibration for each fluorophor of the plate (its channel is the fluorophor's place
 // on the plate). At each step it posts the cycler status (step, cycle, the protocol time left)
 // with its run folder; a step with a plate read first writes the read there (Read<n>.Plateread),
-// computed from the plate: each well reads 100 in each channel, and a sample other than a
-// no-template or negative control adds its product, which doubles every cycle up to a plateau of
-// 1000. Each tick it also answers the requests left in its run folder: RequestPauseRun and
+// computed from the plate: each well reads 100 in each channel, give or take a little noise, and in a
+// named well a sample other than a no-template or negative control adds its product, which doubles
+// every cycle up to a plateau of 1000 and is half-way at a cycle from 26 to 30 that follows from the
+// well's name (so it stays negligible through the baseline cycles). Each tick it also answers the requests left in its run folder: RequestPauseRun and
 // ResumePausedRun are sent back, StopRun cancels the run. At the end it writes the data file and
 // posts the run state with the data file's name.
 using System;
@@ -196,17 +197,20 @@ namespace PriviNor.PCR.Machine.Pcr
         {
             int wells = m_Plate.WellsCount;
             IO.PlateReadDataBundle bundle = new IO.PlateReadDataBundle { StepNumber = tick.Number + 1, CycleNumber = tick.Cycle, ChannelCount = m_Fluors.Length, WellsCount = wells, Values = new float[m_Fluors.Length * wells] };
-            double product = Math.Pow(2, tick.Cycle);
             for (int i = 0; i < bundle.Values.Length; i++)
             {
-                bundle.Values[i] = 100;
+                bundle.Values[i] = 100 + ((tick.Cycle * 7 + i) % 5 - 2) * 0.4f;
             }
-            foreach (WellSample sample in m_Plate.AllWells().SelectMany(w => w.WellSamples))
+            foreach (Well well in m_Plate.AllWells().Where(w => !string.IsNullOrEmpty(w.WellName)))
             {
-                int channel = Array.FindIndex(m_Fluors, f => Fluorophor.IsNamed(f, sample.Fluor.FluorName));
-                if (channel >= 0 && sample.WellSampleType != PlateSetupConventions.SampleType.Nac && sample.WellSampleType != PlateSetupConventions.SampleType.Neg)
+                double product = Math.Pow(2, tick.Cycle - 26 - well.WellName.Sum(c => c) % 5);
+                foreach (WellSample sample in well.WellSamples)
                 {
-                    bundle.Values[channel * wells + sample.PlateIndex] += (float)(1000 * product / (product + 1000));
+                    int channel = Array.FindIndex(m_Fluors, f => Fluorophor.IsNamed(f, sample.Fluor.FluorName));
+                    if (channel >= 0 && sample.WellSampleType != PlateSetupConventions.SampleType.Nac && sample.WellSampleType != PlateSetupConventions.SampleType.Neg)
+                    {
+                        bundle.Values[channel * wells + sample.PlateIndex] += (float)(1000 * product / (product + 1));
+                    }
                 }
             }
             m_Reads.Add(new PlateRead(bundle));
