@@ -61,6 +61,10 @@ public class RotorGeneTests : IDisposable
         Assert.Equal("10", file.Element("Profile").Element("Cycle").Element("RepeatCount").Value);
         Assert.Equal("True", file.Element("Analyses").Element("Quantitate").Element("NormalisationSettings").Element("NormaliseEnabled").Value);
         Assert.Equal("WT", file.Element("Genotypes").Element("Genotype").Element("ShortName").Value);
+        // Analyses stay in the order read; a sample's unmodelled child stays in its place.
+        Assert.Equal(new[] { "Quantitate:1", "Quantitate:2", "Melt:3" }, file.Element("Analyses").Elements().Select(o => o.Name + ":" + o.Element("ID").Value));
+        Assert.Equal(new[] { "ID", "Name", "Notes", "Type" }, file.Element("Samples").Element("Page").Elements("Sample").ElementAt(1).Elements().Take(4).Select(o => o.Name.LocalName));
+        Assert.Equal("repeat", file.Element("Samples").Element("Page").Elements("Sample").ElementAt(1).Element("Notes").Value);
     }
 
     // Points need WPF (their colour goes through System.Windows.Media), so the run info has none.

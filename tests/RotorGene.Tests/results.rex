@@ -91,6 +91,7 @@
       <Sample>
         <ID>2</ID>
         <Name>S-002</Name>
+        <Notes>repeat</Notes>
         <Type>2</Type>
         <GivenConc>0</GivenConc>
         <Selected>True</Selected>
@@ -170,6 +171,14 @@
         <Algorithm>0</Algorithm>
       </NormalisationSettings>
     </Quantitate>
+    <Quantitate>
+      <ID>2</ID>
+      <RawChannelRef>Cycling A.Yellow</RawChannelRef>
+      <Threshold>0.2</Threshold>
+    </Quantitate>
+    <Melt>
+      <ID>3</ID>
+    </Melt>
   </Analyses>
   <Traces>
     <Tmp2>95.0 60.0 95.0 60.0</Tmp2>

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using Utilities.XmlParsing;
 
@@ -59,9 +60,12 @@ namespace RotorGeneBase.XmlParsing
 
     /// <summary>
     /// Gain limits for one channel at a tube position, linked to a channel type by ChannelTypeRef.
+    /// Its other children are kept as read, in their places.
     /// </summary>
     public class AutoGainChannel
     {
+        private XElement[] read = new XElement[0];
+
         public AutoGainChannel() {}
 
         public int? TubePosition { get; set; }
@@ -93,6 +97,7 @@ namespace RotorGeneBase.XmlParsing
             CalibrationMode = autoGainChannel.GetElementIntValue("CalibrationMode");
             MinGain = autoGainChannel.GetElementIntValue("MinGain");
             MaxGain = autoGainChannel.GetElementIntValue("MaxGain");
+            read = autoGainChannel.Elements().ToArray();
         }
 
         public void WriteXml(XContainer autoGainChannel)
@@ -110,6 +115,7 @@ namespace RotorGeneBase.XmlParsing
             autoGainChannel.Add(new XElement("CalibrationMode", CalibrationMode));
             autoGainChannel.Add(new XElement("MinGain", MinGain));
             autoGainChannel.Add(new XElement("MaxGain", MaxGain));
+            autoGainChannel.KeepUnmodelled(read);
         }
     }
 }

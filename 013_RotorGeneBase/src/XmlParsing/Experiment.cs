@@ -142,14 +142,15 @@ namespace RotorGeneBase.XmlParsing
                 rawChannel.WriteXml(rawChannelElement);
             }
             Put(written, rawChannelsElement);
-            // Analyses of other kinds than Quantitate are kept as read.
-            var analysesElement = new XElement("Analyses", written.GetElementsByName("Analyses").Elements().Where(o => o.Name != "Quantitate"));
+            // Analyses of other kinds than Quantitate are kept as read, in the order read.
+            var analysesElement = new XElement("Analyses");
             foreach (var quantitate in Analyses)
             {
                 var quantitateElement = new XElement("Quantitate");
                 analysesElement.Add(quantitateElement);
                 quantitate.WriteXml(quantitateElement);
             }
+            analysesElement.KeepUnmodelled(written.GetElementsByName("Analyses").Elements());
             Put(written, analysesElement);
             experiment.Add(written.Elements());
         }

@@ -6,13 +6,11 @@ namespace RotorGeneBase.XmlParsing
 {
     /// <summary>
     /// A quantitation analysis of one raw channel, with its threshold. Its other settings (e.g. the
-    /// normalisation) are kept as read and written back after the modelled ones.
+    /// normalisation) are kept as read, in their places.
     /// </summary>
     public class Quantitate
     {
-        private static readonly string[] Modelled = { "ID", "RawChannelRef", "Threshold" };
-
-        private XElement[] others = new XElement[0];
+        private XElement[] read = new XElement[0];
 
         public Quantitate() {}
 
@@ -34,7 +32,7 @@ namespace RotorGeneBase.XmlParsing
             ID = quantitate.GetElementLongValue("ID");
             RawChannelRef = quantitate.GetElementStringValue("RawChannelRef");
             Threshold = quantitate.GetElementDoubleValue("Threshold");
-            others = quantitate.Elements().Where(o => !Modelled.Contains(o.Name.LocalName)).ToArray();
+            read = quantitate.Elements().ToArray();
         }
 
         public void WriteXml(XContainer quantitate)
@@ -47,7 +45,7 @@ namespace RotorGeneBase.XmlParsing
             quantitate.Add(new XElement("ID", ID));
             quantitate.Add(new XElement("RawChannelRef", RawChannelRef));
             quantitate.Add(new XElement("Threshold", Threshold));
-            quantitate.Add(others);
+            quantitate.KeepUnmodelled(read);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using Utilities;
@@ -8,10 +9,12 @@ namespace RotorGeneBase.XmlParsing
 {
     /// <summary>
     /// Maps one raw channel element of the run file; WriteXml emits the same child names in the
-    /// same order that ReadXml looks them up.
+    /// same order that ReadXml looks them up, and keeps the other children as read, in their places.
     /// </summary>
     public class RawChannel
     {
+        private XElement[] read = new XElement[0];
+
         public RawChannel()
         {
             // Created here and never replaced, so ReadXml appends to it and a second read on the
@@ -68,6 +71,7 @@ namespace RotorGeneBase.XmlParsing
             UserChannel = rawChannel.GetElementBoolValue("UserChannel", Utils.TrueValue, Utils.FalseValue);
             Hidden = rawChannel.GetElementBoolValue("Hidden", Utils.TrueValue, Utils.FalseValue);
             ChannelTypeRef = rawChannel.GetElementStringValue("ChannelTypeRef");
+            read = rawChannel.Elements().ToArray();
         }
 
         public void WriteXml(XContainer rawChannel)
@@ -97,6 +101,7 @@ namespace RotorGeneBase.XmlParsing
             rawChannel.Add(new XElement("UserChannel", UserChannel.ConvertBoolToRotorGene3000String()));
             rawChannel.Add(new XElement("Hidden", Hidden.ConvertBoolToRotorGene3000String()));
             rawChannel.Add(new XElement("ChannelTypeRef", ChannelTypeRef));
+            rawChannel.KeepUnmodelled(read);
         }
     }
 }

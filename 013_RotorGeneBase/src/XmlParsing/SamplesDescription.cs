@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml.Linq;
 using Utilities.XmlParsing;
 
@@ -110,10 +111,13 @@ namespace RotorGeneBase.XmlParsing
     }
 
     /// <summary>
-    /// One tube of the rotor. Color is a Windows colour value, red in the low byte.
+    /// One tube of the rotor. Color is a Windows colour value, red in the low byte. Its other
+    /// children are kept as read, in their places.
     /// </summary>
     public class Sample
     {
+        private XElement[] read = new XElement[0];
+
         public Sample() {}
 
         public int? ID { get; set; }
@@ -149,6 +153,7 @@ namespace RotorGeneBase.XmlParsing
             Color = sample.GetElementIntValue("Color");
             TubePosition = sample.GetElementIntValue("TubePosition") ?? 0;
             LinePattern = sample.GetElementIntValue("LinePattern");
+            read = sample.Elements().ToArray();
         }
 
         public void WriteXml(XContainer sample)
@@ -166,6 +171,7 @@ namespace RotorGeneBase.XmlParsing
             sample.Add(new XElement("Color", Color));
             sample.Add(new XElement("TubePosition", TubePosition));
             sample.Add(new XElement("LinePattern", LinePattern));
+            sample.KeepUnmodelled(read);
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace Utilities.XmlParsing
@@ -67,6 +68,33 @@ namespace Utilities.XmlParsing
 				return false;
 			}
 			return null;
+		}
+
+		/// <summary>
+		/// Gives the container back the children that were read, in their order: each read element of
+		/// a name that the container now holds takes the next one of that name written there, or goes
+		/// when no more were written; the others stay as read. Written ones left over go at the end.
+		/// </summary>
+		public static void KeepUnmodelled(this XContainer container, IEnumerable<XElement> read)
+		{
+			var written = container.Elements().ToList();
+			var children = new List<XElement>();
+			foreach (var element in read)
+			{
+				if (written.All(o => o.Name != element.Name))
+				{
+					children.Add(element);
+					continue;
+				}
+				var next = written.FirstOrDefault(o => o.Name == element.Name && !children.Contains(o));
+				if (next != null)
+				{
+					children.Add(next);
+				}
+			}
+			children.AddRange(written.Except(children));
+			container.RemoveNodes();
+			container.Add(children);
 		}
 	}
 }
