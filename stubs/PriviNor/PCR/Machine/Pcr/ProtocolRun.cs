@@ -3,12 +3,13 @@
 // setup and a calibration for each fluorophor of the plate (its channel is the fluorophor's place
 // on the plate). At each step it posts the cycler status (step, cycle, the protocol time left)
 // with its run folder; a step with a plate read first writes the read there (Read<n>.Plateread),
-// computed from the plate: each well reads 100 in each channel, give or take a little noise, and in a
-// named well a sample other than a no-template or negative control adds its product, which doubles
-// every cycle up to a plateau of 1000 and is half-way at a cycle from 26 to 30 that follows from the
-// well's name (so it stays negligible through the baseline cycles). Each tick it also answers the requests left in its run folder: RequestPauseRun and
-// ResumePausedRun are sent back, StopRun cancels the run. At the end it writes the data file and
-// posts the run state with the data file's name.
+// computed from the plate: each well reads 100 in each channel, give or take a little noise, and in
+// a named well a sample other than a no-template or negative control adds its product, which
+// doubles every cycle up to a plateau of 1000 and is half-way at a cycle from 26 to 30 that follows
+// from the well's name (so it stays negligible through the baseline cycles). Each tick it also
+// answers the requests left in its run folder: RequestPauseRun and ResumePausedRun are sent back,
+// StopRun cancels the run. At the end it writes the data file and posts the run state with the data
+// file's name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
