@@ -28,7 +28,7 @@ namespace LG9600Connector
             // Size is counted in whole megabytes by integer division, so a 1500.9 MB log counts as
             // 1500 and is kept. Only a log above 1500 MB is deleted.
             if(fi.Exists && ((fi.Length / 1024)/1024 > 1500)) { File.Delete(logPath); deleted = true;  }
-            if(!fi.Exists) File.WriteAllLines(_logPath, new List<String>() { $" Log created at {DateTime.Now.ToLongDateString()} {DateTime.Now.ToLongTimeString()}", " ---------------------------------------" });
+            if(!fi.Exists || deleted) File.WriteAllLines(_logPath, new List<String>() { $" Log created at {DateTime.Now.ToLongDateString()} {DateTime.Now.ToLongTimeString()}", " ---------------------------------------" });
             Log($" -------- LG9600 Connector opened at {DateTime.Now.ToString()} --------");
             if (deleted) Log(" Previous log deleted (>1500 MB).");
         }
@@ -44,6 +44,7 @@ namespace LG9600Connector
                 // the start of each line.
                 PerformanceCounter ramCounter = new PerformanceCounter("Memory", "Available MBytes");
                 float availableMb = ramCounter.NextValue();
+                ramCounter.Dispose();
                 if (LoggingEnabled)
                 {
                     // The file is opened in append mode, so earlier entries are kept and a missing
@@ -146,11 +147,13 @@ namespace LG9600Connector
                         Logger.Log($" ERROR EXPORTING TO FILE! Details: {ex.Message}");
                         Logger.Log($"{ex.StackTrace}");
                         Logger.Log($"{ex.Source}");
+                        Environment.Exit(1);
                     }
                     finally
                     {
                         // The process exits whether the export succeeds or fails, so none of the
-                        // later branches run.
+                        // later branches run. A failure exits with 1 in the catch above, where
+                        // this finally does not run.
                         Environment.Exit(0);
                     }
                 }
@@ -182,7 +185,9 @@ namespace LG9600Connector
                     {
                         // Each line is "well sampleId" separated by a space, and the well number
                         // is 1-based. For example, "1 S1" puts sample S1 into the first well.
-                        var fields = line.Split(' ');
+                        // A blank line or one without a sample id is skipped.
+                        var fields = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (fields.Length < 2) continue;
                         #region Add Sample Id
                         // A sample id is added only once, so several wells can share the same
                         // sample.

@@ -60,8 +60,8 @@ namespace LG9600Connector
         /// </summary>
         private void ViewRunWindow_OnClosing(object sender, CancelEventArgs e)
         {
-            // Any exception from the dialog or the stop calls is swallowed, and the window still
-            // closes, since e.Cancel stays false.
+            // An exception from the dialog or the stop calls is shown and logged, and the window
+            // stays open, so the run can be stopped again.
             try
             {
                 MessageBoxResult result =
@@ -77,9 +77,11 @@ namespace LG9600Connector
                     e.Cancel = true;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // ignored
+                System.Windows.MessageBox.Show(" Ошибка :" + ex.Message + "\n Подробно: " + ex.StackTrace);
+                ((vmRunWindow)DataContext).Logger.Log(" ERROR stopping or completing run! Message:" + ex.Message);
+                e.Cancel = true;
             }
         }
         #endregion

@@ -28,8 +28,8 @@ namespace LG9600Connector
         {
             Logger.Log(" Run successfull.");
             // Argument layout: args[2] is the plate file, args[3] the template, args[4] the result
-            // path and args[5] the gains joined by '|'. Each plate line must have at least two
-            // tab-separated fields: well name and sample id.
+            // path and args[5] the gains joined by '|'. Each plate line has two tab-separated
+            // fields, well name and sample id; a line with fewer (a blank line) is skipped.
             string[] lines = File.ReadAllLines(args[2]);
             string templatePath = args[3];
             _resultPath = args[4];
@@ -43,6 +43,7 @@ namespace LG9600Connector
             foreach (string line in lines)
             {
                 string[] fields = line.Split('\t');
+                if (fields.Length < 2) continue;
                 // A sample id used in several wells is added to the experiment only once.
                 if (_experiment.Samples.All(o => o.SampleId != fields[1]))
                 {
@@ -290,6 +291,7 @@ namespace LG9600Connector
                 Logger.Log(" ERROR stopping run. Message:" + e.Message);
                 Logger.Log(e.StackTrace);
                 Logger.Log(e.Source);
+                throw;
             }
         }
         public void StartRun()
@@ -314,6 +316,9 @@ namespace LG9600Connector
             catch (Exception e)
             {
                 MessageBox.Show(" Ошибка :" + e.Message + "\n Подробно: " + e.StackTrace);
+                Logger.Log(" ERROR starting run! Message:" + e.Message);
+                Logger.Log(e.StackTrace);
+                Logger.Log(e.Source);
             }
         }
 
