@@ -60,8 +60,9 @@ namespace LG9600Connector
         /// </summary>
         private void ViewRunWindow_OnClosing(object sender, CancelEventArgs e)
         {
-            // An exception from the dialog or the stop calls is shown and logged, and the window
-            // stays open, so the run can be stopped again.
+            // A failed stop is shown by StopRun and the run is still completed. An exception from
+            // the dialog or the completion is shown and logged, and the window stays open, so the
+            // run can be completed again.
             try
             {
                 MessageBoxResult result =

@@ -291,7 +291,7 @@ namespace LG9600Connector
                 Logger.Log(" ERROR stopping run. Message:" + e.Message);
                 Logger.Log(e.StackTrace);
                 Logger.Log(e.Source);
-                throw;
+                MessageBox.Show(" Ошибка :" + e.Message + "\n Подробно: " + e.StackTrace);
             }
         }
         public void StartRun()
