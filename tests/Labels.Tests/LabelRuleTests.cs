@@ -37,7 +37,7 @@ namespace Labels.Tests
                 .TextElement("a").AtCenter()
                 .BarcodeElement("ABCD").AtHorizontalCenter(7)
                 .TextElement("b").AtVerticalCenter(15);
-            Assert.Equal(new[] { "X0,0,1,200,100", "B56,7,0,1,2,4,20,B,\"ABCD\"",
+            Assert.Equal(new[] { "X5,5,1,195,95", "B56,7,0,1,2,4,20,B,\"ABCD\"",
                 "A15,40,0,3,1,1,N,\"b\"", "A94,40,0,3,1,1,N,\"a\"" }, Lines(builder));
         }
 

@@ -51,8 +51,12 @@ namespace Labels.Tests
                 .TextElement("LOT 42").AtCenter()
                 .BarcodeElement("ABCD").AtNextLine(10);
             printer.Print(label);
-            Assert.Equal(new[] { "", "N", "X0,0,1,812,1218", "A400,599,0,3,1,1,N,\"LOT 42\"",
-                "B400,629,0,1,2,4,20,B,\"ABCD\"", "P1", "" }, Printed());
+            var lines = new[] { "", "N", "X0,0,1,812,1218", "A400,599,0,3,1,1,N,\"LOT 42\"",
+                "B400,629,0,1,2,4,20,B,\"ABCD\"", "P1", "" };
+            Assert.Equal(lines, Printed());
+            // printed again, the label comes out the same
+            printer.Print(label);
+            Assert.Equal(lines, Printed());
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 namespace BarcodePrinterBase.Label
 {
 	using System.Collections.Generic;
+	using System.Drawing;
 	
 	using BarcodePrinterBase.Label.Elements;
 	
@@ -217,6 +218,11 @@ namespace BarcodePrinterBase.Label
 		/// </summary>
 		protected readonly Dictionary<ILabelElement, LabelPosition> elements = new Dictionary<ILabelElement, LabelPosition>();
 		
+		/// <summary>
+		/// The offsets of the line positions, kept apart from X and Y, which GetElements overwrites.
+		/// </summary>
+		readonly Dictionary<ILabelElement, Point> lineOffsets = new Dictionary<ILabelElement, Point>();
+		
 		public abstract BarcodeElement CreateBarcodeElement();
 		
 		public abstract TextElement CreateTextElement();
@@ -249,13 +255,12 @@ namespace BarcodePrinterBase.Label
 					case LabelPosition.Center: builder.AtCenter(); break;
 					case LabelPosition.HorizontalCenter: builder.AtHorizontalCenter(); break;
 					case LabelPosition.VerticalCenter: builder.AtVerticalCenter(); break;
-					// For line positions the element's own X and Y were stored as offsets by
-					// AtLine and are turned into absolute values here.
-					case LabelPosition.NextLine: builder.AtNextLine(kvp.Key.X, kvp.Key.Y); break;
-					case LabelPosition.PrevLine: builder.AtPrevLine(kvp.Key.X, kvp.Key.Y); break;
-					// Fill ignores any margin stored in X and Y and places the border at 0,0 with
-					// the full label size.
-					case LabelPosition.Fill: builder.At(0, 0, builder.Height, builder.Width); break;
+					// For line positions the offsets stored by AtLine are turned into absolute
+					// values here; the offsets stay, so a later call places the element alike.
+					case LabelPosition.NextLine: builder.AtNextLine(lineOffsets[kvp.Key].X, lineOffsets[kvp.Key].Y); break;
+					case LabelPosition.PrevLine: builder.AtPrevLine(lineOffsets[kvp.Key].X, lineOffsets[kvp.Key].Y); break;
+					// Fill keeps the margin stored in X and Y on each side of the label.
+					case LabelPosition.Fill: builder.At(kvp.Key.X, kvp.Key.Y, builder.Height - 2 * kvp.Key.Y, builder.Width - 2 * kvp.Key.X); break;
 				}
 				
 			}
@@ -323,6 +328,9 @@ namespace BarcodePrinterBase.Label
 			if (lastElement != null) {
 				lastElement.X = x;
 				lastElement.Y = y;
+				// On a line position the coordinates are its offsets.
+				if (lineOffsets.ContainsKey(lastElement))
+					lineOffsets[lastElement] = new Point(x, y);
 			}
 			
 			return this;
@@ -349,6 +357,7 @@ namespace BarcodePrinterBase.Label
 			
 			if (lastElement != null) {
 				elements[lastElement] = pos;
+				lineOffsets[lastElement] = new Point(xOffset, yOffset);
 				// X and Y now hold offsets, not coordinates, until GetElements resolves them.
 				lastElement.X = xOffset;
 				lastElement.Y = yOffset;
@@ -403,7 +412,7 @@ namespace BarcodePrinterBase.Label
 		
 		public LabelExpresionBuilder BorderElement(int margin)
 		{
-			// The margin is stored in X and Y, but Fill later places the border at 0,0.
+			// The margin is stored in X and Y, and Fill later keeps it on each side.
 			Add(CreateBorderElement(margin, margin, 0, 0)).AtPosition(LabelPosition.Fill);
 			return this;
 		}

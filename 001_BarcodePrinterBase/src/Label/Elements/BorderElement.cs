@@ -2,7 +2,7 @@ namespace BarcodePrinterBase.Label.Elements
 {
 	/// <summary>
 	/// Border whose size the builder can overwrite through ILabelElementEx, as Fill does with the
-	/// full label size.
+	/// label size less its margin.
 	/// </summary>
 	public class BorderElement : ILabelElementEx
 	{
