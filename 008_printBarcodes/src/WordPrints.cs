@@ -160,6 +160,10 @@ namespace printBarcodes
             catch (Exception)
             {
                 Thread.CurrentThread.CurrentCulture = bakCulture;
+                // Word is still hidden here, so it is quit without saving rather than left running.
+                object doNotSave = WdSaveOptions.wdDoNotSaveChanges;
+                object missing = System.Type.Missing;
+                application.Quit(ref doNotSave, ref missing, ref missing);
                 throw;
             }
         }

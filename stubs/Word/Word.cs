@@ -17,6 +17,7 @@ namespace Microsoft.Office.Interop.Word
     public enum WdLineStyle { wdLineStyleNone, wdLineStyleSingle }
     public enum WdRowHeightRule { wdRowHeightExactly }
     public enum WdParagraphAlignment { wdAlignParagraphLeft, wdAlignParagraphCenter }
+    public enum WdSaveOptions { wdDoNotSaveChanges }
 
     public class Application
     {
@@ -36,6 +37,12 @@ namespace Microsoft.Office.Interop.Word
                 }
                 visible = value;
             }
+        }
+
+        // Quitting closes the documents unsaved.
+        public void Quit(ref object saveChanges, ref object originalFormat, ref object routeDocument)
+        {
+            Documents.Items.Clear();
         }
     }
 

@@ -77,7 +77,8 @@ namespace Epl2Printer.Elements
                 WideBarWidth,
                 Height,
                 PrintHumanReadableCode ? "B" : "N",
-                Data);
+                // Quotes and backslashes in Data are escaped, as in ZebraTextElement.
+                Data?.Replace("\\", "\\\\").Replace("\"", "\\\""));
 
             return result;
         }

@@ -81,7 +81,8 @@ namespace Epl2Printer.Elements
         /// </summary>
         public string ToZebraInstruction()
         {
-            // Data is written between quotes as is, so a quote inside Data ends the field early.
+            // Data is written between quotes, a quote or backslash inside it escaped with a
+            // backslash, and a line break, which would end the command, as a space.
             var instruction = "A{0},{1},{2},{3},{4},{5},{6},\"{7}\"";
             
             string result = string.Format(
@@ -93,7 +94,7 @@ namespace Epl2Printer.Elements
                 HorizontalMultiplier,
                 VerticalMultiplier,
                 IsReverse ? "R" : "N",
-                Data);
+                Data?.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace('\r', ' ').Replace('\n', ' '));
 
             return result;
         }
