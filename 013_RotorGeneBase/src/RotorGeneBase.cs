@@ -441,7 +441,7 @@ namespace RotorGeneBase
 
                         foreach (string channelName in methodicSettings.ChannelProcessingSettings.Select(o=>o.ChannelName))
                         {
-                            if (!pointInfo.PointResults.Channels.Any(o => o.Key == channelName))
+                            if (!String.IsNullOrEmpty(channelName) && !pointInfo.PointResults.Channels.Any(o => o.Key == channelName))
                             {
                                 ChannelContext channelContext = new ChannelContext();
                                 channelContext.Values.Add(ResultNames.Ct, double.NaN);
@@ -522,16 +522,21 @@ namespace RotorGeneBase
                 {
                     // A separate, freshly initialised lower driver does the export, so
                     // MainInstance is left alone. It is shut down once both exported files have
-                    // been copied to the cache paths.
+                    // been copied to the cache paths, or when the export or a copy fails.
                     T driver = new T() ;
                     driver.InitializeSecond();
-
-                    string exportedCtValuesFilePath;
-                    string exportedFluorValuesFilePath;
-                    driver.FillValues(pathToFile, analisysNamesToCtValues, analisysNamesToFluorValues, out exportedCtValuesFilePath, out exportedFluorValuesFilePath);
-                    File.Copy(exportedCtValuesFilePath, ctValuesFilePath, true);
-                    File.Copy(exportedFluorValuesFilePath, fluorValuesFilePath, true);
-                    driver.Shutdown();
+                    try
+                    {
+                        string exportedCtValuesFilePath;
+                        string exportedFluorValuesFilePath;
+                        driver.FillValues(pathToFile, analisysNamesToCtValues, analisysNamesToFluorValues, out exportedCtValuesFilePath, out exportedFluorValuesFilePath);
+                        File.Copy(exportedCtValuesFilePath, ctValuesFilePath, true);
+                        File.Copy(exportedFluorValuesFilePath, fluorValuesFilePath, true);
+                    }
+                    finally
+                    {
+                        driver.Shutdown();
+                    }
                 }
                 else
                 {
@@ -546,7 +551,7 @@ namespace RotorGeneBase
                     string analisysChannelName = GetChannelNameFromAnalisysName(analisysNameToCtValues.Key);
                     foreach (DeviceChannel channel in Channels)
                     {
-                        if (analisysChannelName.Equals(channel.Name))
+                        if (String.Equals(analisysChannelName, channel.Name))
                         {
                             foreach (PointInfo point in run.Points)
                             {

@@ -168,6 +168,10 @@ namespace RotorGeneBase
 						sample.Type = E_SampleType.Sample;
 					else if ( point.PointType == E_PointType.Positive )
 						sample.Type = E_SampleType.PositiveControl;
+					else if ( point.PointType == E_PointType.Standard )
+						sample.Type = E_SampleType.Standard;
+					else if ( point.PointType == E_PointType.Ntc )
+						sample.Type = E_SampleType.Ntc;
 					else
 						sample.Type = E_SampleType.PositiveControl;
 				}

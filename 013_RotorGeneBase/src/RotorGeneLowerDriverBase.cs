@@ -621,7 +621,7 @@ namespace RotorGeneBase
 		protected bool CheckIsAnalysisFinishedExtended( string pathToResults )
 		{
 			string text;
-			using ( var fs = File.Open( pathToResults, FileMode.Open ) )
+			using ( var fs = File.Open( pathToResults, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
 			{
 				using ( var sr = new StreamReader( fs, Encoding.GetEncoding( 1251 ) ) )
 				{
@@ -656,7 +656,7 @@ namespace RotorGeneBase
 		/// </summary>
 		protected bool CheckIsAnalysisFinishTime( string pathToResults )
 		{
-			using ( var fs = File.Open( pathToResults, FileMode.Open ) )
+			using ( var fs = File.Open( pathToResults, FileMode.Open, FileAccess.Read, FileShare.ReadWrite ) )
 			{
 				using ( var reader = XmlReader.Create( fs ) )
 				{

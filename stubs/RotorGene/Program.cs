@@ -225,7 +225,7 @@ static class Program
         return "";
     }
 
-    // Written whole, then put in place: the driver opens the results without sharing.
+    // Written whole, then put in place, so that the driver never reads half a file.
     static void Save(XDocument results, string path)
     {
         results.Save(path + ".tmp");

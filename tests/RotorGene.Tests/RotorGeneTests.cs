@@ -67,6 +67,16 @@ public class RotorGeneTests : IDisposable
         Assert.Equal("repeat", file.Element("Samples").Element("Page").Elements("Sample").ElementAt(1).Element("Notes").Value);
     }
 
+    [Fact]
+    public void ProfileWithoutSharedDataIsWrittenBack()
+    {
+        var profile = new Profile();
+        profile.ReadXml(new XElement("Profile", XDocument.Load("template.ret").Root.Element("Profile").Elements("Cycle")));
+        var written = new XElement("Profile");
+        profile.WriteXml(written);
+        Assert.Equal("10", written.Element("Cycle").Element("RepeatCount").Value);
+    }
+
     // Points need WPF (their colour goes through System.Windows.Media), so the run info has none.
     [Fact]
     public void FillDataSetsEveryTubeOfTheRotor()
@@ -131,6 +141,21 @@ public class RotorGeneTests : IDisposable
         Assert.Equal(DeviceResultStatus.Fault, status);
     }
 
+    // Processed results of a methodic whose settings also hold channels without a name.
+    [Fact]
+    public void ProcessingLeavesOutChannelsWithoutAName()
+    {
+        XDocument results = XDocument.Load("results.rex");
+        results.Descendants("Color").Remove(); // colours go through WPF
+        results.Save(Path.Combine(m_Dir, "results.rex"));
+        var methodic = new MethodicProcessingSettings { Id = 1, SrcDataFolderPath = m_Dir,
+            ChannelProcessingSettings = new[] { "Green", "", null }.Select(o => new MethodicChannelProcessingSettings { ChannelName = o }).ToList() };
+
+        var model = new RotorGene_6000();
+        RunInfo processed = model.GetProcessedRunResults(null, new[] { methodic }, false, model.CreateRunInfo(0))[1];
+        Assert.All(processed.Points, o => Assert.Equal(new[] { "Green" }, o.PointResults.Channels.Keys));
+    }
+
     [Fact]
     public void FinishChecksTellAPartialFromACompleteResultsFile()
     {
@@ -144,6 +169,11 @@ public class RotorGeneTests : IDisposable
 
         var driver = new Driver();
         Assert.True(driver.IsFinished(complete));
+        // The program may still hold the results open.
+        using (File.Open(complete, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+        {
+            Assert.True(driver.IsFinished(complete));
+        }
         Assert.False(driver.IsFinished(partial));
         Assert.False(driver.IsFinished(noFinishTime));
     }

@@ -15,6 +15,7 @@ namespace RotorGeneBase.XmlParsing
         {
             Cycles = new List<Cycle>();
             HoldCycles = new List<HoldCycle>();
+            SharedData = new SharedData();
         }
 
         public SharedData SharedData { get; set; }
@@ -58,8 +59,7 @@ namespace RotorGeneBase.XmlParsing
 
             var sharedData = new XElement("SharedData");
             profile.Add(sharedData);
-            // SharedData must be set, which ReadXml guarantees; a Profile built by hand without it
-            // fails here.
+            // SharedData must be set, which the constructor and ReadXml guarantee.
             SharedData.WriteXml(sharedData);
             foreach (var holdCycle in HoldCycles)
             {

@@ -7,13 +7,15 @@ namespace RotorGeneBase.XmlParsing
 {
     /// <summary>
     /// The sample type codes of the file. A tube with no sample is written as Empty and read as
-    /// Undetected: both are code 0. Codes not named here (e.g. standards, NTC) are kept as read.
+    /// Undetected: both are code 0. Codes not named here are kept as read.
     /// </summary>
     public enum E_SampleType
     {
         Empty = 0,
         Undetected = Empty,
+        Standard = 1,
         Sample = 2,
+        Ntc = 3,
         PositiveControl = 5,
     }
 

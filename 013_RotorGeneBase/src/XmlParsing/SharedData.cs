@@ -8,7 +8,10 @@ namespace RotorGeneBase.XmlParsing
     /// </summary>
     public class SharedData
     {
-        public SharedData() {}
+        public SharedData()
+        {
+            OptoDenatCalibrator = new OptoDenatCalibrator();
+        }
 
         public int? CalibrateBefore { get; set; }
 
@@ -38,7 +41,7 @@ namespace RotorGeneBase.XmlParsing
             sharedData.Add(new XElement("CalibrateBefore", CalibrateBefore));
             var calibrator = new XElement("OptoDenatCalibrator");
             sharedData.Add(calibrator);
-            // OptoDenatCalibrator must be non-null here; ReadXml always sets it.
+            // OptoDenatCalibrator must be non-null here; the constructor and ReadXml always set it.
             OptoDenatCalibrator.WriteXml(calibrator);
         }
     }
