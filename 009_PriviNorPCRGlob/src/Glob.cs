@@ -179,7 +179,8 @@ namespace PriviNor.PCR.Glob
         /// <summary>
         /// Every exception is turned into a failed result whose message carries the stack trace and
         /// the RIP path. The item list stays empty unless a branch for a known instrument type
-        /// finishes.
+        /// finishes. A failed glob leaves the stored file snapshot as it was, so the files it did
+        /// not load count as changed on the next partial update.
         /// </summary>
         private static PriviNor.Common.Results GlobRIPFolder(string pathToRIP,
                                                            GlobType globType,
@@ -188,6 +189,7 @@ namespace PriviNor.PCR.Glob
                                                            out List<PartialGlobUpdatableItems> partialGlobUpdatedItems)
         {
             partialGlobUpdatedItems = new List<PartialGlobUpdatableItems>();
+            FileInfo[] previousFilesInRIP = null;
             try
             {
                 // A new experiment has no header yet; one is created here so the data can be
@@ -222,6 +224,7 @@ namespace PriviNor.PCR.Glob
                 }
 
 
+                previousFilesInRIP = edo2.FilesInRIP;
                 // An experiment that has never recorded any RIP files is treated as the first
                 // partial update, and that loads everything just as a full glob does.
                 bool isInitialPartialUpdate = edo2.FilesInRIP.Length == 0;
@@ -242,10 +245,18 @@ namespace PriviNor.PCR.Glob
                 }
 
                 partialGlobUpdatedItems = globParameters.PartialGlobUpdatedItems;
+                if (results.IsFailed())
+                {
+                    edo2.FilesInRIP = previousFilesInRIP;
+                }
                 return results;
             }
             catch (Exception e)
             {
+                if (previousFilesInRIP != null)
+                {
+                    edo2.FilesInRIP = previousFilesInRIP;
+                }
                 Results results = new Results();
                 results.Message = Resources.UnhandledException;
                 results.MessageBuilder.AppendLine().Append(e.StackTrace).Append(":").Append("\r\n\r\n").Append(e.Message ).Append("\r\n\r\n").Append( "RIP:").Append(pathToRIP);
@@ -804,8 +815,8 @@ namespace PriviNor.PCR.Glob
 
         /// <summary>
         /// The stored snapshot is overwritten with the full current listing even on a partial
-        /// update, so the next partial update compares against this call and not against the last
-        /// full glob.
+        /// update, so the next partial update compares against this call (unless it failed, see
+        /// GlobRIPFolder) and not against the last full glob.
         /// </summary>
         private static FileInfo[] GetFilteredRIPFiles(string pathToRIP, ExperimentalData2 edo2, GlobParameters globParameters)
         {
@@ -1073,7 +1084,7 @@ namespace PriviNor.PCR.Glob
             {
                 // The file is opened with default sharing, so a file the instrument still holds
                 // open can fail this check and be skipped.
-                fs = new FileStream(fileInfo.FullName, FileMode.Open);
+                fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read);
                 fs.Position = 0;
                 byte[] byteData = new byte[c_MiniOpticonDyeFileIdString.Length];
                 int bytesRead = fs.Read(byteData, 0, c_MiniOpticonDyeFileIdString.Length);

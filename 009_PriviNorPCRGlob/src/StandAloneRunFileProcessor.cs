@@ -31,7 +31,16 @@ namespace PriviNor.PCR.Glob
             // Unpacking must finish before PopulateRip, which reads and writes files in the
             // temporary folder.
             UnpackZippedRip(runFilePath);
-            PopulateRip();
+            try
+            {
+                PopulateRip();
+            }
+            catch
+            {
+                // No instance reaches the caller, so the unpacked folder is removed here.
+                Dispose();
+                throw;
+            }
         }
 
         #endregion // Constructors and destructors

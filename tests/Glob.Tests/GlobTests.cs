@@ -73,6 +73,7 @@ public class GlobTests : IDisposable
         Assert.True(results.IsFailed());
         Assert.Equal(results.Message, File.ReadAllText(Path.Combine(noPlate, Glob.c_GlobErrorFilename)));
         Assert.False(File.Exists(Path.Combine(m_Root, "noplate.pcrd")));
+        Assert.True(Glob.CreateDatafileFromRIPFolder(Path.Combine(m_Root, "none"), Path.Combine(m_Root, "none.pcrd"), C1000).IsFailed());
     }
 
     [Fact]
@@ -88,6 +89,25 @@ public class GlobTests : IDisposable
         Assert.True(Glob.GlobRIPFolderPartial(dir, C1000, ref edo2, out difference).IsSuccess());
 
         Assert.True(difference.HavePlatereadsChanged());
+        Assert.Equal("1:1105 2:1205 3:1905 4:1405", Reads(edo2));
+    }
+
+    [Fact]
+    public void GlobRIPFolderPartial_LoadsAgainTheNewReadsOfAFailedUpdate()
+    {
+        string dir = RunFolder("run", true, 1, 2);
+        ExperimentalData2 edo2 = new ExperimentalData2();
+        Glob.PartialGlobDifference difference;
+        Glob.GlobRIPFolderPartial(dir, C1000, ref edo2, out difference);
+
+        // Read 4 is still being written when the update looks.
+        AddRead(dir, 3, 900);
+        File.WriteAllText(Path.Combine(dir, "Read00004.Plateread"), "<");
+        Assert.True(Glob.GlobRIPFolderPartial(dir, C1000, ref edo2, out difference).IsFailed());
+
+        AddRead(dir, 4, 400);
+        File.SetLastWriteTime(Path.Combine(dir, "Read00004.Plateread"), DateTime.Now.AddMinutes(1));
+        Assert.True(Glob.GlobRIPFolderPartial(dir, C1000, ref edo2, out difference).IsSuccess());
         Assert.Equal("1:1105 2:1205 3:1905 4:1405", Reads(edo2));
     }
 
