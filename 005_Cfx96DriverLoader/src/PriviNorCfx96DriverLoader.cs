@@ -147,22 +147,14 @@ namespace Cfx96DriverLoader
 
                 // Subscribe before connecting so that enumeration changes raised during the
                 // connect loop already keep _isDeviceConnected and an empty serial number up to
-                // date. Stop removes this handler.
+                // date. Stop removes this handler, or Start itself when it returns unstarted.
                 MachineCollection.Instance.MachineChangeEvent += MachineCollectionOnMachineChangeEvent;
                 try
                 {
 
-                    string decisionApp = isInEmulationMode ? "true" : null;
-                    // This must be written before the connect loop. MaybeStartFlagshipServer and
-                    // MaybeUpdateEmulation read the "simulation" key back through
-                    // ConfigurationManager, and any non-null value switches them to simulated
-                    // instrument folders. Null means real hardware. It is written only when the
-                    // configuration says otherwise: where the settings are read-only (Mono), the
-                    // host's configuration file has to carry it.
-                    if (ConfigurationManager.AppSettings["simulation"] != decisionApp)
-                    {
-                        ConfigurationSettings.AppSettings["simulation"] = decisionApp;
-                    }
+                    // This must be set before the connect loop: MaybeStartFlagshipServer and
+                    // MaybeUpdateEmulation read it and switch to the simulated instrument folders.
+                    // It is not put in the application settings, which are read-only at runtime.
                     _isInEmulationMode = isInEmulationMode;
                     if (_isInEmulationMode)
                     {
@@ -177,6 +169,7 @@ namespace Cfx96DriverLoader
                     if (PriviNor.UserManagement.UserAdminManager.Instance.UsersList.Count == 0)
                     {
                         LogError("User can not be initialized.");
+                        MachineCollection.Instance.MachineChangeEvent -= MachineCollectionOnMachineChangeEvent;
                         return false;
                     }
 
@@ -189,8 +182,8 @@ namespace Cfx96DriverLoader
 
                     int i;
                     // The connect sequence runs at most twice. Each pass restarts the servers when
-                    // needed, then waits on the device with the m_connectionTimeout budget (10000
-                    // ms) measured by sw.
+                    // needed, then waits on the device with its own m_connectionTimeout budget
+                    // (10000 ms) measured by sw.
                     const int maxTryCount = 2;
                     var sw = new Stopwatch();
                     for (i = 1; i <= maxTryCount; i++)
@@ -208,7 +201,7 @@ namespace Cfx96DriverLoader
                             emulationBuilder.WriteSimulatedConnectedInstruments();
                         }
 
-                        sw.Start();
+                        sw.Restart();
                         bool isOk = true;
                         if (string.IsNullOrEmpty(_deviceSerialNumber))
                         {
@@ -284,9 +277,11 @@ namespace Cfx96DriverLoader
                 }
                 catch (Exception e)
                 {
-                    // An exception here is only logged. Execution falls through to mark the loader
-                    // started and return true, even though the device may not be connected.
+                    // As after a failed connect, the loader counts as started, so that Stop tears
+                    // down what was started, and Start reports the failure.
                     LogException(e, "while loader starting");
+                    _isStarted = true;
+                    return false;
                 }
                 Log("Start() completed.");
                 _isStarted = true;
@@ -384,6 +379,10 @@ namespace Cfx96DriverLoader
 
             var protocol = this.ReadProtocolFile(protocolFilePath);
             var plateSetup = this.ReadPlateSetupFile(plateSetupFilePath);
+            if (protocol == null || plateSetup == null)
+            {
+                return "Файл протокола или плашки не найден.";
+            }
             // The plate setup read from file is rewritten in place from runInfo before it is
             // handed to GetInstrumentParameters, which clones it.
             FillPlateSetup(runInfo, plateSetup);
@@ -515,8 +514,8 @@ namespace Cfx96DriverLoader
         }
 
         /// <summary>
-        /// StopRun, ResumeRun and PauseRun always return null. Exceptions from the watcher are
-        /// swallowed, and with no active run they do nothing.
+        /// StopRun, ResumeRun and PauseRun return null, or the message of an exception from the
+        /// watcher. With no active run they do nothing.
         /// </summary>
         public string StopRun()
         {
@@ -529,7 +528,7 @@ namespace Cfx96DriverLoader
             }
             catch (Exception e)
             {
-
+                return e.Message;
             }
             return null;
         }
@@ -545,6 +544,7 @@ namespace Cfx96DriverLoader
             }
             catch (Exception e)
             {
+                return e.Message;
             }
             return null;
         }
@@ -560,6 +560,7 @@ namespace Cfx96DriverLoader
             }
             catch (Exception e)
             {
+                return e.Message;
             }
             return null;
         }
@@ -761,8 +762,8 @@ namespace Cfx96DriverLoader
                         str5.Append(Environment.NewLine);
                     }
                     // FormatString receives the message and the joined instrument names as
-                    // arguments 0 and 1. The template uses only {0}.
-                    str5.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки: {0}", new object[] { str2, str3.ToString() }));
+                    // arguments 0 and 1.
+                    str5.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки: {0} ({1})", new object[] { str2, str3.ToString() }));
                 }
                 return str5.ToString();
             }
@@ -792,7 +793,7 @@ namespace Cfx96DriverLoader
                 {
                     builder2.Append(Environment.NewLine);
                 }
-                builder2.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки:\n {0}", new object[] { str7, str8.ToString() }));
+                builder2.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки:\n {0} ({1})", new object[] { str7, str8.ToString() }));
             }
             // With no NeedMessageShow subscriber, ShowMessage returns None, which is treated like
             // Cancel.
@@ -955,7 +956,7 @@ namespace Cfx96DriverLoader
             bool waitForExit = false;
             string flagshipPath = string.Empty;
             bool isSimualtionMode = false;
-            if (ConfigurationManager.AppSettings["simulation"] != null)
+            if (_isInEmulationMode)
             {
                 isSimualtionMode = true;
             }
@@ -976,6 +977,12 @@ namespace Cfx96DriverLoader
                     Directory.CreateDirectory(flagshipPath);
                 }
                 NewEnumerationInfoEventHandler eventHandlerDelegate = EnumerationServiceHandler;
+                // A second connect pass replaces the watcher of the first.
+                if (m_WatcherFlagship != null)
+                {
+                    m_WatcherFlagship.EnumerationEvent -= eventHandlerDelegate;
+                    m_WatcherFlagship.Dispose();
+                }
                 m_WatcherFlagship = new EnumeratorWatcher(flagshipPath, ApplicationPath.FlagshipConnectedInstrumentsFilename(), Blocks.RealTime);
                 m_WatcherFlagship.EnumerationEvent += eventHandlerDelegate;
 
@@ -1196,8 +1203,7 @@ namespace Cfx96DriverLoader
         /// </summary>
         void MaybeUpdateEmulation(bool waitForUpdate)
         {
-            string decisionApp = ConfigurationManager.AppSettings["simulation"];
-            if (decisionApp != null)
+            if (_isInEmulationMode)
             {
                 var paths = new string[]
                 {

@@ -5,9 +5,11 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using CalculationLib;
 using Cfx96DriverLoader;
 using Cfx96DriverLoader.DataExchange;
+using Cfx96DriverLoader.Emulation;
 using DeviceDriverLib.RunInfos;
 using PriviNor.Common.Xml;
 using PriviNor.Persistence;
@@ -96,6 +98,62 @@ public partial class CfxLoaderTests : IDisposable
             Thread.Sleep(100);
         }
         Assert.False(m_Cfx.IsServerRunning());
+    }
+
+    [Fact]
+    public void Start_ReportsAFailure_WhenTheInstrumentServerCannotBeStarted()
+    {
+        File.Delete(Path.Combine(m_Cfx.Folder, "FlagshipServer.exe"));
+
+        Assert.False(m_Cfx.Loader.Start(true, null));
+        Assert.False(m_Cfx.Loader.IsDeviceConnected);
+    }
+
+    [Fact]
+    public void Start_InEmulation_ConnectsInAHostWhoseConfigurationDoesNotSetSimulation()
+    {
+        // A host whose configuration names no "simulation", as the device model's; the loader's
+        // domain reads the file when it first needs it.
+        File.WriteAllText(Path.Combine(m_Cfx.Folder, "CfxBridgeUtil3.exe.config"), "<configuration/>");
+
+        Assert.True(m_Cfx.Loader.Start(true, null));
+        Assert.True(m_Cfx.Loader.IsDeviceConnected);
+    }
+
+    [Fact]
+    public void Start_WaitsOnItsSecondTryToo_ForAnInstrumentSwitchedOnLate()
+    {
+        Listener listener = new Listener();
+        m_Cfx.CreateMonitor().NeedLog += listener.OnLog;
+        string instruments = Directory.CreateDirectory(Path.Combine(m_Cfx.Folder, "Instruments", "Simulated")).Parent.FullName;
+        m_Cfx.Domain.DoCallBack(WriteSimulatedInstruments);
+        Task<bool> start = Task.Run(() => m_Cfx.Loader.Start(false, "CFX96-SIM00"));
+
+        // The instrument server lists the instrument a little after the first try's 10 s.
+        listener.WaitFor(() => listener.Log.Any(line => line.Contains("Try №2")));
+        Thread.Sleep(2000);
+        File.Copy(Path.Combine(instruments, "Simulated", "connected_instruments.flagship"), Path.Combine(instruments, "Enumerated", "connected_instruments.flagship"));
+
+        Assert.True(start.Result);
+        Assert.True(m_Cfx.Loader.IsDeviceConnected);
+    }
+
+    [Fact]
+    public void Emulation_WritesAMiniOpticonBesideTheCfx96()
+    {
+        string simulated = Directory.CreateDirectory(Path.Combine(m_Cfx.Folder, "Instruments", "Simulated")).FullName;
+        m_Cfx.Domain.DoCallBack(WriteSimulatedInstruments);
+
+        Assert.Contains("MO-SIM01", File.ReadAllText(Path.Combine(simulated, "connected_instruments.miniopticon")));
+        Assert.Contains("CFX96-SIM00", File.ReadAllText(Path.Combine(simulated, "connected_instruments.flagship")));
+    }
+
+    static void WriteSimulatedInstruments()
+    {
+        EmulationBuilder builder = new EmulationBuilder();
+        builder.RootNodes.Add(new TreeNode { NodeType = NodeTypes.MO, Text = "MO-SIM01" });
+        builder.AddCfx96Instrument("CFX96-SIM00");
+        builder.WriteSimulatedConnectedInstruments();
     }
 
     [Fact]

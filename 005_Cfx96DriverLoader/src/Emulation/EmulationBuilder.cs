@@ -127,13 +127,13 @@ namespace Cfx96DriverLoader.Emulation
 
         /// <summary>
         /// Derives the plate size from the digits in the enum name, for example CFX384T contains
-        /// "384", giving 16 rows by 24 columns. Throws ArgumentOutOfRangeException for names with
-        /// no well count, such as MO or Instruments.
+        /// "384", giving 16 rows by 24 columns; MO, whose name has none, takes the 48-well plate.
+        /// Throws ArgumentOutOfRangeException for names with no well count, such as Instruments.
         /// </summary>
         private void GetPlateSize(NodeTypes nodeTypes, out int rows, out int columns)
         {
             string pattern;
-            string nodeName = nodeTypes.ToString();
+            string nodeName = nodeTypes == NodeTypes.MO ? "48" : nodeTypes.ToString();
 
             rows = 0;
             columns = 0;
@@ -266,8 +266,6 @@ namespace Cfx96DriverLoader.Emulation
             // Well counts
             int wellRows = 0;
             int wellColumns = 0;
-            // MiniOpticon has no well count in its name, so this call throws for MO nodes and
-            // stops the whole write.
             GetPlateSize(nodeType, out wellRows, out wellColumns);
 
 
