@@ -99,28 +99,34 @@ namespace Cfx96DriverLoader
         }
 
         /// <summary>
-        /// Expects _connectTimer to be non-null. Callers check this, or run from the timer's own
-        /// tick.
+        /// Takes the timer atomically, so of two threads stopping it only one finds it armed.
+        /// Returns whether it was armed.
         /// </summary>
-        private void StopConnectTimer()
+        private bool StopConnectTimer()
         {
-            _connectTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            _connectTimer.Dispose();
-            _connectTimer = null;
+            Timer timer = Interlocked.Exchange(ref _connectTimer, null);
+            if (timer == null)
+                return false;
+            timer.Change(Timeout.Infinite, Timeout.Infinite);
+            timer.Dispose();
+            return true;
         }
 
         /// <summary>
         /// Runs on a thread-pool thread. The instrument did not come back in time, so the run is
-        /// reported as finished and unsuccessful with InstrumentNotFound.
+        /// reported as finished and unsuccessful with InstrumentNotFound, unless the timer was
+        /// stopped meanwhile (the instrument came back, or the watch was stopped).
         /// </summary>
         private void OnConnectTimerTick(object state)
         {
+            if (!StopConnectTimer())
+                return;
             if (_machine != null)
                 _machine.MachineDataEvent -=
                     OnMachineDataEvent;
 
 
-            StopConnectTimer();
+            _finished = true;
             if (RunFinished != null)
             {
                 RunFinished(this,
@@ -598,15 +604,17 @@ namespace Cfx96DriverLoader
 
 
         /// <summary>
-        /// Detaches every handler this watcher attached and clears the parameters. StopExperiment,
-        /// PauseExperiment and ResumeExperiment need those parameters, so they must be called
-        /// before this.
+        /// Detaches every handler this watcher attached, stops the not-found timer and clears the
+        /// parameters. StopExperiment, PauseExperiment and ResumeExperiment need those
+        /// parameters, so they must be called before this. A second call does nothing more.
         /// </summary>
         public void StopWatch()
         {
-            _currentExperimentParameters.Machine.MachineDataEvent -= OnMachineDataEvent;
+            if (_machine != null)
+                _machine.MachineDataEvent -= OnMachineDataEvent;
             MachineCollection.Instance.MachineChangeEvent -=
                 OnMachineChangeEvent;
+            StopConnectTimer();
 
             if (_pcrQuantAnalysisObject != null)
             {

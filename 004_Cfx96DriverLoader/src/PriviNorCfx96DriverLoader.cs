@@ -103,9 +103,8 @@ namespace Cfx96DriverLoader
             try
             {
 
-                // Чтобы все работало в эмуляции
-                ConfigurationSettings.AppSettings["simulation"] = isInEmulationMode ? "true" : null;
-
+                // Чтобы все работало в эмуляции: MaybeStartFlagshipServer и MaybeUpdateEmulation
+                // читают этот флаг (настройки приложения во время работы только для чтения)
                 _isInEmulationMode = isInEmulationMode;
 
                 // При работе в Flagship соединение с инструментом CFX96 происходит через раннее созданный сервер общения с инструментом Flagship. Необходимо отключить в Flagship сервере эмуляцию, а в Mono использовать эмуляцию - за это отвечает _isSimulationInstrument флаг.
@@ -124,6 +123,7 @@ namespace Cfx96DriverLoader
                 if (userCount == 0)
                 {
                     LogError("User can not be initialized.");
+                    MachineCollection.Instance.MachineChangeEvent -= MachineCollectionOnMachineChangeEvent;
                     return false;
                 }
 
@@ -159,9 +159,9 @@ namespace Cfx96DriverLoader
                         builder.WriteSimulatedConnectedInstruments();
                     }
 
-                    // The stopwatch is not reset between tries, so the second try continues from
-                    // the elapsed time of the first and usually times out on its first check.
-                    stopwatch.Start();
+                    // The stopwatch is reset for each try, so the second try waits as long as the
+                    // first.
+                    stopwatch.Restart();
                     bool successConnect = true;
                     if (!String.IsNullOrEmpty(_deviceSerialNumber))
                     {
@@ -243,6 +243,9 @@ namespace Cfx96DriverLoader
             catch (Exception ex)
             {
                 LogException(ex, "while loader starting");
+                // As after a failed connect: Stop tears down what was started.
+                _isStarted = true;
+                return false;
             }
 
             Log("Start() completed.");
@@ -319,10 +322,13 @@ namespace Cfx96DriverLoader
             if (string.IsNullOrEmpty(plateSetupFilePath)) throw new ArgumentNullException("plateSetupFilePath");
             if (string.IsNullOrEmpty(pathToResults)) throw new ArgumentNullException("pathToResults");
 
-            // A missing file yields null from OpenFile, which then fails inside FillPlateSetup or
-            // GetInstrumentParameters rather than here.
+            // A missing file yields null from OpenFile.
             var protocol = ReadProtocolFile(protocolFilePath);
             var plateSetup = ReadPlateSetupFile(plateSetupFilePath);
+            if (protocol == null || plateSetup == null)
+            {
+                return "Файл протокола или плашки не найден.";
+            }
 
             FillPlateSetup(runInfo, plateSetup);
 
@@ -487,8 +493,8 @@ namespace Cfx96DriverLoader
         }
 
         /// <summary>
-        /// Errors from the watcher are swallowed, so the caller always gets null; with no active
-        /// run this does nothing.
+        /// Returns null, or the message of an error from the watcher; with no active run this
+        /// does nothing.
         /// </summary>
         public string StopRun()
         {
@@ -501,6 +507,7 @@ namespace Cfx96DriverLoader
             }
             catch (Exception ex)
             {
+                return ex.Message;
             }
 
             return null;
@@ -517,6 +524,7 @@ namespace Cfx96DriverLoader
             }
             catch (Exception ex)
             {
+                return ex.Message;
             }
 
             return null;
@@ -533,6 +541,7 @@ namespace Cfx96DriverLoader
             }
             catch (Exception ex)
             {
+                return ex.Message;
             }
 
             return null;
@@ -752,7 +761,7 @@ namespace Cfx96DriverLoader
                         validationResultBuilder.Append(Environment.NewLine);
                     }
 
-                    validationResultBuilder.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки: {0}", resultHeader, result.ToString()));
+                    validationResultBuilder.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки: {0} ({1})", resultHeader, result.ToString()));
                 }
 
                 return validationResultBuilder.ToString();
@@ -784,7 +793,7 @@ namespace Cfx96DriverLoader
                         validationResultBuilder.Append(Environment.NewLine);
                     }
 
-                    validationResultBuilder.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки:\n {0}", resultHeader, pendingMessageForUser.ToString()));
+                    validationResultBuilder.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки:\n {0} ({1})", resultHeader, pendingMessageForUser.ToString()));
                 }
 
                 if (ShowMessage(validationResultBuilder.ToString(), MessageBoxButtons.OKCancel, MessageBoxIcon.Question).Equals(DialogResult.OK))
@@ -965,9 +974,8 @@ namespace Cfx96DriverLoader
 
 
             bool isSimMode = false;
-            // Simulation is detected by the key being non-null, which Start sets to "true" or
-            // removes; any value counts as simulation.
-            if (ConfigurationManager.AppSettings["simulation"] != null)
+            // Simulation is the mode Start was given.
+            if (_isInEmulationMode)
             {
                 isSimMode = true;
             }
@@ -993,6 +1001,13 @@ namespace Cfx96DriverLoader
 
 
                 NewEnumerationInfoEventHandler newEnumerationInfoEventHandler = new NewEnumerationInfoEventHandler(EnumerationServiceHandler);
+
+                // A second connect try replaces the watcher of the first.
+                if (m_WatcherFlagship != null)
+                {
+                    m_WatcherFlagship.EnumerationEvent -= newEnumerationInfoEventHandler;
+                    m_WatcherFlagship.Dispose();
+                }
 
                 // Starting enumerator watcher thread - Cfx
                 m_WatcherFlagship = new EnumeratorWatcher(
@@ -1239,7 +1254,7 @@ namespace Cfx96DriverLoader
         /// </summary>
         private void MaybeUpdateEmulation(bool waitForUpdate)
         {
-            if (ConfigurationManager.AppSettings["simulation"] != null)
+            if (_isInEmulationMode)
             {
                 string[] files = new string[]{
                     Path.Combine(ApplicationPath.SimulatedConnectedInstrumentsFolderPath(),

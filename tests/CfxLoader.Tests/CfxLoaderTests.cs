@@ -20,6 +20,7 @@ using PriviNor.PCR.Data.ExperimentalDataNS;
 using PriviNor.PCR.Data.PlateSetups;
 using PriviNor.PCR.Glob;
 using PriviNor.PCR.Machine;
+using PriviNor.PCR.RunControl;
 using PriviNor.WinCE.PCR.InstrumentData;
 using Xunit;
 using SampleType = PriviNor.PCR.Data.PlateSetups.PlateSetupConventions.SampleType;
@@ -305,6 +306,22 @@ public partial class CfxLoaderTests : IDisposable
         listener.WaitFor(() => listener.Finished != null);
 
         Assert.Equal("False:" + results, listener.Finished);
+    }
+
+    [Fact]
+    public void ExperimentWatcher_StoppedAndThenDisposed_StopsOnce()
+    {
+        Assert.True(m_Cfx.Loader.Start(true, null));
+
+        m_Cfx.Domain.DoCallBack(StopAndDisposeAWatcher);
+    }
+
+    static void StopAndDisposeAWatcher()
+    {
+        ExperimentWatcher watcher = new ExperimentWatcher(new PrepareRunInstrumentParameters { Machine = MachineCollection.Instance.GetAllConnectedMachines()[0].Machine });
+        watcher.StartWatch();
+        watcher.StopWatch();
+        watcher.Dispose();
     }
 
     [Fact]

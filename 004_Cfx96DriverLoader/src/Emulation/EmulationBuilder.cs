@@ -170,15 +170,15 @@ namespace Cfx96DriverLoader.Emulation
 
         /// <summary>
         /// The enum name must contain "96", "48" or "384"; rows are checked in that order and the
-        /// first match wins. CFX384 gives 16 x 24, C48F gives 8 x 6 and CFX296 gives 8 x 12. A name
-        /// with none of them throws ArgumentOutOfRangeException once all three rows have been
-        /// tried.
+        /// first match wins. CFX384 gives 16 x 24, C48F gives 8 x 6 and CFX296 gives 8 x 12; MO,
+        /// whose name has none, takes the 48-well plate. Any other name with none of them throws
+        /// ArgumentOutOfRangeException once all three rows have been tried.
         /// </summary>
         private void GetPlateSize(NodeTypes
               nodeTypes, out int rows, out int columns)
         {
             string st;
-            string nt = nodeTypes.ToString();
+            string nt = nodeTypes == NodeTypes.MO ? "48" : nodeTypes.ToString();
             //set the output parameters to initial values, 0.
             rows = 0;
             columns = 0;
