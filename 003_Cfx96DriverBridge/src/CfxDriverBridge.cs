@@ -176,6 +176,8 @@ namespace Cfx96DriverBridge
                     {
                         m_NeedLog(" Could not delete temporary batch file.");
                     }
+                    if (bProc.ExitCode != 0)
+                        return false;
                 }
                 else
                     m_NeedLog(" No need to run batch file.");
@@ -208,7 +210,7 @@ namespace Cfx96DriverBridge
                 // through its stdin and completion is signalled by its "<- EXPORTED DATA
                 // SUCCESSFULLY" line; otherwise a one-shot helper process does the export and is
                 // awaited here.
-                if (Process.GetProcesses().Any(o => o.ProcessName == "CfxBridgeUtil3"))
+                if (_process != null && !_process.HasExited)
                 {
                     m_NeedLog($" Can send command = {_canSendCommand}, is running ={_isRunning}");
 
@@ -309,10 +311,10 @@ namespace Cfx96DriverBridge
             }
 
             m_NeedLog(" Can import results = " + _canImportResults);
-            // Spins without sleeping until the export file appears or the console handler sets the
-            // flag; the 100 ms sleep after the file appears gives the writer a moment before
-            // opening.
-            while (!_canImportResults)
+            // Spins without sleeping until the export file appears, the console handler sets the
+            // flag, or the helper prompts again after answering the export with an error; the
+            // 100 ms sleep after the file appears gives the writer a moment before opening.
+            while (!_canImportResults && !_canSendCommand)
             {
                 if (File.Exists(expPath))
                 {
@@ -328,8 +330,8 @@ namespace Cfx96DriverBridge
 
             FileStream fileStream = null;
             bool isLocked = true;
-            // Retries until the file can be opened; while the helper still holds it, FileMode.Open
-            // throws and the loop repeats with no delay and no limit.
+            // Retries every 100 ms until the file can be opened, while the helper still holds it;
+            // a file that the export never wrote is reported as the one-shot path reports it.
             while (isLocked)
             {
                 try
@@ -345,8 +347,11 @@ namespace Cfx96DriverBridge
                 }
                 catch
                 {
+                    if (!File.Exists(Path.Combine(executingQuad, Path.GetFileName(filePath) + ".xml")))
+                        throw new FileNotFoundException("File not found!", filePath);
                     m_NeedLog(String.Format(" File {0} is locked. Waiting.",
                         Path.Combine(executingQuad, Path.GetFileName(filePath) + ".xml")));
+                    Thread.Sleep(100);
                 }
 
             }
@@ -396,8 +401,8 @@ namespace Cfx96DriverBridge
         /// <summary>
         /// Waits for the "-&gt;" prompt before writing, then clears the flag so the next command
         /// waits for a fresh prompt. If the helper has exited, the wait stops and the
-        /// command is written anyway. When Start has not run, the command is dropped without
-        /// notice.
+        /// command is written anyway. When Start has not run, or the helper has ended since, the
+        /// command is dropped without notice.
         /// </summary>
         void WriteCommand(string command)
         {
@@ -420,8 +425,8 @@ namespace Cfx96DriverBridge
         }
 
         /// <summary>
-        /// Returns false only for an unknown version or when the helper exits with a non-zero code
-        /// before it is ready. Emulation mode installs files and never starts the helper.
+        /// Returns false only for an unknown version or when the helper exits before it is ready.
+        /// Emulation mode installs files and never starts the helper.
         /// </summary>
         public bool Start(bool isInEmulationMode, string deviceSerialNumber)
         {
@@ -580,10 +585,9 @@ namespace Cfx96DriverBridge
                                                  Console.WriteLine(ex.Message);
                                                  Console.WriteLine(ex.StackTrace);
                                                  Console.WriteLine(ex.Source);
-                                                 // Any failure outside deserialization, including a
-                                                 // subscriber throwing, ends the whole host process
-                                                 // with exit code 404.
-                                                 Environment.Exit(404);
+                                                 // Any failure outside deserialization is logged;
+                                                 // the host and the run go on.
+                                                 m_NeedLog("CFX96 BRIDGE: error handling measure data. " + ex.Message);
                                              }
                                          }
                                          if (e.Data.Contains("UPDATE STATUS DATA>"))
@@ -599,7 +603,7 @@ namespace Cfx96DriverBridge
                                                  Console.WriteLine(ex.Message);
                                                  Console.WriteLine(ex.StackTrace);
                                                  Console.WriteLine(ex.Source);
-                                                 Environment.Exit(404);
+                                                 m_NeedLog("CFX96 BRIDGE: error handling status data. " + ex.Message);
                                              }
                                          }
                                      }
@@ -619,12 +623,17 @@ namespace Cfx96DriverBridge
                      _process.BeginErrorReadLine();
                      _process.BeginOutputReadLine();
 
-                     _process.WaitForExit();
+                     // With a time-out the wait ends when the helper does, without waiting, as
+                     // WaitForExit() does, for the end of its output, which the instrument server
+                     // it started holds open.
+                     _process.WaitForExit(int.MaxValue);
                      // Also set here so the caller's wait ends if the helper exits without ever
                      // printing "<-".
                      finishInit = true;
                      m_NeedLog(" CfxBridgeUtil3.exe returned exit code " + _process.ExitCode);
-                     _started = true;
+                     // With the helper gone, commands are dropped and no run or device is left.
+                     _started = _isRunning = false;
+                     IsDeviceConnected = false;
                  });
 
                 _processThread.Start();
@@ -696,13 +705,13 @@ namespace Cfx96DriverBridge
             _isRunning = true;
             WriteCommand(runCommand);
 
-            // Blocks until the helper answers the run command, with no timeout.
-            while (_canProceedRun == null )
+            // Blocks until the helper answers the run command or has exited, with no timeout.
+            while (_canProceedRun == null && _started)
             {
                 Thread.Sleep(100);
             }
 
-            if (_canProceedRun == false)
+            if (_canProceedRun != true)
             {
                 _canProceedRun = null;
                 // A returned string is an error message; null means the run started.

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Cfx96DriverBridge;
 using Cfx96DriverLoader;
@@ -78,6 +80,21 @@ public partial class CfxLoaderTests
     }
 
     [Fact]
+    public void Bridge_ReadExperimentData_ThroughItsStartedHelper_GivesWhatTheLoaderReads_AndOfAMissingFileThrows()
+    {
+        string dataFile = DataFile();
+        CfxDriverBridge bridge = Bridge();
+        Assert.True(bridge.Start(false, null));
+
+        Assert.Equal(Xml(m_Cfx.Loader.ReadExperimentData(dataFile)), Xml(bridge.ReadExperimentData(dataFile)));
+        Task read = Task.Run(() => Assert.Throws<FileNotFoundException>(() => bridge.ReadExperimentData(Path.Combine(m_Cfx.Folder, "missing.pcrd"))));
+        m_BridgeRun.WaitFor(() => read.IsCompleted);
+        Assert.Null(read.Exception);
+        bridge.Stop();
+        Assert.True(Gone("CfxBridgeUtil3.exe"));
+    }
+
+    [Fact]
     public void Bridge_UpdateDataFileForOpen_NamesThePositionsWells()
     {
         string dataFile = DataFile();
@@ -117,5 +134,33 @@ public partial class CfxLoaderTests
 
         bridge.Stop();
         Assert.True(Gone("CfxBridgeUtil3.exe"));
+    }
+
+    [Fact]
+    public void Bridge_RunGoesOn_WhenAStatusSubscriberThrows()
+    {
+        CfxDriverBridge bridge = Bridge();
+        bridge.RunStatusChanged += status => { throw new InvalidOperationException(status.ToString()); };
+        Assert.True(bridge.Start(false, null));
+
+        Assert.Null(StartRun("TEMP 95,10;PLATEREAD;END;", Path.Combine(m_Cfx.Folder, "run.pcrd"), bridge));
+        m_BridgeRun.WaitFor(() => m_BridgeRun.Finished != null);
+        Assert.Equal("True:", m_BridgeRun.Finished);
+        bridge.Stop();
+        Assert.True(Gone("CfxBridgeUtil3.exe"));
+    }
+
+    [Fact]
+    public void Bridge_WhoseHelperEnds_IsNoLongerConnected_AndRefusesARun()
+    {
+        CfxDriverBridge bridge = Bridge();
+        Assert.True(bridge.Start(false, null));
+
+        // The helper ends (here by its id) as when it fails or is closed.
+        ((Process)typeof(CfxDriverBridge).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(bridge)).Kill();
+        m_BridgeRun.WaitFor(() => !bridge.IsDeviceConnected);
+        Task run = Task.Run(() => Assert.NotNull(StartRun("TEMP 95,10;PLATEREAD;END;", Path.Combine(m_Cfx.Folder, "run.pcrd"), bridge)));
+        m_BridgeRun.WaitFor(() => run.IsCompleted);
+        Assert.Null(run.Exception);
     }
 }
