@@ -168,8 +168,8 @@ namespace Cfx96
 
 					PriviNorCfx96ExperimentData edata = Loader.ReadExperimentData(filepath);
 					// When none of the methodic's positions matched, points are built from the
-					// wells in the file itself.
-					if (rri.Points.Count == 0) GenerateDebuggerRunInfo(edata, rri);
+					// wells in the file itself, if the driver gave its data.
+					if (edata != null && rri.Points.Count == 0) GenerateDebuggerRunInfo(edata, rri);
 					if (edata != null)
 					{
 						Dictionary<int, PointInfo> plateIndexToPointInfo = new Dictionary<int, PointInfo>();
@@ -544,8 +544,9 @@ namespace Cfx96
 			}
 			finally
 			{
-				// Cleared in every case, including a failed Start, so a later call can open the
-				// editor again.
+				// Released and cleared in every case, including a failed Start, so a later
+				// call can open the editor again.
+				if (_dataEditProcess != null) _dataEditProcess.Dispose();
 				_dataEditProcess = null;
 			}
 		}

@@ -60,8 +60,8 @@ namespace Cfx96.AnalisysTemplate
                 _filePath = value;
                 if (!string.IsNullOrEmpty(_filePath))
                 {
-                    // Any failure to read the archive is swallowed, and the setter still raises
-                    // its change notice.
+                    // A failure to read the archive is logged and leaves no protocol or plate
+                    // setup, and the setter still raises its change notice.
                     try
                     {
                         using (FileStream fs = File.Open(_filePath, FileMode.Open, FileAccess.Read))
@@ -109,8 +109,10 @@ namespace Cfx96.AnalisysTemplate
 
                         }
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        _protocolFilePath = _protocolFileName = _plateSetupFilePath = _plateSetupFileName = null;
+                        new CommonLib.UnknownException(e);
                     }
                 }
                 OnPropertyChanged<vmPriviNorCfx96AnalisysTemplate>(o => o.FilePath);
