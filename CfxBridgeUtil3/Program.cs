@@ -3,8 +3,8 @@
 // that folder and serves the bridge through its arguments, standard input and output and files:
 //   start "<folder>"   connects (to the simulated instrument when the configuration has the
 //                      "simulation" setting), answers "<-" and then reads one command a line, each
-//                      after a "->" prompt: run,<PlateRunInfo.dat>,<protocol>,<plate setup>,<results>
-//                      export,<data file>,<xml>  pauserun  resumerun  stoprun  exit
+//                      after a "->" prompt: run|<PlateRunInfo.dat>|<protocol>|<plate setup>|<results>
+//                      export|<data file>|<xml>  pauserun  resumerun  stoprun  exit
 //   export "<folder>" "<data file>" "<xml>"                    the file's experiment data as XML
 //   UPDATEDATAFILE "<folder>" "<data file>" "<positions xml>"   the positions' names into the file
 // The one-shot forms exit with 0 when done.
@@ -75,7 +75,7 @@ namespace CfxBridgeUtil3
             while (true)
             {
                 Console.WriteLine("->");
-                string[] command = (Console.ReadLine() ?? "exit").Split(',');
+                string[] command = (Console.ReadLine() ?? "exit").Split('|');
                 try
                 {
                     switch (command[0])

@@ -229,9 +229,8 @@ namespace Cfx96DriverBridge
                     if (File.Exists(expPath))
                         File.Delete(expPath);
 
-                    // The console command is comma separated, so a file path containing a comma
-                    // would split into extra arguments on the helper side.
-                    var consoleCommand = "export," + filePath + "," + expPath;
+                    // The console command is separated by '|', which a Windows path cannot hold.
+                    var consoleCommand = "export|" + filePath + "|" + expPath;
                     WriteCommand(consoleCommand);
 
                 }
@@ -694,8 +693,8 @@ namespace Cfx96DriverBridge
                 formatter.Serialize(fileStream, runInfo);
             }
 
-            string runCommand = "run," + plateSetupInnerPath + "," + protocolPath + "," + plateSetupPath +
-                "," + pathToResults;
+            string runCommand = "run|" + plateSetupInnerPath + "|" + protocolPath + "|" + plateSetupPath +
+                "|" + pathToResults;
 
             m_NeedLog(" Sent run command:" + runCommand);
 
