@@ -545,6 +545,7 @@ namespace Cfx96DriverLoader
                 edo, useHrm);
 
             engine.AnalyzeAllData(wellGroupGuidString, quantStepNumber, meltCurveStepNumber);
+            engine.m_WaitObject.Close();
 
             errorCount = engine.ErrorReportingObjects.Count;
             PriviNor.PCR.Analysis.DataAnalysisEngine d = engine.DataAnalysisEngine;

@@ -313,8 +313,7 @@ namespace Cfx96DriverLoader.Emulation
                 ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000DspFirmwareVersionQuery.ToString()] = ApplicationStateData.GetInstance.C1000DspFirmwareVersion;
             }
 
-            // This is an if/else chain, so a node gets only one of the three branches. CFX296
-            // matches none of them and gets no vendor id and no product description.
+            // This is an if/else chain, so a node gets only one of the branches.
             if (IsC1000(node))
             {
                 ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000FrontendFirmwareVersionQuery.ToString()] = ApplicationStateData.GetInstance.C1000FrontendFirmwareVersion;
@@ -333,6 +332,12 @@ namespace Cfx96DriverLoader.Emulation
                 ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000Fx2FirmwareVersionQuery.ToString()] = ApplicationStateData.GetInstance.C1000TouchFx2FirmwareVersion;
                 ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000BackendFirmwareVersionQuery.ToString()] = ApplicationStateData.GetInstance.C1000TouchBackendFirmwareVersion;
                 ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000FrontendFirmwareVersionQuery.ToString()] = ApplicationStateData.GetInstance.C1000TouchFrontendFirmwareVersion;
+            }
+            else if (IsCFX2Cycler(node))
+            {
+                ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000FrontendFirmwareVersionQuery.ToString()] = ApplicationStateData.GetInstance.CFX2CyclerFrontendFirmwareVersion;
+                ci.CyclerConnectionParameters[DeviceContext.Query.c_C1000VidQuery.ToString()] = CommApi.c_CFX2Cycler_PID.ToString();
+                ci.CyclerConnectionParameters[DeviceContext.Query.c_ProductDescriptionQuery.ToString()] = "CFX Connect Thermal Cycler";
             }
             else if (IsMiniOpticon(node))
             {

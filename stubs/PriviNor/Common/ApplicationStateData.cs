@@ -46,5 +46,6 @@ namespace PriviNor.Common
         public string C1000TouchMotorizedLidFirmwareVersion { get { return "2.0.0.3"; } }
         public string C1000TouchDspFirmwareVersion { get { return "2.0.0.4"; } }
         public string C1000TouchFrontendFirmwareVersion { get { return "2.0.0.5"; } }
+        public string CFX2CyclerFrontendFirmwareVersion { get { return "3.0.0.5"; } }
     }
 }

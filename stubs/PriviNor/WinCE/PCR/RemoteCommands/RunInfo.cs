@@ -14,6 +14,7 @@ namespace PriviNor.WinCE.PCR.RemoteCommands
         public const string c_WellFactorsDataFileName = "WellFactors.xml";
         public const int c_C1000_PID = 0x0101;
         public const int c_C1000Touch_PID = 0x0102;
+        public const int c_CFX2Cycler_PID = 0x0103;
         public const int c_MiniOpticon_VID = 0x0201;
     }
 
