@@ -3,7 +3,7 @@ using System;
 namespace Examples
 {
     /// <summary>
-    /// 011 MinLMCore: fits y = a*exp(b*x) to the points given as x,y arguments (or to built-in points),
+    /// MinLMCore: fits y = a*exp(b*x) to the points given as x,y arguments (or to built-in points),
     /// with a numeric Jacobian, then prints a, b and the correlation of the data with the fit.
     /// </summary>
     internal static class CurveFitting

@@ -6,7 +6,7 @@ using DeviceTaskDescriptionLib.ExportImport;
 namespace Examples
 {
     /// <summary>
-    /// Data exchange (006): writes a device task with its device, a methodic, a sample, a reagent
+    /// Data exchange: writes a device task with its device, a methodic, a sample, a reagent
     /// and a result to an XML file, then reads it back: dataexchange [FILE].
     /// </summary>
     internal static class DataExchangeExample

@@ -14,7 +14,7 @@ using RotorGeneBase.CalculationSettings;
 namespace Examples
 {
     /// <summary>
-    /// The device models (002 CFX96, 012 Rotor-Gene 6000) as the main program drives them: devices TEMPLATE.
+    /// The device models (CFX96, Rotor-Gene 6000) as the main program drives them: devices TEMPLATE.
     /// A .ret template runs on the Rotor-Gene 6000, any other (a zip of protocol and plate setup) on the
     /// CFX96; the run's results go to run.rex / run.pcrd and the methodic's data folder "data" in the
     /// current folder. The models are WPF-bound: this runs on Windows only.

@@ -4,7 +4,7 @@ using Epl2Printer;
 namespace Examples
 {
     /// <summary>
-    /// Label printing (001 + 007): a border filling the label, a text in its centre and a barcode
+    /// Label printing: a border filling the label, a text in its centre and a barcode
     /// on the next line, sent as EPL2 to a printer queue: label QUEUE [TEXT].
     /// </summary>
     internal static class LabelExample

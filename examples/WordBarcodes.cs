@@ -4,7 +4,7 @@ using printBarcodes;
 namespace Examples
 {
     /// <summary>
-    /// 008: a barcode sheet in Word (here the stand-in, which shows it on the console).
+    /// A barcode sheet in Word (here the stand-in, which shows it on the console).
     /// Examples.exe word [barcode ...]: each barcode gets a caption row below it.
     /// </summary>
     internal static class WordBarcodes
