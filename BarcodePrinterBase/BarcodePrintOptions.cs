@@ -5,7 +5,7 @@ namespace BarcodePrinterBase
 	using BarcodePrinterBase.Label;
 	
 	/// <summary>
-	/// Elements is not set by any shown code.
+	/// Nothing in these projects sets Elements.
 	/// </summary>
 	public class BarcodePrintOptions
 	{
@@ -13,7 +13,7 @@ namespace BarcodePrinterBase
 	}
 	
 	/// <summary>
-	/// Not referenced by any shown code.
+	/// Not used by these projects.
 	/// </summary>
 	public enum Align
 	{

@@ -27,7 +27,7 @@ namespace BarcodePrinterBase
 			printerSettings = new PrinterSettings() { PrinterName = printerName };
 			printer = new Printer(printerName);
 			Initialized = printerSettings.IsValid;
-			return this.Initialized;			
+			return Initialized;			
 		}
 		
 		public abstract LabelExpresionBuilder CreateLabelBuilder();
