@@ -54,9 +54,9 @@ namespace Epl2Printer
 
             // The cast throws InvalidCastException if the builder returns an element that does not
             // implement IZebraElement.
-            foreach (IZebraElement _element in builder.GetElements(labelHeight, labelWidth))
+            foreach (IZebraElement element in builder.GetElements(labelHeight, labelWidth))
             {
-                cmd.AppendLine(_element.ToZebraInstruction());
+                cmd.AppendLine(element.ToZebraInstruction());
             }
 
             // P1 must come last, because it prints the buffer holding all the commands sent before

@@ -65,22 +65,20 @@ namespace Epl2Printer.Elements
         {
             var instruction = "B{0},{1},{2},{3},{4},{5},{6},{7},\"{8}\"";
             // An enum value at or past the table length throws IndexOutOfRangeException.
-            var _type = barcodeTypeCodes[(int)Type];
+            var typeCode = barcodeTypeCodes[(int)Type];
 
-            string result = string.Format(
+            return string.Format(
                 instruction,
                 X,
                 Y,
                 (int)Rotation,
-                _type,
+                typeCode,
                 NarrowBarWidth,
                 WideBarWidth,
                 Height,
                 PrintHumanReadableCode ? "B" : "N",
                 // Quotes and backslashes in Data are escaped, as in ZebraTextElement.
                 Data?.Replace("\\", "\\\\").Replace("\"", "\\\""));
-
-            return result;
         }
 
         /// <summary>

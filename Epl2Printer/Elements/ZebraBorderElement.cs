@@ -20,15 +20,13 @@ namespace Epl2Printer.Elements
         {
             var instruction = "X{0},{1},{2},{3},{4}";
 
-            string result = string.Format(
+            return string.Format(
                 instruction,
                 X,
                 Y,
                 Thickness,
                 X + Width,
                 Y + Height);
-
-            return result;
         }
     }
 }

@@ -85,7 +85,7 @@ namespace Epl2Printer.Elements
             // backslash, and a line break, which would end the command, as a space.
             var instruction = "A{0},{1},{2},{3},{4},{5},{6},\"{7}\"";
             
-            string result = string.Format(
+            return string.Format(
                 instruction, 
                 X, 
                 Y,
@@ -95,8 +95,6 @@ namespace Epl2Printer.Elements
                 VerticalMultiplier,
                 IsReverse ? "R" : "N",
                 Data?.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace('\r', ' ').Replace('\n', ' '));
-
-            return result;
         }
     }
 }
