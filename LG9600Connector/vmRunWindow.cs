@@ -309,7 +309,7 @@ namespace LG9600Connector
                 Logger.Log(" Total CYCLE count:" + _controller.RunExperimentContext.Experiment.RunInfo.Program.Stages[_controller.RunExperimentContext.Experiment.RunInfo.Program.Stages.Count - 1].CycleCount);
                 // Temperature and status refresh every 500 ms, and saving and graph redraw every
                 // 10 s. Both timers fire immediately.
-                _tempTimer = new Timer(UpdateTemperatureGraphandValues, null, 0, (int)500);
+                _tempTimer = new Timer(UpdateTemperatureGraphandValues, null, 0, 500);
                 _timer = new Timer(OnTimer, null, 0, 10000);
                 _controller.Run();
             }
@@ -393,7 +393,7 @@ namespace LG9600Connector
         public string GetStringPosition(int pos)
         {
             string designation = "";
-            switch ((int)(pos / 12))
+            switch (pos / 12)
             {
                 case 0: { designation = "A"; break; }
                 case 1: { designation = "B"; break; }
@@ -404,7 +404,7 @@ namespace LG9600Connector
                 case 6: { designation = "G"; break; }
                 case 7: { designation = "H"; break; }
             }
-            designation += Convert.ToString(pos - 12 * ((int)(pos / 12)) + 1);
+            designation += Convert.ToString(pos - 12 * (pos / 12) + 1);
             return designation;
         }
 
