@@ -137,10 +137,10 @@ namespace LG9600Connector
             {
                 // Integer division truncates, so 119 s left shows 1. Negative remaining time is
                 // shown as 0.
-                int r = PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.LeaveRunSeconds / 60;
-                if (r < 0)
-                    r = 0;
-                return Convert.ToString(r) + " минут(ы)";
+                int minutesLeft = PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.LeaveRunSeconds / 60;
+                if (minutesLeft < 0)
+                    minutesLeft = 0;
+                return Convert.ToString(minutesLeft) + " минут(ы)";
             }
         }
         public string DeviceTemperature
@@ -309,7 +309,7 @@ namespace LG9600Connector
                 Logger.Log(" Total CYCLE count:" + _controller.RunExperimentContext.Experiment.RunInfo.Program.Stages[_controller.RunExperimentContext.Experiment.RunInfo.Program.Stages.Count - 1].CycleCount);
                 // Temperature and status refresh every 500 ms, and saving and graph redraw every
                 // 10 s. Both timers fire immediately.
-                _tempTimer = new Timer(UpdateTemperatureGraphandValues, null, 0, 500);
+                _tempTimer = new Timer(UpdateTemperatureGraphAndValues, null, 0, 500);
                 _timer = new Timer(OnTimer, null, 0, 10000);
                 _controller.Run();
             }
@@ -418,9 +418,9 @@ namespace LG9600Connector
                     Logger.Log(" Started drawing graphs.");
                     List<ExperExportSelectItem> itemList = new List<ExperExportSelectItem>();
                     ExperExportSelectItem item = new ExperExportSelectItem(ExperExportItems.RawData, "Raw Data", true) { FileName = Path.Combine(Path.GetTempPath(), "lgtemp.dat") };
-                    ExperExportToTextService exp = new ExperExportToTextService(true);
+                    ExperExportToTextService exporter = new ExperExportToTextService(true);
                     itemList.Add(item);
-                    exp.Export(_controller.RunExperimentContext.Experiment, itemList, item.FileName);
+                    exporter.Export(_controller.RunExperimentContext.Experiment, itemList, item.FileName);
                     Logger.Log(" Exported temporary data to " + item.FileName);
                     _rawData = GetRawValuesFromExperiment(File.ReadAllLines(item.FileName));
                     Logger.Log(" Got raw data as text from " + item.FileName);
@@ -451,7 +451,7 @@ namespace LG9600Connector
             }
         }
 
-        private void UpdateTemperatureGraphandValues(object o)
+        private void UpdateTemperatureGraphAndValues(object state)
         {
             try
             {
@@ -479,7 +479,7 @@ namespace LG9600Connector
         }
 
         private int _runCycle = 0;
-        private void OnTimer(object obj)
+        private void OnTimer(object state)
         {
             // On the last stage the cycle counter starts over. When it reads 1, _runCycle is reset
             // so that the comparison below fires again for each cycle of that stage.
