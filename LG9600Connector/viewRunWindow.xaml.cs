@@ -47,7 +47,7 @@ namespace LG9600Connector
         /// </summary>
         private void ViewRunWindow_OnLoaded(object sender, RoutedEventArgs e)
         {
-            ((vmRunWindow)DataContext).Content = this;
+            ((vmRunWindow)DataContext).RunWindow = this;
             TempGraph.DataSource = ((vmRunWindow)DataContext).TempTime;
             TempPlotter.LegendVisible = false;
             RawPlotter.LegendVisible = false;

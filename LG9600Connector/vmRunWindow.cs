@@ -367,7 +367,7 @@ namespace LG9600Connector
                         {
                             // x = dataIndex - 6, so the first reading is plotted at cycle 1. The
                             // parse uses the current culture's decimal separator.
-                            oPointList.AppendAsync(this.Content.Dispatcher, new Point(dataIndex - 6, Convert.ToDouble(fileLineItems[dataIndex])));
+                            oPointList.AppendAsync(this.RunWindow.Dispatcher, new Point(dataIndex - 6, Convert.ToDouble(fileLineItems[dataIndex])));
                         }
                         // If the same well appears twice for one channel, the first series is
                         // kept.
@@ -459,7 +459,7 @@ namespace LG9600Connector
                 // Zero temperature is treated as no reading and not plotted. x is run time in
                 // minutes, so 90 s plots at 1.5.
                 if (PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RealTemp != 0f)
-                    this._tempTime.AppendAsync(this.Content.Dispatcher, new Point(PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RunSeconds / 60d, PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RealTemp));
+                    this._tempTime.AppendAsync(this.RunWindow.Dispatcher, new Point(PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RunSeconds / 60d, PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RealTemp));
 
             }
             catch
@@ -501,8 +501,8 @@ namespace LG9600Connector
                     Logger.Log(" Saved experiment file to " + _resultPath + ".");
                     _runCycle = _controller.RunExperimentContext.Experiment.RuntimeInfo.RunCycle;
                     Logger.Log(" Drawing graphs: runcycle=" + _runCycle + ", controller cycle=" + _controller.RunExperimentContext.Experiment.RuntimeInfo.RunCycle + ", total samples count=" + _samples.Count + ".");
-                    if (this.Content != null)
-                        this.Content.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => { lock (this) { UpdateSamples(); Content.UpdateSampleGraphs(); } }));
+                    if (this.RunWindow != null)
+                        this.RunWindow.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => { lock (this) { UpdateSamples(); RunWindow.UpdateSampleGraphs(); } }));
 
                 }
                 catch (Exception e)
@@ -562,7 +562,7 @@ namespace LG9600Connector
             }
             return pos - 1;
         }
-        public viewRunWindow Content;
+        public viewRunWindow RunWindow;
         public event PropertyChangedEventHandler PropertyChanged;
         protected virtual void OnPropertyChanged(string propertyName = null)
         {
