@@ -137,10 +137,10 @@ namespace LG9600Connector
             {
                 // Integer division truncates, so 119 s left shows 1. Negative remaining time is
                 // shown as 0.
-                int r = PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.LeaveRunSeconds / 60;
-                if (r < 0)
-                    r = 0;
-                return Convert.ToString(r) + " минут(ы)";
+                int minutesLeft = PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.LeaveRunSeconds / 60;
+                if (minutesLeft < 0)
+                    minutesLeft = 0;
+                return Convert.ToString(minutesLeft) + " минут(ы)";
             }
         }
         public string DeviceTemperature
@@ -309,7 +309,7 @@ namespace LG9600Connector
                 Logger.Log(" Total CYCLE count:" + _controller.RunExperimentContext.Experiment.RunInfo.Program.Stages[_controller.RunExperimentContext.Experiment.RunInfo.Program.Stages.Count - 1].CycleCount);
                 // Temperature and status refresh every 500 ms, and saving and graph redraw every
                 // 10 s. Both timers fire immediately.
-                _tempTimer = new Timer(UpdateTemperatureGraphandValues, null, 0, (int)500);
+                _tempTimer = new Timer(UpdateTemperatureGraphAndValues, null, 0, 500);
                 _timer = new Timer(OnTimer, null, 0, 10000);
                 _controller.Run();
             }
@@ -367,7 +367,7 @@ namespace LG9600Connector
                         {
                             // x = dataIndex - 6, so the first reading is plotted at cycle 1. The
                             // parse uses the current culture's decimal separator.
-                            oPointList.AppendAsync(this.Content.Dispatcher, new Point(dataIndex - 6, Convert.ToDouble(fileLineItems[dataIndex])));
+                            oPointList.AppendAsync(this.RunWindow.Dispatcher, new Point(dataIndex - 6, Convert.ToDouble(fileLineItems[dataIndex])));
                         }
                         // If the same well appears twice for one channel, the first series is
                         // kept.
@@ -393,7 +393,7 @@ namespace LG9600Connector
         public string GetStringPosition(int pos)
         {
             string designation = "";
-            switch ((int)(pos / 12))
+            switch (pos / 12)
             {
                 case 0: { designation = "A"; break; }
                 case 1: { designation = "B"; break; }
@@ -404,7 +404,7 @@ namespace LG9600Connector
                 case 6: { designation = "G"; break; }
                 case 7: { designation = "H"; break; }
             }
-            designation += Convert.ToString(pos - 12 * ((int)(pos / 12)) + 1);
+            designation += Convert.ToString(pos - 12 * (pos / 12) + 1);
             return designation;
         }
 
@@ -418,9 +418,9 @@ namespace LG9600Connector
                     Logger.Log(" Started drawing graphs.");
                     List<ExperExportSelectItem> itemList = new List<ExperExportSelectItem>();
                     ExperExportSelectItem item = new ExperExportSelectItem(ExperExportItems.RawData, "Raw Data", true) { FileName = Path.Combine(Path.GetTempPath(), "lgtemp.dat") };
-                    ExperExportToTextService exp = new ExperExportToTextService(true);
+                    ExperExportToTextService exporter = new ExperExportToTextService(true);
                     itemList.Add(item);
-                    exp.Export(_controller.RunExperimentContext.Experiment, itemList, item.FileName);
+                    exporter.Export(_controller.RunExperimentContext.Experiment, itemList, item.FileName);
                     Logger.Log(" Exported temporary data to " + item.FileName);
                     _rawData = GetRawValuesFromExperiment(File.ReadAllLines(item.FileName));
                     Logger.Log(" Got raw data as text from " + item.FileName);
@@ -451,7 +451,7 @@ namespace LG9600Connector
             }
         }
 
-        private void UpdateTemperatureGraphandValues(object o)
+        private void UpdateTemperatureGraphAndValues(object state)
         {
             try
             {
@@ -459,7 +459,7 @@ namespace LG9600Connector
                 // Zero temperature is treated as no reading and not plotted. x is run time in
                 // minutes, so 90 s plots at 1.5.
                 if (PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RealTemp != 0f)
-                    this._tempTime.AppendAsync(this.Content.Dispatcher, new Point(PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RunSeconds / 60d, PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RealTemp));
+                    this._tempTime.AppendAsync(this.RunWindow.Dispatcher, new Point(PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RunSeconds / 60d, PcrInstrument.Current.RunContext.Experiment.RuntimeInfo.RealTemp));
 
             }
             catch
@@ -479,7 +479,7 @@ namespace LG9600Connector
         }
 
         private int _runCycle = 0;
-        private void OnTimer(object obj)
+        private void OnTimer(object state)
         {
             // On the last stage the cycle counter starts over. When it reads 1, _runCycle is reset
             // so that the comparison below fires again for each cycle of that stage.
@@ -501,8 +501,8 @@ namespace LG9600Connector
                     Logger.Log(" Saved experiment file to " + _resultPath + ".");
                     _runCycle = _controller.RunExperimentContext.Experiment.RuntimeInfo.RunCycle;
                     Logger.Log(" Drawing graphs: runcycle=" + _runCycle + ", controller cycle=" + _controller.RunExperimentContext.Experiment.RuntimeInfo.RunCycle + ", total samples count=" + _samples.Count + ".");
-                    if (this.Content != null)
-                        this.Content.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => { lock (this) { UpdateSamples(); Content.UpdateSampleGraphs(); } }));
+                    if (this.RunWindow != null)
+                        this.RunWindow.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => { lock (this) { UpdateSamples(); RunWindow.UpdateSampleGraphs(); } }));
 
                 }
                 catch (Exception e)
@@ -562,7 +562,7 @@ namespace LG9600Connector
             }
             return pos - 1;
         }
-        public viewRunWindow Content;
+        public viewRunWindow RunWindow;
         public event PropertyChangedEventHandler PropertyChanged;
         protected virtual void OnPropertyChanged(string propertyName = null)
         {
