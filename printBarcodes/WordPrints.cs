@@ -59,21 +59,21 @@ namespace printBarcodes
                 foreach (var headerElement in serieHeaders)
                 {
                     documentRange.InsertAfter(headerElement.Key);
-                    var keyLength = currentPos + headerElement.Key.Length;
-                    documentRange.SetRange(currentPos, keyLength);
+                    var keyEnd = currentPos + headerElement.Key.Length;
+                    documentRange.SetRange(currentPos, keyEnd);
                     documentRange.Font.Size = 14;
                     documentRange.Font.Bold = 1;
 
-                    currentPos = keyLength;
+                    currentPos = keyEnd;
 
                     documentRange.InsertAfter(headerElement.Value);
-                    var valueLength = currentPos + headerElement.Value.Length;
-                    documentRange.SetRange(currentPos, valueLength);
+                    var valueEnd = currentPos + headerElement.Value.Length;
+                    documentRange.SetRange(currentPos, valueEnd);
                     documentRange.Font.Name = "Arial";
                     documentRange.Font.Size = 12;
                     documentRange.Font.Bold = 0;
 
-                    currentPos = valueLength;
+                    currentPos = valueEnd;
 
                     documentRange.InsertParagraphAfter();
                     ++currentPos;
