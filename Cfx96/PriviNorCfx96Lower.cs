@@ -129,11 +129,11 @@ namespace Cfx96
 
 		#region Public functions
 
-		public override Dictionary<long, RunInfo> GetProcessedRunResults(string pathToTaskFile, IEnumerable<MethodicProcessingSettings> methodicsSettings, bool isNeedToUpdateNormalisationSettings, RunInfo asrcRunInfo)
+		public override Dictionary<long, RunInfo> GetProcessedRunResults(string pathToTaskFile, IEnumerable<MethodicProcessingSettings> methodicsSettings, bool isNeedToUpdateNormalisationSettings, RunInfo runInfo)
 		{
 			var result = new Dictionary<long, RunInfo>();
 			// Throws InvalidCastException for any run info that is not a PlateRunInfo.
-			PlateRunInfo srcRunInfo = (PlateRunInfo)asrcRunInfo;
+			PlateRunInfo srcRunInfo = (PlateRunInfo)runInfo;
 
 			foreach (MethodicProcessingSettings methodicSetting in methodicsSettings)
 			{
@@ -147,7 +147,7 @@ namespace Cfx96
 					if (!File.Exists(filepath)) File.Copy(pathToTaskFile, filepath, true);
 
 					// Each methodic gets its own run info holding only its own positions.
-					PlateRunInfo rri = new PlateRunInfo { RunId = srcRunInfo.RunId, ColumnCount = srcRunInfo.ColumnCount, RowCount = srcRunInfo.RowCount };
+					PlateRunInfo methodicRunInfo = new PlateRunInfo { RunId = srcRunInfo.RunId, ColumnCount = srcRunInfo.ColumnCount, RowCount = srcRunInfo.RowCount };
 					foreach (PointInfo srcPointInfo in srcRunInfo.Points)
 					{
 						if (methodicSetting.Positions.Contains(srcPointInfo.Position))
@@ -162,22 +162,22 @@ namespace Cfx96
 								}
 							}
 
-							rri.Points.Add(pointInfo);
+							methodicRunInfo.Points.Add(pointInfo);
 						}
 					}
 
 					PriviNorCfx96ExperimentData edata = Loader.ReadExperimentData(filepath);
 					// When none of the methodic's positions matched, points are built from the
 					// wells in the file itself, if the driver gave its data.
-					if (edata != null && rri.Points.Count == 0) GenerateDebuggerRunInfo(edata, rri);
+					if (edata != null && methodicRunInfo.Points.Count == 0) GenerateDebuggerRunInfo(edata, methodicRunInfo);
 					if (edata != null)
 					{
 						Dictionary<int, PointInfo> plateIndexToPointInfo = new Dictionary<int, PointInfo>();
 
-						rri.ColumnCount = edata.ColumnCount;
-						rri.RowCount = edata.RowCount;
+						methodicRunInfo.ColumnCount = edata.ColumnCount;
+						methodicRunInfo.RowCount = edata.RowCount;
 
-						rri.RunValues.Clear();
+						methodicRunInfo.RunValues.Clear();
 						Dictionary<string, double> thresholds = new Dictionary<string, double>();
 
 						foreach (MethodicChannelProcessingSettings channelSettings in methodicSetting.ChannelProcessingSettings)
@@ -200,7 +200,7 @@ namespace Cfx96
 								MRParameters = cfxCalcSettings.MRParameters
 							};
 
-							foreach (var point in rri.Points)
+							foreach (var point in methodicRunInfo.Points)
 							{
 								PriviNorCfx96SampleExperimentData sampleExperimentData = null;
 								var fluorsWithOurChannelName = edata.Fluors.FirstOrDefault(o => o.FluorName == channelSettings.ChannelName);
@@ -223,7 +223,7 @@ namespace Cfx96
 							}
 
 							if (cfxCalcSettings.IsCalculateThreasholdNtc)
-								DataProcessingHelper.NtcFilter(calculationCtAndFluorData, rri.Points, channelDesignation,
+								DataProcessingHelper.NtcFilter(calculationCtAndFluorData, methodicRunInfo.Points, channelDesignation,
 									new DataProcessingHelper.NtcDataParameters
 									{
 										ThreasholdNtc = cfxCalcSettings.ThreasholdNtc,
@@ -235,7 +235,7 @@ namespace Cfx96
 							try
 							{
 								double ctAddition = cfxCalcSettings.ProcessingParams.CtAddition;
-								DataProcessingHelper.AddCtValues(calculationCtAndFluorData, rri.Points, channelDesignation,
+								DataProcessingHelper.AddCtValues(calculationCtAndFluorData, methodicRunInfo.Points, channelDesignation,
 									new DataProcessingHelper.NtcDataParameters
 									{
 										ThreasholdNtc = cfxCalcSettings.ThreasholdNtc,
@@ -248,19 +248,19 @@ namespace Cfx96
 							}
 						}
 
-						rri.RunValues.Add(ResultNames.Threashold, thresholds);
+						methodicRunInfo.RunValues.Add(ResultNames.Threashold, thresholds);
 					}
 
 					// Добавляем результаты расчетов если они потерялись
-					foreach (PointInfo pointInfo in rri.Points)
+					foreach (PointInfo pointInfo in methodicRunInfo.Points)
 					{
 						if (pointInfo.PointResults == null)
 							pointInfo.PointResults = new PointContext();
 
-						foreach (ChannelContext pr in pointInfo.PointResults.Channels.Values)
+						foreach (ChannelContext channelResult in pointInfo.PointResults.Channels.Values)
 						{
-							if (!pr.Values.ContainsKey(ResultNames.Ct))
-								pr.Values.Add(ResultNames.Ct, double.NaN);
+							if (!channelResult.Values.ContainsKey(ResultNames.Ct))
+								channelResult.Values.Add(ResultNames.Ct, double.NaN);
 						}
 
 						// Gives a NaN-only context to each configured channel that a point still
@@ -270,15 +270,15 @@ namespace Cfx96
 							var channelDesignation = Channels.First(c => c.Name == channelName).Designation;
 							if (!pointInfo.PointResults.Channels.Any(o => o.Key == channelDesignation))
 							{
-								var pr = new ChannelContext();
-								pr.Values.Add(ResultNames.Ct, double.NaN);
-								pointInfo.PointResults.Channels.Add(channelDesignation, pr);
+								var channelResult = new ChannelContext();
+								channelResult.Values.Add(ResultNames.Ct, double.NaN);
+								pointInfo.PointResults.Channels.Add(channelDesignation, channelResult);
 							}
 						}
 					}
 
 					// Add throws on a duplicate methodic Id.
-					result.Add(methodicSetting.Id, rri);
+					result.Add(methodicSetting.Id, methodicRunInfo);
 				}
 			}
 
@@ -402,14 +402,14 @@ namespace Cfx96
 		}
 
 		/// <summary>
-		/// rotorIndex indexes Units, and only index 0 (WellPlate96) is filled.
+		/// unitIndex indexes Units, and only index 0 (WellPlate96) is filled.
 		/// </summary>
-		public override RunInfo CreateRunInfo(int rotorIndex)
+		public override RunInfo CreateRunInfo(int unitIndex)
 		{
 			var plateInfo = new PlateRunInfo
 			{
-				ColumnCount = Units[rotorIndex].ColumnCount,
-				RowCount = Units[rotorIndex].RowCount,
+				ColumnCount = Units[unitIndex].ColumnCount,
+				RowCount = Units[unitIndex].RowCount,
 			};
 
 			return plateInfo;
@@ -644,40 +644,40 @@ namespace Cfx96
 
 			#region Подготовка
 
-			string tempECSedit = null;
-			string tempTECEedit = null;
+			string tempProtocolPath = null;
+			string tempPlateSetupPath = null;
 			try
 			{
 				PlateRunInfo pInfo = info as PlateRunInfo;
 				if (pInfo == null)
 					return false;
 
-				tempECSedit = Path.GetTempFileName();
-				tempTECEedit = Path.GetTempFileName();
+				tempProtocolPath = Path.GetTempFileName();
+				tempPlateSetupPath = Path.GetTempFileName();
 				using (FileStream anaFileStream = File.Open(analisysTemplatePath, FileMode.Open, FileAccess.Read))
 				{
 					using (ZipInputStream zs = new ZipInputStream(anaFileStream))
 					{
 						byte[] buf = new byte[1024];
 						ZipEntry theEntry;
-						// The template is a zip archive. Its first entry goes to tempECSedit and
-						// its second to tempTECEedit, and any later entries are ignored. If there
-						// is only one entry, tempTECEedit stays as the empty temp file.
+						// The template is a zip archive. Its first entry goes to tempProtocolPath and
+						// its second to tempPlateSetupPath, and any later entries are ignored. If there
+						// is only one entry, tempPlateSetupPath stays as the empty temp file.
 						if ((theEntry = zs.GetNextEntry()) != null)
 						{
 							// GetTempFileName has already created an empty file. It is deleted and
 							// its name is reused with the zip entry's extension, and any file
 							// already at that new name is removed too.
-							if (File.Exists(tempECSedit))
+							if (File.Exists(tempProtocolPath))
 							{
-								File.Delete(tempECSedit);
-								tempECSedit = Path.Combine(Path.GetDirectoryName(tempECSedit),
-															Path.GetFileNameWithoutExtension(tempECSedit) + Path.GetExtension(theEntry.Name));
-								if (File.Exists(tempECSedit))
-									File.Delete(tempECSedit);
+								File.Delete(tempProtocolPath);
+								tempProtocolPath = Path.Combine(Path.GetDirectoryName(tempProtocolPath),
+															Path.GetFileNameWithoutExtension(tempProtocolPath) + Path.GetExtension(theEntry.Name));
+								if (File.Exists(tempProtocolPath))
+									File.Delete(tempProtocolPath);
 							}
 
-							using (FileStream outPut = File.Open(tempECSedit, FileMode.OpenOrCreate, FileAccess.Write))
+							using (FileStream outPut = File.Open(tempProtocolPath, FileMode.OpenOrCreate, FileAccess.Write))
 							{
 								int size;
 								while ((size = zs.Read(buf, 0, buf.Length)) > 0)
@@ -689,16 +689,16 @@ namespace Cfx96
 
 						if ((theEntry = zs.GetNextEntry()) != null)
 						{
-							if (File.Exists(tempTECEedit))
+							if (File.Exists(tempPlateSetupPath))
 							{
-								File.Delete(tempTECEedit);
-								tempTECEedit = Path.Combine(Path.GetDirectoryName(tempTECEedit),
-															Path.GetFileNameWithoutExtension(tempTECEedit) + Path.GetExtension(theEntry.Name));
-								if (File.Exists(tempTECEedit))
-									File.Delete(tempTECEedit);
+								File.Delete(tempPlateSetupPath);
+								tempPlateSetupPath = Path.Combine(Path.GetDirectoryName(tempPlateSetupPath),
+															Path.GetFileNameWithoutExtension(tempPlateSetupPath) + Path.GetExtension(theEntry.Name));
+								if (File.Exists(tempPlateSetupPath))
+									File.Delete(tempPlateSetupPath);
 							}
 
-							using (FileStream outPut = File.Open(tempTECEedit, FileMode.OpenOrCreate, FileAccess.Write))
+							using (FileStream outPut = File.Open(tempPlateSetupPath, FileMode.OpenOrCreate, FileAccess.Write))
 							{
 								int size;
 								while ((size = zs.Read(buf, 0, buf.Length)) > 0)
@@ -714,7 +714,7 @@ namespace Cfx96
 
 				try
 				{
-					String error = Loader.StartRun(pInfo, tempECSedit,tempTECEedit, pathToResults);
+					String error = Loader.StartRun(pInfo, tempProtocolPath,tempPlateSetupPath, pathToResults);
 					// A null error means the run started. An empty string means it was cancelled
 					// and is reported as TerminatedByUser. Any other text is shown to the user.
 					if (error == null)
@@ -750,10 +750,10 @@ namespace Cfx96
 			{
 				// Runs on every path, including the early returns, so the extracted temp files
 				// never outlive the call.
-				if (!string.IsNullOrEmpty(tempECSedit) && File.Exists(tempECSedit))
-					File.Delete(tempECSedit);
-				if (!string.IsNullOrEmpty(tempTECEedit) && File.Exists(tempTECEedit))
-					File.Delete(tempTECEedit);
+				if (!string.IsNullOrEmpty(tempProtocolPath) && File.Exists(tempProtocolPath))
+					File.Delete(tempProtocolPath);
+				if (!string.IsNullOrEmpty(tempPlateSetupPath) && File.Exists(tempPlateSetupPath))
+					File.Delete(tempPlateSetupPath);
 			}
 		}
 
@@ -829,27 +829,27 @@ namespace Cfx96
 								if (pointInfo.PointResults == null)
 									pointInfo.PointResults = new PointContext();
 
-								ChannelContext pr;
+								ChannelContext channelResult;
 								if (pointInfo.PointResults.Channels.ContainsKey(designation))
-									pr = pointInfo.PointResults.Channels[designation];
+									channelResult = pointInfo.PointResults.Channels[designation];
 								else
 								{
-									pr = new ChannelContext();
-									pointInfo.PointResults.Channels.Add(designation, pr);
+									channelResult = new ChannelContext();
+									pointInfo.PointResults.Channels.Add(designation, channelResult);
 								}
 
 								// Ct is rounded to two decimals, so 23.456 becomes 23.46. Existing
 								// values are replaced, so repeated fills overwrite earlier
 								// results.
-								if (pr.Values.ContainsKey(ResultNames.Ct))
-									pr.Values[ResultNames.Ct] = Math.Round(sample.Ct,2);
+								if (channelResult.Values.ContainsKey(ResultNames.Ct))
+									channelResult.Values[ResultNames.Ct] = Math.Round(sample.Ct,2);
 								else
-									pr.Values.Add(ResultNames.Ct, Math.Round(sample.Ct,2));
+									channelResult.Values.Add(ResultNames.Ct, Math.Round(sample.Ct,2));
 
-								if (pr.Values.ContainsKey(ResultNames.FluorescenceValues))
-									pr.Values[ResultNames.FluorescenceValues] = sample.FluorValues;
+								if (channelResult.Values.ContainsKey(ResultNames.FluorescenceValues))
+									channelResult.Values[ResultNames.FluorescenceValues] = sample.FluorValues;
 								else
-									pr.Values.Add(ResultNames.FluorescenceValues, sample.FluorValues);
+									channelResult.Values.Add(ResultNames.FluorescenceValues, sample.FluorValues);
 							}
 						}
 					}
