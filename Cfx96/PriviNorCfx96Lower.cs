@@ -172,8 +172,6 @@ namespace Cfx96
 					if (edata != null && methodicRunInfo.Points.Count == 0) GenerateDebuggerRunInfo(edata, methodicRunInfo);
 					if (edata != null)
 					{
-						Dictionary<int, PointInfo> plateIndexToPointInfo = new Dictionary<int, PointInfo>();
-
 						methodicRunInfo.ColumnCount = edata.ColumnCount;
 						methodicRunInfo.RowCount = edata.RowCount;
 
@@ -451,7 +449,7 @@ namespace Cfx96
 
 		public override RunInfo CreateDebuggerRunInfo()
 		{
-			return CreateRunInfo(0);
+			return CreateRunInfo((int)PriviNorCfx96Unit.WellPlate96);
 		}
 
 		public override void FillSrcRunResults(string srcDataFolderPath, RunInfo runInfo)
@@ -602,7 +600,7 @@ namespace Cfx96
 						// column 13%12+1 = 2, so the name is "B2". info.ColumnCount must be
 						// non-zero here. Both callers run this before they copy ColumnCount from
 						// the file, so the value comes from the incoming run info.
-						char rowName = (char)(sampleExperimentData.PlateIndex / info.ColumnCount + (int)'A');
+						char rowName = (char)(sampleExperimentData.PlateIndex / info.ColumnCount + 'A');
 						string colName = ((sampleExperimentData.PlateIndex % info.ColumnCount) + 1).ToString();
 						var pointInfo = new PointInfo
 						{
