@@ -251,9 +251,9 @@ namespace Cfx96.AnalisysTemplate
             {
                 var dialog = new OpenFileDialog();
                 dialog.Filter = "Файлы PriviNor Protocol|*.prcl";
-                var _res = dialog.ShowDialog();
+                var dialogResult = dialog.ShowDialog();
                 // ShowDialog returns null or false when no file was chosen.
-                if (_res.HasValue && _res.Value)
+                if (dialogResult.HasValue && dialogResult.Value)
                 {
                     // The flag is set before the path so the ProtocolFileName change notice raised
                     // in the setter already reports the full path.
@@ -276,8 +276,8 @@ namespace Cfx96.AnalisysTemplate
             {
 				var dialog = new OpenFileDialog();
                 dialog.Filter = "Файлы PriviNor Plate Setup|*.pltd";
-				var _res = dialog.ShowDialog();
-				if (_res.HasValue && _res.Value)
+				var dialogResult = dialog.ShowDialog();
+				if (dialogResult.HasValue && dialogResult.Value)
 				{
 					// The flag is set first for the same reason as in OnSelectProtocolFileExecute.
 					_needSaveFile = true;
