@@ -108,22 +108,22 @@ namespace RotorGeneBase
 		/// Reorders the colour into blue-green-red hex digits, dropping leading zero bytes, e.g.
 		/// "#FF102030" gives "302010", which is 0x302010.
 		/// </summary>
-		public static int ConvertHexColorToRotorGeneColor( string c )
+		public static int ConvertHexColorToRotorGeneColor( string hexColor )
 		{
 			ColorConverter converter = new ColorConverter();
-			Color color = ( Color ) converter.ConvertFrom( c );
+			Color color = ( Color ) converter.ConvertFrom( hexColor );
 
-			var RGB = color.ToString();
-			string color2 = string.Empty;
-			if ( color.B != 0 ) color2 += RGB.Substring( 7, 2 );
-			if ( color.G != 0 ) color2 += RGB.Substring( 5, 2 );
-			else if ( color.B != 0 ) color2 += "00";
-			if ( color.R != 0 ) color2 += RGB.Substring( 3, 2 );
-			else if ( color.B != 0 || color.G != 0 ) color2 += "00";
+			var argb = color.ToString();
+			string rotorGeneHex = string.Empty;
+			if ( color.B != 0 ) rotorGeneHex += argb.Substring( 7, 2 );
+			if ( color.G != 0 ) rotorGeneHex += argb.Substring( 5, 2 );
+			else if ( color.B != 0 ) rotorGeneHex += "00";
+			if ( color.R != 0 ) rotorGeneHex += argb.Substring( 3, 2 );
+			else if ( color.B != 0 || color.G != 0 ) rotorGeneHex += "00";
 			// Black yields no digits at all, and "0" keeps int.Parse from failing.
-			if ( string.IsNullOrEmpty( color2 ) ) color2 = "0";
+			if ( string.IsNullOrEmpty( rotorGeneHex ) ) rotorGeneHex = "0";
 
-			return int.Parse( color2, System.Globalization.NumberStyles.HexNumber );
+			return int.Parse( rotorGeneHex, System.Globalization.NumberStyles.HexNumber );
 		}
 
 		/// <summary>
