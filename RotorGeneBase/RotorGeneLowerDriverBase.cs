@@ -117,12 +117,12 @@ namespace RotorGeneBase
 			if ( key == null ) key = Registry.LocalMachine.OpenSubKey( @"SOFTWARE\Wow6432Node\Rotor-Gene\Settings" );
 			if ( key != null )
 			{
-				var isVirtaulMachine = key.GetValue( "Virtual Machine" );
-				if ( isVirtaulMachine != null )
+				var isVirtualMachine = key.GetValue( "Virtual Machine" );
+				if ( isVirtualMachine != null )
 				{
 					// Only the exact value "Yes" turns virtual mode on; a missing value leaves the
 					// current setting as it was.
-					IsVirtualMode = ( isVirtaulMachine.Equals( "Yes" ) );
+					IsVirtualMode = ( isVirtualMachine.Equals( "Yes" ) );
 				}
 			}
 
@@ -139,7 +139,7 @@ namespace RotorGeneBase
 		/// else killing EXCEL processes whose parent is a Rotor-Gene process. With timeOut 0 the
 		/// loop still runs once.
 		/// </summary>
-		static protected void KillExcel( uint timeOut, IntPtr wnd2 )
+		static protected void KillExcel( uint timeOut, IntPtr ownerWindow )
 		{
 			try
 			{
@@ -151,15 +151,15 @@ namespace RotorGeneBase
 				
 				
 				DateTime dt = DateTime.Now;
-				IntPtr videoTestWindow;
+				IntPtr errorDialog;
 				do
 				{
 					Thread.Sleep( 300 );
-					videoTestWindow = Winapi32Utils.User32Utils.GetDialogHandle( wnd2 );
-					if ( !IntPtr.Zero.Equals( videoTestWindow ) )
+					errorDialog = Winapi32Utils.User32Utils.GetDialogHandle( ownerWindow );
+					if ( !IntPtr.Zero.Equals( errorDialog ) )
 					{
-						User32.SendMessage( videoTestWindow, User32.WM_CLOSE, 0, 0 );
-						ApplicationLogger.Debug( string.Format("Если Excel не установлен, убиваем диалог с ошибкой открытия") );
+						User32.SendMessage( errorDialog, User32.WM_CLOSE, 0, 0 );
+						ApplicationLogger.Debug( "Если Excel не установлен, убиваем диалог с ошибкой открытия" );
 						// Once the dialog is closed no Excel process is killed in this pass.
 						break;
 					}
@@ -223,11 +223,11 @@ namespace RotorGeneBase
 		/// and write up to trycount + 1 times, killing again with one pass between attempts. A
 		/// missing file skips the retries.
 		/// </summary>
-		static protected void KillExcel( uint timeOut, IntPtr wnd2, string path, int trycount )
+		static protected void KillExcel( uint timeOut, IntPtr ownerWindow, string path, int trycount )
 		{
 			int i = 0;
 			ApplicationLogger.Debug( "start KillExcel" );
-			KillExcel( 15, wnd2 );
+			KillExcel( 15, ownerWindow );
 			ApplicationLogger.Debug( "Excel is Killed" );
 			if ( File.Exists( path ) )
 			{
@@ -243,7 +243,7 @@ namespace RotorGeneBase
 					}
 					catch ( IOException )
 					{
-						KillExcel( 0, wnd2 );
+						KillExcel( 0, ownerWindow );
 						isAccessible = false;
 					}
 
@@ -471,10 +471,10 @@ namespace RotorGeneBase
 		{
 			// Waits up to 10 s for the dialog with this title owned by the given thread or
 			// process, then posts WM_CLOSE without waiting for it.
-			IntPtr wnd2 = User32Utils.WaitForWindowHandleByCaption( "ThunderRT6FormDC", dialogTitle, threadProcessId, 10u );  //bypass bug in dll For unknown reason Shutdown() doesn't close Test Serial dialog
-			if ( !IntPtr.Zero.Equals( wnd2 ) )
+			IntPtr dialog = User32Utils.WaitForWindowHandleByCaption( "ThunderRT6FormDC", dialogTitle, threadProcessId, 10u );  //bypass bug in dll For unknown reason Shutdown() doesn't close Test Serial dialog
+			if ( !IntPtr.Zero.Equals( dialog ) )
 			{
-				User32.PostMessage( wnd2, User32.WM_CLOSE, 0, 0 );
+				User32.PostMessage( dialog, User32.WM_CLOSE, 0, 0 );
 			}
 		}
 
