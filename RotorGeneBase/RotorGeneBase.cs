@@ -80,7 +80,7 @@ namespace RotorGeneBase
             if (MainInstance.Process == null || MainInstance.Process.HasExited)
             {
                 RestartMainInstance(string.Format(Resources.MainInstanceExitedErrorMessage, RotorGeneModel),
-                    Resources.String1MainInstanceExitedErrorCaption);
+                    Resources.MainInstanceExitedErrorCaption);
             }
         }
 
@@ -317,10 +317,10 @@ namespace RotorGeneBase
         }
 
         public Dictionary<long, RunInfo> GetProcessedRunResultsNew(string taskResultsFilePath, IEnumerable<MethodicProcessingSettings> methodicsProcessingSettings,
-            bool isNeedToUpdateNormalisationSettings, RunInfo asrcRunResults)
+            bool isNeedToUpdateNormalisationSettings, RunInfo srcRunResults)
         {
             CommonLib.ApplicationLogger.Log(string.Format("RotorGene driver: GetProcessedRunResults() started [taskResultsFilePath = \"{0}\"; updateSettings = \"{1}\"]", taskResultsFilePath, isNeedToUpdateNormalisationSettings));
-            RunTaskInfo runTaskInfo = (RunTaskInfo)asrcRunResults;
+            RunTaskInfo runTaskInfo = (RunTaskInfo)srcRunResults;
 
             Dictionary<long, RunInfo> runInfos = new Dictionary<long, RunInfo>();
 

@@ -55,9 +55,9 @@ namespace RotorGeneBase.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Программа Rotor-Gene завершила работу.
         /// </summary>
-        internal static string String1MainInstanceExitedErrorCaption {
+        internal static string MainInstanceExitedErrorCaption {
             get {
-                return ResourceManager.GetString("String1MainInstanceExitedErrorCaption", resourceCulture);
+                return ResourceManager.GetString("MainInstanceExitedErrorCaption", resourceCulture);
             }
         }
         
