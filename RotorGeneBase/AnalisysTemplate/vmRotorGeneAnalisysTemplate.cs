@@ -59,14 +59,14 @@ namespace RotorGeneBase.AnalisysTemplate
         /// The picked template is copied over the template file, or into a new temp file when
         /// there is none yet.
         /// </summary>
-        protected void OnSelectTemplateFileExecute(object obj)
+        protected void OnSelectTemplateFileExecute(object parameter)
         {
             try
             {
                 var dialog = new OpenFileDialog();
                 dialog.Filter = "Файлы шаблонов Rotor-Gene|*.ret";
-                var _res = dialog.ShowDialog();
-                if (_res.HasValue && _res.Value)
+                var dialogResult = dialog.ShowDialog();
+                if (dialogResult.HasValue && dialogResult.Value)
                 {
                     if (string.IsNullOrEmpty(_filePath))
                     {
