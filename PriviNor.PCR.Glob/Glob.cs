@@ -172,8 +172,7 @@ namespace PriviNor.PCR.Glob
                                                                   ref ExperimentalData2 edo2)
         {
             List<PartialGlobUpdatableItems> partialGlobUpdatedItems;
-            Results results = GlobRIPFolder(pathToRIP, GlobType.Full, instrumentType, ref edo2, out partialGlobUpdatedItems);
-            return results;
+            return GlobRIPFolder(pathToRIP, GlobType.Full, instrumentType, ref edo2, out partialGlobUpdatedItems);
         }
 
         /// <summary>
@@ -879,13 +878,11 @@ namespace PriviNor.PCR.Glob
         /// </summary>
         private static  PriviNor.Common.Results AddMiniOpticonLogsToFilesInRIP(string pathToRIP, ref FileInfo []filesInRIP)
         {
-            PriviNor.Common.Results results;
             string mjrLogPath = System.IO.Path.Combine(pathToRIP, c_MiniOpticonLogsFolderName);
 
             if (!System.IO.Directory.Exists(mjrLogPath))
             {
-                results = new PriviNor.Common.Results(true);
-                return results;
+                return new PriviNor.Common.Results(true);
             }
 
             DirectoryInfo  mjrDirInfo = new DirectoryInfo(mjrLogPath);
@@ -901,8 +898,7 @@ namespace PriviNor.PCR.Glob
             filesInRIP = extendedFilesInRip.ToArray();
 
 
-            results = new PriviNor.Common.Results(true);
-            return results;
+            return new PriviNor.Common.Results(true);
         }
 
         static Results LoadProtocolFileFromRIP(FileInfo[] filesInRIP, GlobParameters globParameters, out Protocol2 protocol)
@@ -1143,8 +1139,7 @@ namespace PriviNor.PCR.Glob
 
         private static Results LoadC1000CalibrationFile(FileInfo calibrationFile, out CalibrationData calibrationData)
         {
-            Results results = CalibrationData.LoadC1000IcfCalibrationFile(calibrationFile.FullName, out calibrationData);
-            return results;
+            return CalibrationData.LoadC1000IcfCalibrationFile(calibrationFile.FullName, out calibrationData);
         }
 
         public static Results LoadPlateReadFilesFromRIP(FileInfo[] filesInRIP, RIPFolderInstrumentType instrumentType, out List<PlateRead> plateReads)
@@ -1289,7 +1284,7 @@ namespace PriviNor.PCR.Glob
             plateRead = null;
             MJPlateReadOMFileSystemV31 omReader = new MJPlateReadOMFileSystemV31();
             Results result = new Results();
-            string errorMsg = string.Empty; ;
+            string errorMsg = string.Empty;
             if (!omReader.ReadFile(prInfo.FullName, prInfo.Name, ref plateRead, ref errorMsg))
             {
                 plateRead = null;
@@ -1712,9 +1707,7 @@ namespace PriviNor.PCR.Glob
                 ServiceProvider serviceProvider = ServiceProvider.GetInstance();
                 ReferenceDataService referenceDataService = (ReferenceDataService)serviceProvider.GetService(typeof(ReferenceDataService));
 
-                Fluorophor[] masterFluors = referenceDataService.GetMasterFluors();
-                
-            return masterFluors;
+                return referenceDataService.GetMasterFluors();
         }
 
         /// <summary>
@@ -1816,7 +1809,7 @@ namespace PriviNor.PCR.Glob
                 outputMatrix = new string[1, 1];
                 outputMatrix[0, 0] = Resources.NoRawPlatereadData;
                 return new Results(true);
-            };
+            }
 
             int maxCycle = 0;
 

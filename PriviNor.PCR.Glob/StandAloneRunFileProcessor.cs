@@ -69,8 +69,7 @@ namespace PriviNor.PCR.Glob
                 return null;
             }
 
-            Protocol2 protocol = (Protocol2)PersistenceUtility.PersistableDataStoreRead(protocolFile.FullName, typeof(Protocol2));
-            return protocol;
+            return (Protocol2)PersistenceUtility.PersistableDataStoreRead(protocolFile.FullName, typeof(Protocol2));
         }
 
         public bool ContainsPlateSetup()
@@ -87,8 +86,7 @@ namespace PriviNor.PCR.Glob
                 return null;
             }
 
-            PlateSetup2 plate = (PlateSetup2)PersistenceUtility.PersistableDataStoreRead(plateSetupFile.FullName, typeof(PlateSetup2));
-            return plate;
+            return (PlateSetup2)PersistenceUtility.PersistableDataStoreRead(plateSetupFile.FullName, typeof(PlateSetup2));
         }
 
         public ValidatePlateResult AddPlateSetup(string plateSetupPath)
@@ -117,8 +115,7 @@ namespace PriviNor.PCR.Glob
         {
             // Builds the data file from the temporary folder as it stands now, including any plate
             // added through this instance.
-            var result = Glob.CreateDatafileFromRIPFolder(m_TemporaryRipPath, datafilePath, Glob.RIPFolderInstrumentType.C1000);
-            return result;
+            return Glob.CreateDatafileFromRIPFolder(m_TemporaryRipPath, datafilePath, Glob.RIPFolderInstrumentType.C1000);
         }
 
         #endregion // Public members
@@ -143,13 +140,12 @@ namespace PriviNor.PCR.Glob
                 // Load the calibration files
                 List<CalibrationData> calibrations;
                 Glob.LoadCalibrationFilesFromRIP(GetTemporaryRipContents(), new Glob.GlobParameters(Glob.RIPFolderInstrumentType.C1000, Glob.GlobType.Full), out calibrations);
-                m_CalibrationCollectionCache = new CalibrationCollection((List<CalibrationData>)calibrations, (Fluorophor[])null);
+                m_CalibrationCollectionCache = new CalibrationCollection(calibrations, (Fluorophor[])null);
             }
 
             // Get the run info
             RunInfo runInfo = this.GetRunInfo();
-            PlateSetup2 defaultPlate = PlateSetupUtility.GetDefaultPlate(runInfo, m_CalibrationCollectionCache);
-            return defaultPlate;
+            return PlateSetupUtility.GetDefaultPlate(runInfo, m_CalibrationCollectionCache);
         }
 
         private void AddPlateToRIP(PlateSetup2 plate)
@@ -181,9 +177,7 @@ namespace PriviNor.PCR.Glob
             string newtempdir = System.Guid.NewGuid().ToString();
             string path = Path.Combine(ApplicationPath.TempDirectory, (appname + "." + newtempdir));
 
-            IZipEngine zipEngine = null;
-
-            zipEngine = new XceedZip();
+            IZipEngine zipEngine = new XceedZip();
             
             bool unzipSuccessful = zipEngine.ExtractAllFromZipFile(zippedRipPath, path);
             if (!unzipSuccessful)
@@ -295,14 +289,12 @@ namespace PriviNor.PCR.Glob
                 // Load the calibration files
                 List<CalibrationData> calibrations;
                 Glob.LoadCalibrationFilesFromRIP(GetTemporaryRipContents(), new Glob.GlobParameters(Glob.RIPFolderInstrumentType.C1000, Glob.GlobType.Full), out calibrations);
-                m_CalibrationCollectionCache = new CalibrationCollection((List<CalibrationData>)calibrations, (Fluorophor[])null);
+                m_CalibrationCollectionCache = new CalibrationCollection(calibrations, (Fluorophor[])null);
             }
 
             RunInfo runInfo = this.GetRunInfo();
 
-            ValidatePlateResult result = PlateSetupUtility.ValidatePlate(plateSetup, m_CalibrationCollectionCache, runInfo);
-
-            return result;
+            return PlateSetupUtility.ValidatePlate(plateSetup, m_CalibrationCollectionCache, runInfo);
         }
 
         private void RemoveCurrentPlateSetupFromTempRip()
