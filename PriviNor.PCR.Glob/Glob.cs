@@ -1188,7 +1188,7 @@ namespace PriviNor.PCR.Glob
         /// </summary>
         public static List<FileInfo> GetOrderedPlateReadFiles(FileInfo[] fileInfos, RIPFolderInstrumentType instrumentType)
         {
-            System.Collections.Generic.Dictionary<int, FileInfo> tempDictionary = new Dictionary<int, FileInfo>();
+            System.Collections.Generic.Dictionary<int, FileInfo> plateReadFilesByNumber = new Dictionary<int, FileInfo>();
             int maxStep = -1;
 
             if (instrumentType == RIPFolderInstrumentType.MiniOpticon)
@@ -1209,7 +1209,7 @@ namespace PriviNor.PCR.Glob
                             if (sNumber.Length > 0 && Int32.TryParse(sNumber, out number))
                             {
                                 maxStep = Math.Max(number, maxStep);
-                                tempDictionary[number] = fi;
+                                plateReadFilesByNumber[number] = fi;
                             }
                         }
                     }
@@ -1240,7 +1240,7 @@ namespace PriviNor.PCR.Glob
                                     if (Int32.TryParse(sNumber, out number))
                                     {
                                         maxStep = Math.Max(number, maxStep);
-                                        tempDictionary[number] = fi; 
+                                        plateReadFilesByNumber[number] = fi; 
                                     }
                                 }
                             }
@@ -1270,7 +1270,7 @@ namespace PriviNor.PCR.Glob
             for (int i = rangeStart; i <= maxStep; i++)
             {
                 FileInfo fi;
-                if (tempDictionary.TryGetValue(i, out fi))
+                if (plateReadFilesByNumber.TryGetValue(i, out fi))
                 {
                     fileInfoList.Add(fi);
                 }
@@ -1391,9 +1391,9 @@ namespace PriviNor.PCR.Glob
 
             bool HasInterpolatedPlateReadsAdded = false;
 
-            foreach (int keyInInteger in stepArrayDictionary.Keys)
+            foreach (int stepNumber in stepArrayDictionary.Keys)
             {
-                PlateRead[] plateReadArray = stepArrayDictionary[keyInInteger];
+                PlateRead[] plateReadArray = stepArrayDictionary[stepNumber];
                 cycleIndexString.Length = 0;
                 for (int i = 0; i < plateReadArray.Length; i++)
                 {
@@ -1402,7 +1402,7 @@ namespace PriviNor.PCR.Glob
                         // The interpolated read is given the one-based cycle number of its slot
                         // and is built only from the real reads of the same step, never from reads
                         // that were interpolated earlier.
-                        PlateRead pr = PlateRead.CreateInterpolatedPlateRead(i+1, stepDictionary[keyInInteger]);
+                        PlateRead pr = PlateRead.CreateInterpolatedPlateRead(i+1, stepDictionary[stepNumber]);
                         plateReadArray[i] = pr;
 
                         HasInterpolatedPlateReadsAdded = true;
@@ -1421,7 +1421,7 @@ namespace PriviNor.PCR.Glob
                     }
                     // The step is shown one-based in the audit text; for example, step key 0 with
                     // gaps at cycles 3 and 4 reads "Step - 1 : Cycles - 3, 4".
-                    stepString.AppendFormat("Step - {0} : Cycles - {1}", keyInInteger + 1, cycleIndexString.ToString());
+                    stepString.AppendFormat("Step - {0} : Cycles - {1}", stepNumber + 1, cycleIndexString.ToString());
                 }
             }
             if (!HasInterpolatedPlateReadsAdded && !HasPlateReadsReplaced)
@@ -1875,7 +1875,7 @@ namespace PriviNor.PCR.Glob
             {
                 int stepStart = stepStartColumn + stepIndex * nEntriesPerStep;
                 outputMatrix[0, stepStart] = Resources.RawPlatereadDataStepHeader + " " + key.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                List<PlateRead>PerStep = stepDictionary[key];
+                List<PlateRead> stepPlateReads = stepDictionary[key];
 
                 for (int iWell = 0; iWell < nWells; iWell++)
                 {
@@ -1886,7 +1886,7 @@ namespace PriviNor.PCR.Glob
                     {
                         int channelCol = wellStart + iChannel;
                         outputMatrix[2, channelCol] = Resources.RawPlatereadDataChannelHeader + " " + (iChannel + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        foreach (PlateRead plateRead in PerStep)
+                        foreach (PlateRead plateRead in stepPlateReads)
                         {
                             int row = plateRead.CycleNumber - 1 + extraRows;
                             outputMatrix[row, channelCol] = plateRead.GetWellAvg(iChannel, iWell).ToString(System.Globalization.CultureInfo.InvariantCulture);

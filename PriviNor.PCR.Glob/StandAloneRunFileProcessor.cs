@@ -219,11 +219,11 @@ namespace PriviNor.PCR.Glob
                 return;
             }
             // The ZPCR has no protocol, so we need to create one.
-            const string unserializeEfaultDataChecksum = "";
+            const string unserializeDefaultDataChecksum = "";
             const string protocolChecksum = "";
             PriviNor.WinCE.PCR.RemoteCommands.RunInfo runInfo = this.GetRunInfo();
             PriviNor.WinCE.PCR.InstrumentData.Protocol2 protocol = PriviNor.WinCE.PCR.InstrumentData.Protocol2.UnserilizeRunDefinition(runInfo.RunDefinition);
-            IPersistableHeader header = PersistenceUtility.CreateStaticPersistableHeader(unserializeEfaultDataChecksum, protocolChecksum, PersistenceUtility.GetEDOVersion(PersistenceUtility.PersistenceVersion.Unknown), PersistenceUtility.GetProtocolTag());
+            IPersistableHeader header = PersistenceUtility.CreateStaticPersistableHeader(unserializeDefaultDataChecksum, protocolChecksum, PersistenceUtility.GetEDOVersion(PersistenceUtility.PersistenceVersion.Unknown), PersistenceUtility.GetProtocolTag());
             PersistableIdentifier identifier = new PersistableIdentifier();
             protocol.Header = header;
             protocol.Identifier = identifier;
