@@ -172,8 +172,7 @@ namespace PriviNor.PCR.Glob
                                                                   ref ExperimentalData2 edo2)
         {
             List<PartialGlobUpdatableItems> partialGlobUpdatedItems;
-            Results results = GlobRIPFolder(pathToRIP, GlobType.Full, instrumentType, ref edo2, out partialGlobUpdatedItems);
-            return results;
+            return GlobRIPFolder(pathToRIP, GlobType.Full, instrumentType, ref edo2, out partialGlobUpdatedItems);
         }
 
         /// <summary>
@@ -879,13 +878,11 @@ namespace PriviNor.PCR.Glob
         /// </summary>
         private static  PriviNor.Common.Results AddMiniOpticonLogsToFilesInRIP(string pathToRIP, ref FileInfo []filesInRIP)
         {
-            PriviNor.Common.Results results;
             string mjrLogPath = System.IO.Path.Combine(pathToRIP, c_MiniOpticonLogsFolderName);
 
             if (!System.IO.Directory.Exists(mjrLogPath))
             {
-                results = new PriviNor.Common.Results(true);
-                return results;
+                return new PriviNor.Common.Results(true);
             }
 
             DirectoryInfo  mjrDirInfo = new DirectoryInfo(mjrLogPath);
@@ -901,8 +898,7 @@ namespace PriviNor.PCR.Glob
             filesInRIP = extendedFilesInRip.ToArray();
 
 
-            results = new PriviNor.Common.Results(true);
-            return results;
+            return new PriviNor.Common.Results(true);
         }
 
         static Results LoadProtocolFileFromRIP(FileInfo[] filesInRIP, GlobParameters globParameters, out Protocol2 protocol)
@@ -1143,8 +1139,7 @@ namespace PriviNor.PCR.Glob
 
         private static Results LoadC1000CalibrationFile(FileInfo calibrationFile, out CalibrationData calibrationData)
         {
-            Results results = CalibrationData.LoadC1000IcfCalibrationFile(calibrationFile.FullName, out calibrationData);
-            return results;
+            return CalibrationData.LoadC1000IcfCalibrationFile(calibrationFile.FullName, out calibrationData);
         }
 
         public static Results LoadPlateReadFilesFromRIP(FileInfo[] filesInRIP, RIPFolderInstrumentType instrumentType, out List<PlateRead> plateReads)
@@ -1193,7 +1188,7 @@ namespace PriviNor.PCR.Glob
         /// </summary>
         public static List<FileInfo> GetOrderedPlateReadFiles(FileInfo[] fileInfos, RIPFolderInstrumentType instrumentType)
         {
-            System.Collections.Generic.Dictionary<int, FileInfo> tempDictionary = new Dictionary<int, FileInfo>();
+            System.Collections.Generic.Dictionary<int, FileInfo> plateReadFilesByNumber = new Dictionary<int, FileInfo>();
             int maxStep = -1;
 
             if (instrumentType == RIPFolderInstrumentType.MiniOpticon)
@@ -1214,7 +1209,7 @@ namespace PriviNor.PCR.Glob
                             if (sNumber.Length > 0 && Int32.TryParse(sNumber, out number))
                             {
                                 maxStep = Math.Max(number, maxStep);
-                                tempDictionary[number] = fi;
+                                plateReadFilesByNumber[number] = fi;
                             }
                         }
                     }
@@ -1245,7 +1240,7 @@ namespace PriviNor.PCR.Glob
                                     if (Int32.TryParse(sNumber, out number))
                                     {
                                         maxStep = Math.Max(number, maxStep);
-                                        tempDictionary[number] = fi; 
+                                        plateReadFilesByNumber[number] = fi; 
                                     }
                                 }
                             }
@@ -1275,7 +1270,7 @@ namespace PriviNor.PCR.Glob
             for (int i = rangeStart; i <= maxStep; i++)
             {
                 FileInfo fi;
-                if (tempDictionary.TryGetValue(i, out fi))
+                if (plateReadFilesByNumber.TryGetValue(i, out fi))
                 {
                     fileInfoList.Add(fi);
                 }
@@ -1289,7 +1284,7 @@ namespace PriviNor.PCR.Glob
             plateRead = null;
             MJPlateReadOMFileSystemV31 omReader = new MJPlateReadOMFileSystemV31();
             Results result = new Results();
-            string errorMsg = string.Empty; ;
+            string errorMsg = string.Empty;
             if (!omReader.ReadFile(prInfo.FullName, prInfo.Name, ref plateRead, ref errorMsg))
             {
                 plateRead = null;
@@ -1396,9 +1391,9 @@ namespace PriviNor.PCR.Glob
 
             bool HasInterpolatedPlateReadsAdded = false;
 
-            foreach (int keyInInteger in stepArrayDictionary.Keys)
+            foreach (int stepNumber in stepArrayDictionary.Keys)
             {
-                PlateRead[] plateReadArray = stepArrayDictionary[keyInInteger];
+                PlateRead[] plateReadArray = stepArrayDictionary[stepNumber];
                 cycleIndexString.Length = 0;
                 for (int i = 0; i < plateReadArray.Length; i++)
                 {
@@ -1407,7 +1402,7 @@ namespace PriviNor.PCR.Glob
                         // The interpolated read is given the one-based cycle number of its slot
                         // and is built only from the real reads of the same step, never from reads
                         // that were interpolated earlier.
-                        PlateRead pr = PlateRead.CreateInterpolatedPlateRead(i+1, stepDictionary[keyInInteger]);
+                        PlateRead pr = PlateRead.CreateInterpolatedPlateRead(i+1, stepDictionary[stepNumber]);
                         plateReadArray[i] = pr;
 
                         HasInterpolatedPlateReadsAdded = true;
@@ -1426,7 +1421,7 @@ namespace PriviNor.PCR.Glob
                     }
                     // The step is shown one-based in the audit text; for example, step key 0 with
                     // gaps at cycles 3 and 4 reads "Step - 1 : Cycles - 3, 4".
-                    stepString.AppendFormat("Step - {0} : Cycles - {1}", keyInInteger + 1, cycleIndexString.ToString());
+                    stepString.AppendFormat("Step - {0} : Cycles - {1}", stepNumber + 1, cycleIndexString.ToString());
                 }
             }
             if (!HasInterpolatedPlateReadsAdded && !HasPlateReadsReplaced)
@@ -1712,9 +1707,7 @@ namespace PriviNor.PCR.Glob
                 ServiceProvider serviceProvider = ServiceProvider.GetInstance();
                 ReferenceDataService referenceDataService = (ReferenceDataService)serviceProvider.GetService(typeof(ReferenceDataService));
 
-                Fluorophor[] masterFluors = referenceDataService.GetMasterFluors();
-                
-            return masterFluors;
+                return referenceDataService.GetMasterFluors();
         }
 
         /// <summary>
@@ -1816,7 +1809,7 @@ namespace PriviNor.PCR.Glob
                 outputMatrix = new string[1, 1];
                 outputMatrix[0, 0] = Resources.NoRawPlatereadData;
                 return new Results(true);
-            };
+            }
 
             int maxCycle = 0;
 
@@ -1882,7 +1875,7 @@ namespace PriviNor.PCR.Glob
             {
                 int stepStart = stepStartColumn + stepIndex * nEntriesPerStep;
                 outputMatrix[0, stepStart] = Resources.RawPlatereadDataStepHeader + " " + key.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                List<PlateRead>PerStep = stepDictionary[key];
+                List<PlateRead> stepPlateReads = stepDictionary[key];
 
                 for (int iWell = 0; iWell < nWells; iWell++)
                 {
@@ -1893,7 +1886,7 @@ namespace PriviNor.PCR.Glob
                     {
                         int channelCol = wellStart + iChannel;
                         outputMatrix[2, channelCol] = Resources.RawPlatereadDataChannelHeader + " " + (iChannel + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                        foreach (PlateRead plateRead in PerStep)
+                        foreach (PlateRead plateRead in stepPlateReads)
                         {
                             int row = plateRead.CycleNumber - 1 + extraRows;
                             outputMatrix[row, channelCol] = plateRead.GetWellAvg(iChannel, iWell).ToString(System.Globalization.CultureInfo.InvariantCulture);
