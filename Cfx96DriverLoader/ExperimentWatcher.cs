@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -220,10 +219,10 @@ namespace Cfx96DriverLoader
         /// </summary>
         internal static string ConvertTohhmmss(float duration)
         {
-            long t = ((long)duration) / 3600;
-            long t2 = ((((long)duration) - t * 3600) / 60);
-            long t3 = ((long)duration) - t * 3600 - t2 * 60;
-            return string.Format("{0:d2}:{1:d2}:{2:d2}", (int)t, (int)t2, (int)t3);
+            long hours = ((long)duration) / 3600;
+            long minutes = ((((long)duration) - hours * 3600) / 60);
+            long seconds = ((long)duration) - hours * 3600 - minutes * 60;
+            return string.Format("{0:d2}:{1:d2}:{2:d2}", (int)hours, (int)minutes, (int)seconds);
         }
 
         DataAnalysisEngine _dataAnalysisEngine;
@@ -265,7 +264,7 @@ namespace Cfx96DriverLoader
                 {
                     return;
                 }
-                Glob.RIPFolderInstrumentType instrumentType = this.GetInstrumentType();
+                Glob.RIPFolderInstrumentType instrumentType = GetInstrumentType();
                 Glob.PartialGlobDifference partialGlobDifference = null;
                 result = Glob.GlobRIPFolderPartial(ripFolder, instrumentType, ref _realTimeEdo2, out partialGlobDifference);
                 partialGlobDifference = null;
@@ -295,7 +294,7 @@ namespace Cfx96DriverLoader
                     _globalData.Add("DataAnalysisEngine", _dataAnalysisEngine);
                     // The quantitation object is looked up by the name "MyPCRQuant1". When it is
                     // absent, no curve data is ever produced.
-                    _pcrQuantAnalysisObject = ((Hashtable)_dataAnalysisEngine)["MyPCRQuant1"] as IAnalysisObject;
+                    _pcrQuantAnalysisObject = _dataAnalysisEngine["MyPCRQuant1"] as IAnalysisObject;
                     if (_pcrQuantAnalysisObject != null)
                     {
                         _pcrQuantAnalysisObject.DataUpdatedEvent += OnPcrQuantAnalysisObjectDataUpdatedEvent;
@@ -409,13 +408,13 @@ namespace Cfx96DriverLoader
         /// Plate index to well label with the plate's columns per row, zero-based: on a 96-well
         /// plate 0 gives "A1", 13 gives "B2", 95 gives "H12". Past row Z the letters wrap back to A.
         /// </summary>
-        private string GetPosition(int num)
+        private string GetPosition(int plateIndex)
         {
             int columns = _realTimeEdo2.PlateSetup2Data.ColumnsCount;
-            int num1 = num / columns + 1;
-            int num2 = num % columns + 1;
-            char ch = (char)(65 + ((num1 - 1) % 26));
-            return string.Format("{0}{1}", ch, num2);
+            int row = plateIndex / columns + 1;
+            int column = plateIndex % columns + 1;
+            char rowLetter = (char)('A' + ((row - 1) % 26));
+            return string.Format("{0}{1}", rowLetter, column);
 
         }
 
@@ -647,8 +646,8 @@ namespace Cfx96DriverLoader
 
         public void ResumeExperiment()
         {
-            var pauseMessage = new MachineMessage(MessageNameTag.ResumePausedRun);
-            _currentExperimentParameters.Machine.PostMessage(pauseMessage);
+            var resumeMessage = new MachineMessage(MessageNameTag.ResumePausedRun);
+            _currentExperimentParameters.Machine.PostMessage(resumeMessage);
         }
 
         /// <summary>
