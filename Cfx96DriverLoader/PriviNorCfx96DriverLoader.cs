@@ -442,10 +442,10 @@ namespace Cfx96DriverLoader
             PrepareRun.ValidateFirmwareVersion(instrumentParameters);
             // A non-null string means either a hard validation failure or that the user declined
             // to continue past warnings.
-            var s = ProcessValidationResults(instrumentParameters);
-            if (!string.IsNullOrEmpty(s))
+            var checkError = ProcessValidationResults(instrumentParameters);
+            if (!string.IsNullOrEmpty(checkError))
             {
-                return s;
+                return checkError;
             }
 
             // These compare the lid force and lid position stored in the parameters with the live
@@ -460,8 +460,8 @@ namespace Cfx96DriverLoader
                 return "Открыта крышка";
             }
 
-            string str3;
-            if ((protocol.IsRealTime && instrumentParameters.Machine.BaseUnitDevice.IsRealTimeBlock) && RunManager.IsDataFileUsed(pathToResults, out str3))
+            string error;
+            if ((protocol.IsRealTime && instrumentParameters.Machine.BaseUnitDevice.IsRealTimeBlock) && RunManager.IsDataFileUsed(pathToResults, out error))
             {
                 return "Файл данных уже используется.";
             }
@@ -483,11 +483,11 @@ namespace Cfx96DriverLoader
 
             if (instrumentParameters.RunStarted)
             {
-                var identifiers = new ArrayList();
+                var wells = new ArrayList();
                 if (instrumentParameters.Plate != null)
                 {
-                    string str5;
-                    PrepareRun.GetPlateInformation(instrumentParameters.Plate, out str5, out identifiers);
+                    string warnings;
+                    PrepareRun.GetPlateInformation(instrumentParameters.Plate, out warnings, out wells);
                 }
                 instrumentParameters.Machine.RunDataFile = instrumentParameters.DataFileName;
             }
@@ -681,123 +681,123 @@ namespace Cfx96DriverLoader
             var instrumentResults = new Dictionary<string, List<Results>>();
             instrumentResults.Add(instrumentParameters.Machine.DisplayableName, instrumentParameters.ValidationResultsList);
 
-            var failedResultsWell = new Dictionary<string, List<string>>();
-            var failedResultsInstrument = new Dictionary<string, List<string>>();
-            List<string> message3 = null;
+            var failedResults = new Dictionary<string, List<string>>();
+            var warningResults = new Dictionary<string, List<string>>();
+            List<string> instrumentNames = null;
             IEnumerator<string> enumerator = instrumentResults.Keys.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 string current = enumerator.Current;
-                List<Results> list2 = instrumentResults[current];
-                if (list2 != null)
+                List<Results> validationResults = instrumentResults[current];
+                if (validationResults != null)
                 {
-                    foreach (Results results in list2)
+                    foreach (Results results in validationResults)
                     {
                         if (results != null)
                         {
                             if (results.IsFailed())
                             {
-                                if (failedResultsWell.ContainsKey(results.Message))
+                                if (failedResults.ContainsKey(results.Message))
                                 {
-                                    List<string> collection = failedResultsWell[results.Message];
+                                    List<string> collection = failedResults[results.Message];
                                     if (collection == null)
                                     {
                                         collection = new List<string>();
                                     }
                                     collection.Add(current);
-                                    message3 = collection;
+                                    instrumentNames = collection;
                                 }
                                 else
                                 {
-                                    message3 = new List<string>();
-                                    message3.Add(current);
-                                    failedResultsWell.Add(results.Message, message3);
+                                    instrumentNames = new List<string>();
+                                    instrumentNames.Add(current);
+                                    failedResults.Add(results.Message, instrumentNames);
                                 }
                             }
                             else if (!results.ResultCode.Equals(ResultCode.Success) && (!results.ResultCode.Equals(ResultCode.FileNotFound)))
                             {
-                                if (failedResultsInstrument.ContainsKey(results.Message))
+                                if (warningResults.ContainsKey(results.Message))
                                 {
-                                    List<string> collection2 = failedResultsInstrument[results.Message];
+                                    List<string> collection2 = warningResults[results.Message];
                                     if (collection2 == null)
                                     {
                                         collection2 = new List<string>();
                                     }
                                     collection2.Add(current);
-                                    message3 = collection2;
+                                    instrumentNames = collection2;
                                 }
                                 else
                                 {
-                                    message3 = new List<string>();
-                                    message3.Add(current);
-                                    failedResultsInstrument.Add(results.Message, message3);
+                                    instrumentNames = new List<string>();
+                                    instrumentNames.Add(current);
+                                    warningResults.Add(results.Message, instrumentNames);
                                 }
                             }
                         }
                     }
                 }
             }
-            if (failedResultsWell.Count > 0)
+            if (failedResults.Count > 0)
             {
-                var str5 = new StringBuilder();
-                IEnumerator<string> keys = failedResultsWell.Keys.GetEnumerator();
+                var errorText = new StringBuilder();
+                IEnumerator<string> keys = failedResults.Keys.GetEnumerator();
                 while (keys.MoveNext())
                 {
-                    string str2 = keys.Current;
-                    var str3 = new StringBuilder();
-                    message3 = failedResultsWell[str2];
-                    if (message3 != null)
+                    string message = keys.Current;
+                    var joinedNames = new StringBuilder();
+                    instrumentNames = failedResults[message];
+                    if (instrumentNames != null)
                     {
-                        foreach (string str6 in message3)
+                        foreach (string name in instrumentNames)
                         {
-                            if (str3.Length > 0)
+                            if (joinedNames.Length > 0)
                             {
-                                str3.Append(", ");
+                                joinedNames.Append(", ");
                             }
-                            str3.Append(str6);
+                            joinedNames.Append(name);
                         }
                     }
-                    if (str5.Length > 0)
+                    if (errorText.Length > 0)
                     {
-                        str5.Append(Environment.NewLine);
+                        errorText.Append(Environment.NewLine);
                     }
                     // FormatString receives the message and the joined instrument names as
                     // arguments 0 and 1.
-                    str5.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки: {0} ({1})", new object[] { str2, str3.ToString() }));
+                    errorText.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки: {0} ({1})", new object[] { message, joinedNames.ToString() }));
                 }
-                return str5.ToString();
+                return errorText.ToString();
             }
-            if ((failedResultsInstrument.Count <= 0) || (failedResultsInstrument.Count <= 0))
+            if ((warningResults.Count <= 0) || (warningResults.Count <= 0))
             {
                 return null;
             }
-            var builder2 = new StringBuilder();
-            IEnumerator<string> enumerator3 = failedResultsInstrument.Keys.GetEnumerator();
-            while (enumerator3.MoveNext())
+            var warningText = new StringBuilder();
+            IEnumerator<string> warningKeys = warningResults.Keys.GetEnumerator();
+            while (warningKeys.MoveNext())
             {
-                string str7 = enumerator3.Current;
-                var str8 = new StringBuilder();
-                message3 = failedResultsInstrument[str7];
-                if (message3 != null)
+                string message = warningKeys.Current;
+                var joinedNames = new StringBuilder();
+                instrumentNames = warningResults[message];
+                if (instrumentNames != null)
                 {
-                    foreach (string str9 in message3)
+                    foreach (string name in instrumentNames)
                     {
-                        if (str8.Length > 0)
+                        if (joinedNames.Length > 0)
                         {
-                            str8.Append(", ");
+                            joinedNames.Append(", ");
                         }
-                        str8.Append(str9);
+                        joinedNames.Append(name);
                     }
                 }
-                if (builder2.Length > 0)
+                if (warningText.Length > 0)
                 {
-                    builder2.Append(Environment.NewLine);
+                    warningText.Append(Environment.NewLine);
                 }
-                builder2.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки:\n {0} ({1})", new object[] { str7, str8.ToString() }));
+                warningText.Append(StringUtility.FormatString("Возникли следующие ошибки при запуске постановки:\n {0} ({1})", new object[] { message, joinedNames.ToString() }));
             }
             // With no NeedMessageShow subscriber, ShowMessage returns None, which is treated like
             // Cancel.
-            if (ShowMessage(builder2.ToString(), MessageBoxButtons.OKCancel, MessageBoxIcon.Question).Equals(DialogResult.OK))
+            if (ShowMessage(warningText.ToString(), MessageBoxButtons.OKCancel, MessageBoxIcon.Question).Equals(DialogResult.OK))
             {
                 return null;
             }
@@ -823,16 +823,16 @@ namespace Cfx96DriverLoader
             experiment.ExperimentType = PlateSetupConventions.ExperimentTypes.Amplification;
             experiment.Number = 1;
             experiment.Name = info.RunId.ToString();
-            var dictionary = info.Points.ToDictionary(p => p.Position);
+            var pointsByPosition = info.Points.ToDictionary(p => p.Position);
 
 
             for (int i = 0; i < plateSetup.Geometry.WellCount; i++)
             {
                 string sampleName = null;
-                PointInfo info2;
-                if (dictionary.TryGetValue(i + 1, out info2))
+                PointInfo point;
+                if (pointsByPosition.TryGetValue(i + 1, out point))
                 {
-                    sampleName = info2.Name;
+                    sampleName = point.Name;
                 }
                 CreateWell(plateSetup, i, sampleName);
             }
@@ -953,7 +953,7 @@ namespace Cfx96DriverLoader
         /// </summary>
         private void MaybeStartFlagshipServer()
         {
-            bool waitForExit = false;
+            bool isServerRunning = false;
             string flagshipPath = string.Empty;
             bool isSimualtionMode = false;
             if (_isInEmulationMode)
@@ -969,9 +969,9 @@ namespace Cfx96DriverLoader
                 {
                     flagshipPath = ApplicationPath.SimulatedConnectedInstrumentsFolderPath();
                 }
-                // s keeps the watched folder, because flagshipPath is reused below for the
+                // The watched folder is kept apart, because flagshipPath is reused below for the
                 // executable path and later for the enumerated folder.
-                string s = flagshipPath;
+                string watchedFolder = flagshipPath;
                 if (!Directory.Exists(flagshipPath))
                 {
                     Directory.CreateDirectory(flagshipPath);
@@ -998,7 +998,7 @@ namespace Cfx96DriverLoader
                     if (!isSimualtionMode)
                     {
                         // remove connected_instruments.flagship
-                        string filepath = Path.Combine(s, ApplicationPath.FlagshipConnectedInstrumentsFilename());
+                        string filepath = Path.Combine(watchedFolder, ApplicationPath.FlagshipConnectedInstrumentsFilename());
                         if (File.Exists(filepath))
                         {
                             FileUtilities.DeleteFile(filepath);
@@ -1040,20 +1040,20 @@ namespace Cfx96DriverLoader
                     strBuild.Append(isSimualtionMode.ToString());
                     strBuild.Append('\"');
 
-                    bool flag2 = false;
+                    bool isKillActivity = false;
                     strBuild.Append(' ');
                     strBuild.Append('\"');
-                    strBuild.Append(flag2.ToString());
+                    strBuild.Append(isKillActivity.ToString());
                     strBuild.Append('\"');
 
-                    string filePath = ApplicationStateData.GetInstance[ApplicationStateData.Setting.CfxEnclosureMaximumTemperature];
-                    if (string.IsNullOrEmpty(filePath))
+                    string maximumTemperature = ApplicationStateData.GetInstance[ApplicationStateData.Setting.CfxEnclosureMaximumTemperature];
+                    if (string.IsNullOrEmpty(maximumTemperature))
                     {
-                        filePath = "0";
+                        maximumTemperature = "0";
                     }
                     strBuild.Append(' ');
                     strBuild.Append('\"');
-                    strBuild.Append(filePath);
+                    strBuild.Append(maximumTemperature);
                     strBuild.Append('\"');
 
                     m_FlagshipServer.StartInfo.Arguments = strBuild.ToString();
@@ -1062,19 +1062,19 @@ namespace Cfx96DriverLoader
                     m_FlagshipServer.EnableRaisingEvents = true;
 
                     // remove the flagship shutdown marker
-                    filePath = Path.Combine(ApplicationPath.InstrumentDirectory, "shutdown");
+                    string filePath = Path.Combine(ApplicationPath.InstrumentDirectory, "shutdown");
                     if (File.Exists(filePath))
                     {
                         File.Delete(filePath);
                     }
 
                     // start the flagship product.
-                    waitForExit = m_FlagshipServer.Start();
+                    isServerRunning = m_FlagshipServer.Start();
                 }
                 else
                 {
                     m_FlagshipServer = processesFlagship[0];
-                    waitForExit = true;
+                    isServerRunning = true;
                 }
             }
             catch (Exception)
@@ -1086,7 +1086,7 @@ namespace Cfx96DriverLoader
                 // A new enumeration is requested only when a server was started or found, and
                 // never in simulation, where MaybeUpdateEmulation feeds the collection from files
                 // instead.
-                if (waitForExit && !isSimualtionMode)
+                if (isServerRunning && !isSimualtionMode)
                 {
                     m_WatcherFlagship.NewEnumeration();
                 }
@@ -1215,16 +1215,16 @@ namespace Cfx96DriverLoader
                 {
                     if (File.Exists(paths[i]))
                     {
-                        string str3 = string.Empty;
+                        string content = string.Empty;
                         using (var stream = File.Open(paths[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                         {
                             using (var reader = new StreamReader(stream))
                             {
-                                str3 = reader.ReadToEnd();
+                                content = reader.ReadToEnd();
                             }
                         }
 
-                        var args = new NewEnumerationInfoEventArgs(str3, blockTypes[i]);
+                        var args = new NewEnumerationInfoEventArgs(content, blockTypes[i]);
                         // With waitForUpdate the collection is updated on this thread. Otherwise
                         // the update is queued to the thread pool and may finish after the caller
                         // moves on.
@@ -1316,11 +1316,9 @@ namespace Cfx96DriverLoader
 
             dataBag.Add("controls", analysisControlSettings);
 
-            List<int> wells = usingWells;
-            List<int> fluors = usingFluors;
-            var selection = new AnalysisSelection(new FluorWellSelection(wells, fluors), new GeneConditionSelection());
+            var selection = new AnalysisSelection(new FluorWellSelection(usingWells, usingFluors), new GeneConditionSelection());
 
-            selection.ReplaceWellSelections(wells);
+            selection.ReplaceWellSelections(usingWells);
             dataBag.Add("selections", selection);
 
             edo2.SetViewSettings(dataBag);
@@ -1349,23 +1347,23 @@ namespace Cfx96DriverLoader
                 arguments.Add("DiagnosticsLogger", diagnosticsLog);
 
                 string suffix = string.Empty;
-                string str2 = PersistenceUtility.MJTADFileExtension;
-                string str3 = PersistenceUtility.EDOFileExtension;
-                string str4 = PersistenceUtility.EDO2FileExtension;
-                string str5 = PersistenceUtility.MyiQEDOFileExtension;
+                string mjtadFileExtension = PersistenceUtility.MJTADFileExtension;
+                string edoFileExtension = PersistenceUtility.EDOFileExtension;
+                string edo2FileExtension = PersistenceUtility.EDO2FileExtension;
+                string myiQEdoFileExtension = PersistenceUtility.MyiQEDOFileExtension;
 
                 // Check whether the file is PCRD or TAD
-                if (fileName.EndsWith(str3, StringComparison.InvariantCultureIgnoreCase) || fileName.EndsWith(str5, StringComparison.InvariantCultureIgnoreCase))
+                if (fileName.EndsWith(edoFileExtension, StringComparison.InvariantCultureIgnoreCase) || fileName.EndsWith(myiQEdoFileExtension, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    suffix = str3;
+                    suffix = edoFileExtension;
                 }
-                else if (fileName.EndsWith(str2, StringComparison.InvariantCultureIgnoreCase))
+                else if (fileName.EndsWith(mjtadFileExtension, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    suffix = str2;
+                    suffix = mjtadFileExtension;
                 }
-                else if (fileName.EndsWith(str4, StringComparison.InvariantCultureIgnoreCase))
+                else if (fileName.EndsWith(edo2FileExtension, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    suffix = str4;
+                    suffix = edo2FileExtension;
                 }
 
                 ExperimentalData data = null;
@@ -1421,9 +1419,9 @@ namespace Cfx96DriverLoader
 
                 string wellGroupGuidString = dataAccessHelper.WellGroupGuidStrings[0];
                 int stepNumber = dataAccessHelper.DataReadingStepNumbers.Length == 0 ? -1 : dataAccessHelper.DataReadingStepNumbers[0];
-                int progressPercentage = 0;
+                int errorCount = 0;
 
-                DataAnalysisEngine analysis = PriviNorCfx96StandaloneAnalyzeEngine.StandAloneAnalyzeFile(fileName, wellGroupGuidString, stepNumber, -1, ref progressPercentage);
+                DataAnalysisEngine analysis = PriviNorCfx96StandaloneAnalyzeEngine.StandAloneAnalyzeFile(fileName, wellGroupGuidString, stepNumber, -1, ref errorCount);
                 // The arguments dictionary is local and is not passed on, so these entries are not
                 // used outside this method.
                 arguments["DataAnalysis"] = analysis;
@@ -1551,14 +1549,12 @@ namespace Cfx96DriverLoader
 
         Protocol2 ReadProtocolFile(string fileName)
         {
-            Protocol2 read = OpenFile<Protocol2>(fileName);
-            return read;
+            return OpenFile<Protocol2>(fileName);
         }
 
         PlateSetup2 ReadPlateSetupFile(string fileName)
         {
-            PlateSetup2 read = OpenFile<PlateSetup2>(fileName);
-            return read;
+            return OpenFile<PlateSetup2>(fileName);
         }
         #endregion // IO
 
@@ -1690,12 +1686,12 @@ namespace Cfx96DriverLoader
                 {
                     using (StreamReader reader = new StreamReader(resourceStream))
                     {
-                        string str2 = reader.ReadToEnd();
+                        string content = reader.ReadToEnd();
                         using (FileStream stream = File.Open(file, FileMode.Create))
                         {
                             using (TextWriter writer = new StreamWriter(stream))
                             {
-                                writer.WriteLine(str2);
+                                writer.WriteLine(content);
                                 writer.Flush();
                             }
                         }
