@@ -97,17 +97,17 @@ namespace Cfx96DriverLoader
         /// <summary>
         /// With no listener attached, every prompt counts as answered No.
         /// </summary>
-        private DialogResult driverLoader_NeedMessageShow(string arg1, MessageBoxButtons arg2, MessageBoxIcon arg3)
+        private DialogResult driverLoader_NeedMessageShow(string message, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
             if (NeedMessageShow != null)
-                return NeedMessageShow(arg1, arg2, arg3);
+                return NeedMessageShow(message, buttons, icon);
             return DialogResult.No;
         }
 
-		private void driverLoader_MeasureDataChanged(PriviNorCfx96MeasureData obj)
+		private void driverLoader_MeasureDataChanged(PriviNorCfx96MeasureData measureData)
         {
             if (MeasureDataChanged != null)
-                MeasureDataChanged(obj);
+                MeasureDataChanged(measureData);
         }
 
         /// <summary>
@@ -123,10 +123,10 @@ namespace Cfx96DriverLoader
             return WellFactorDataExpired != null && WellFactorDataExpired(message);
         }
 
-        private void driverLoader_RunStatusChanged(PriviNorCfx96ExperimentStatusData obj)
+        private void driverLoader_RunStatusChanged(PriviNorCfx96ExperimentStatusData statusData)
         {
             if (RunStatusChanged != null) 
-                RunStatusChanged(obj);
+                RunStatusChanged(statusData);
         }
 
         /// <summary>
@@ -151,10 +151,10 @@ namespace Cfx96DriverLoader
                 RunPaused(this, EventArgs.Empty);
         }
 
-        private void driverLoader_RunFinished(bool arg1, string arg2)
+        private void driverLoader_RunFinished(bool isSuccess, string info)
         {
             if (RunFinished != null)
-                RunFinished(arg1, arg2);
+                RunFinished(isSuccess, info);
         }
 
         
