@@ -104,7 +104,7 @@ namespace Cfx96DriverLoader
             // The engine is given the dictionary before DataAnalysis and DataAnalysisEngine are
             // added; it holds the same instance, so it sees the later entries.
             m_DataAnalysisEngine = new DataAnalysisEngine(globalData);
-            DataAnalysis dataAnalysis = (DataAnalysis)m_DataAnalysisEngine;
+            DataAnalysis dataAnalysis = m_DataAnalysisEngine;
 
             globalData.Add("DataAnalysis", dataAnalysis);
             globalData.Add("DataAnalysisEngine", m_DataAnalysisEngine);
@@ -198,8 +198,7 @@ namespace Cfx96DriverLoader
 
             if (fileName.EndsWith(c_pcrd, StringComparison.InvariantCultureIgnoreCase))
             {
-                var edoType2 = typeof(PriviNor.PCR.Data.ExperimentalData2.ExperimentalData2);
-                edoType = edoType2;
+                edoType = typeof(PriviNor.PCR.Data.ExperimentalData2.ExperimentalData2);
             }
 
             return edoType;
@@ -342,9 +341,9 @@ namespace Cfx96DriverLoader
             {
                 if (d != null)
                 {
-                    ExecutablePriorityQueue dae2 = (ExecutablePriorityQueue)((DataAnalysis)d).SynchObject;
-                    dae2.SetAbortingFlag(true);
-                    dae2.Clear();
+                    ExecutablePriorityQueue queue = (ExecutablePriorityQueue)d.SynchObject;
+                    queue.SetAbortingFlag(true);
+                    queue.Clear();
                 }
             }
 	
@@ -481,9 +480,9 @@ namespace Cfx96DriverLoader
             {
                 if (d != null)
                 {
-                    ExecutablePriorityQueue dae2 = (ExecutablePriorityQueue)((DataAnalysis)d).SynchObject;
-                    dae2.SetAbortingFlag(true);
-                    dae2.Clear();
+                    ExecutablePriorityQueue queue = (ExecutablePriorityQueue)d.SynchObject;
+                    queue.SetAbortingFlag(true);
+                    queue.Clear();
                 }
             }
 	
@@ -548,9 +547,7 @@ namespace Cfx96DriverLoader
             engine.m_WaitObject.Close();
 
             errorCount = engine.ErrorReportingObjects.Count;
-            PriviNor.PCR.Analysis.DataAnalysisEngine d = engine.DataAnalysisEngine;
-
-            return d;
+            return engine.DataAnalysisEngine;
         }
 
 
