@@ -15,7 +15,7 @@ namespace Cfx96DriverLoader.Emulation
     public class EmulationBuilder
     {
         /// <summary>
-        /// Never read or written by the shown code.
+        /// Neither read nor written anywhere.
         /// </summary>
         private static int _unqiueID;
         /// <summary>
@@ -43,14 +43,14 @@ namespace Cfx96DriverLoader.Emulation
 
         public void AddCfx96Instrument(string serialNumber)
         {
-            NodeTypes node = NodeTypes.CFX96;
+            NodeTypes nodeType = NodeTypes.CFX96;
             // The returned block type is discarded; the call has no other effect.
-            GetBlockType(node);
+            GetBlockType(nodeType);
 
             // Create the new TreeNode
             TreeNode treeNode = new TreeNode()
             {
-                NodeType = node,
+                NodeType = nodeType,
                 Text = serialNumber
             };
 
@@ -442,8 +442,8 @@ namespace Cfx96DriverLoader.Emulation
                             i++;
                             ConnectedInstrumentsCollection connectedInstrumentsSatellite = new ConnectedInstrumentsCollection();
 
-                            int childBlockIndex = IsDualBlock(childNode) ? 2 : 1;
-                            for (int j = 0; j < childBlockIndex; j++)
+                            int childBlockCount = IsDualBlock(childNode) ? 2 : 1;
+                            for (int j = 0; j < childBlockCount; j++)
                             {
                                 // Create the instance info
                                 cyclerParams = new Dictionary<string, string>();
