@@ -125,9 +125,9 @@ namespace Cfx96DriverBridge
             bool needUpdate = true;
             if (File.Exists(destPath))
             {
-                string sourceSersion = FileVersionInfo.GetVersionInfo(path).FileVersion;
+                string sourceVersion = FileVersionInfo.GetVersionInfo(path).FileVersion;
                 string destVersion = FileVersionInfo.GetVersionInfo(destPath).FileVersion;
-                if (sourceSersion == destVersion)
+                if (sourceVersion == destVersion)
                     needUpdate = false;
             }
             if (needUpdate)
@@ -136,7 +136,7 @@ namespace Cfx96DriverBridge
 
         public bool PrepareFiles()
         {
-            var executingQuad = System.IO.Path.GetDirectoryName(
+            var assemblyFolder = System.IO.Path.GetDirectoryName(
                 System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             var asmCommonLib = Assembly.GetAssembly(typeof(CommonLib.ISimpleLogger));
@@ -151,9 +151,9 @@ namespace Cfx96DriverBridge
                 AddBatchLineForFile(sb, asmCommonLib.Location, "CommonLib.dll");
                 AddBatchLineForFile(sb, asmDeviceDriverLib.Location, "DeviceDriverLib.dll");
                 AddBatchLineForFile(sb, asmCalculationLib.Location, "CalculationLib.dll");
-                AddBatchLineForFile(sb, Path.Combine(executingQuad, "CfxBridgeUtil3.exe"), "CfxBridgeUtil3.exe");
-                AddBatchLineForFile(sb, Path.Combine(executingQuad, "cfxDataExchange3.dll"), "cfxDataExchange3.dll");
-                AddBatchLineForFile(sb, Path.Combine(executingQuad, "FRTMCfxDriver.config"), "FRTMCfxDriver.config");
+                AddBatchLineForFile(sb, Path.Combine(assemblyFolder, "CfxBridgeUtil3.exe"), "CfxBridgeUtil3.exe");
+                AddBatchLineForFile(sb, Path.Combine(assemblyFolder, "cfxDataExchange3.dll"), "cfxDataExchange3.dll");
+                AddBatchLineForFile(sb, Path.Combine(assemblyFolder, "FRTMCfxDriver.config"), "FRTMCfxDriver.config");
 
                 if (!string.IsNullOrEmpty(sb.ToString()))
                 {
@@ -185,7 +185,7 @@ namespace Cfx96DriverBridge
             }
             catch (Exception ex)
             {
-                m_NeedLog("CFX 96 BRIDGE : Error updating files in " + _privinorPath + " from " + executingQuad);
+                m_NeedLog("CFX 96 BRIDGE : Error updating files in " + _privinorPath + " from " + assemblyFolder);
                 m_NeedLog(ex.Message);
                 m_NeedLog(ex.StackTrace);
                 m_NeedLog(ex.Source);
@@ -199,7 +199,7 @@ namespace Cfx96DriverBridge
         public PriviNorCfx96ExperimentData ReadExperimentData(string filePath)
         {
             m_NeedLog(" CFX96  BRIDGE: Started reading experiment data from file " + filePath + ".");
-            var executingQuad = System.IO.Path.GetDirectoryName(
+            var assemblyFolder = System.IO.Path.GetDirectoryName(
                 System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             var expPath = "";
@@ -222,7 +222,7 @@ namespace Cfx96DriverBridge
                     // Cleared before sending so the wait below only ends after this export, not an
                     // earlier one.
                     _canImportResults = false;
-                    expPath = Path.Combine(executingQuad,
+                    expPath = Path.Combine(assemblyFolder,
                         Path.GetFileName(filePath) + ".xml");
                     // A stale XML from an earlier read would make the file-exists check below
                     // succeed before the new export is written.
@@ -238,27 +238,27 @@ namespace Cfx96DriverBridge
                 {
                     // One-shot path: the helper is started with "export", the install folder, the
                     // source file and the target XML, and exits when done.
-                    var m_Process = new Process();
+                    var exportProcess = new Process();
 
-                    char separator = '"';
+                    char quote = '"';
                     StringBuilder argumentsSb = new StringBuilder();
 
                     argumentsSb.Append("export ");
-                    argumentsSb.Append(separator);
+                    argumentsSb.Append(quote);
                     argumentsSb.Append(_privinorPath);
-                    argumentsSb.Append(separator);
+                    argumentsSb.Append(quote);
                     argumentsSb.Append(" ");
-                    argumentsSb.Append(separator);
+                    argumentsSb.Append(quote);
                     argumentsSb.Append(filePath);
-                    argumentsSb.Append(separator);
+                    argumentsSb.Append(quote);
                     argumentsSb.Append(" ");
-                    argumentsSb.Append(separator);
-                    argumentsSb.Append(Path.Combine(executingQuad,
+                    argumentsSb.Append(quote);
+                    argumentsSb.Append(Path.Combine(assemblyFolder,
                         Path.GetFileName(filePath) + ".xml"));
 
-                    argumentsSb.Append(separator);
+                    argumentsSb.Append(quote);
                     m_NeedLog(" Starting CfxBridgeUtil3.exe with arguments <" + argumentsSb.ToString() + ">");
-                    m_Process.StartInfo = new ProcessStartInfo(
+                    exportProcess.StartInfo = new ProcessStartInfo(
                         Path.Combine(_privinorPath, "CfxBridgeUtil3.exe"),
                         argumentsSb.ToString())
                     {
@@ -269,11 +269,11 @@ namespace Cfx96DriverBridge
                         CreateNoWindow = true
                     };
 
-                    m_Process.Start();
+                    exportProcess.Start();
 
                     // Handlers are attached after Start but before BeginOutputReadLine, which is
                     // when asynchronous reading actually begins, so no line is lost.
-                    m_Process.OutputDataReceived += (s, e) =>
+                    exportProcess.OutputDataReceived += (s, e) =>
                     {
                         // Output and error lines arrive on separate thread-pool threads; locking
                         // on the log delegate keeps their log lines from interleaving.
@@ -281,24 +281,24 @@ namespace Cfx96DriverBridge
                             if (e.Data != null)
                                 m_NeedLog(" CFX BRIDGE OUTPUT STREAM: " + e.Data);
                     };
-                    m_Process.ErrorDataReceived += (s, e) =>
+                    exportProcess.ErrorDataReceived += (s, e) =>
                     {
                         lock (m_NeedLog)
                             if (e.Data != null)
                                 m_NeedLog(" CFX BRIDGE OUTPUT STREAM: ERROR - " + e.Data);
                     };
 
-                    m_Process.BeginErrorReadLine();
-                    m_Process.BeginOutputReadLine();
+                    exportProcess.BeginErrorReadLine();
+                    exportProcess.BeginOutputReadLine();
 
                     // WaitForExit with no argument also waits for the redirected streams to drain,
                     // so every output line is logged before the exit code is read.
-                    m_Process.WaitForExit();
-                    m_NeedLog(" CfxBridgeUtil3.exe returned exit code " + m_Process.ExitCode);
+                    exportProcess.WaitForExit();
+                    m_NeedLog(" CfxBridgeUtil3.exe returned exit code " + exportProcess.ExitCode);
                     _canImportResults = true;
                     // Any non-zero exit code is reported as a missing source file, whatever the
                     // helper's actual cause was.
-                    if (m_Process.ExitCode != 0)
+                    if (exportProcess.ExitCode != 0)
                         throw new FileNotFoundException("File not found!", filePath);
                 }
             }
@@ -338,7 +338,7 @@ namespace Cfx96DriverBridge
                     // The path is rebuilt here rather than using expPath, because expPath stays
                     // empty on the one-shot path.
                     fileStream = new FileStream(
-                        Path.Combine(executingQuad, Path.GetFileName(filePath) + ".xml"),
+                        Path.Combine(assemblyFolder, Path.GetFileName(filePath) + ".xml"),
                         FileMode.Open);
 
                     Thread.Sleep(1000);
@@ -346,10 +346,10 @@ namespace Cfx96DriverBridge
                 }
                 catch
                 {
-                    if (!File.Exists(Path.Combine(executingQuad, Path.GetFileName(filePath) + ".xml")))
+                    if (!File.Exists(Path.Combine(assemblyFolder, Path.GetFileName(filePath) + ".xml")))
                         throw new FileNotFoundException("File not found!", filePath);
                     m_NeedLog(String.Format(" File {0} is locked. Waiting.",
-                        Path.Combine(executingQuad, Path.GetFileName(filePath) + ".xml")));
+                        Path.Combine(assemblyFolder, Path.GetFileName(filePath) + ".xml")));
                     Thread.Sleep(100);
                 }
 
@@ -359,8 +359,8 @@ namespace Cfx96DriverBridge
             {
                 try
                 {
-                    var Dcsizer = new XmlSerializer(typeof(PriviNorCfx96ExperimentData));
-                    retData = (PriviNorCfx96ExperimentData)Dcsizer.Deserialize(fileStream);
+                    var serializer = new XmlSerializer(typeof(PriviNorCfx96ExperimentData));
+                    retData = (PriviNorCfx96ExperimentData)serializer.Deserialize(fileStream);
                 }
                 catch (Exception ex)
                 {
@@ -463,12 +463,12 @@ namespace Cfx96DriverBridge
                  {
                      PrepareFiles();
                      m_NeedLog(" Starting CFX BRIDGE for REAL mode.");
-                     char separator = '"';
+                     char quote = '"';
                      StringBuilder argumentsSb = new StringBuilder();
                      argumentsSb.Append("start ");
-                     argumentsSb.Append(separator);
+                     argumentsSb.Append(quote);
                      argumentsSb.Append(_privinorPath);
-                     argumentsSb.Append(separator);
+                     argumentsSb.Append(quote);
                      _process = new Process();
                      m_NeedLog(" Starting CfxBridgeUtil3.exe with arguments <" + argumentsSb.ToString() + ">");
                      _process.StartInfo = new ProcessStartInfo(
@@ -552,13 +552,13 @@ namespace Cfx96DriverBridge
                                                  // Everything after the marker on the line is treated
                                                  // as one XML document, so the helper has to write
                                                  // measure data on a single line.
-                                                 var Dcsizer = new XmlSerializer(typeof(PriviNorCfx96MeasureData));
+                                                 var serializer = new XmlSerializer(typeof(PriviNorCfx96MeasureData));
                                                  var str = e.Data.Replace("UPDATE MEASURE DATA>", "");
-                                                 using (TextReader fileStream = new StringReader(str))
+                                                 using (TextReader reader = new StringReader(str))
                                                  {
                                                      try
                                                      {
-                                                         var measureData = (PriviNorCfx96MeasureData)Dcsizer.Deserialize(fileStream);
+                                                         var measureData = (PriviNorCfx96MeasureData)serializer.Deserialize(reader);
 
                                                          m_MeasureDataChanged(measureData);
 
@@ -782,14 +782,14 @@ namespace Cfx96DriverBridge
             string outPath = Path.GetTempFileName();
 
             CommonLib.ApplicationLogger.Log(string.Format(" Trying to save positions to {0} to update source file.", outPath));
-            XmlSerializer Dcsizer;
+            XmlSerializer serializer;
 
             try
             {
                 using (FileStream fileStream = new FileStream(outPath, FileMode.Create))
                 {
-                    Dcsizer = new XmlSerializer(typeof(List<DTMPosition>));
-                    Dcsizer.Serialize(fileStream, usingPositions);
+                    serializer = new XmlSerializer(typeof(List<DTMPosition>));
+                    serializer.Serialize(fileStream, usingPositions);
 
                     fileStream.Close();
                     CommonLib.ApplicationLogger.Log(string.Format(" Succesfully saved positions to {0}", filePath));
@@ -810,8 +810,8 @@ namespace Cfx96DriverBridge
             }
 
 
-            var m_Process = new Process();
-            m_Process.StartInfo = new ProcessStartInfo()
+            var updateProcess = new Process();
+            updateProcess.StartInfo = new ProcessStartInfo()
             { 
                 FileName = exeToStart,
                 Arguments = string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\"", "UPDATEDATAFILE", _privinorPath, filePath, outPath),
@@ -820,9 +820,9 @@ namespace Cfx96DriverBridge
                 
             };
 
-            m_Process.Start();
-            CommonLib.ApplicationLogger.Log(string.Format(" Started process {0} with arguments {1}", m_Process.StartInfo.FileName, m_Process.StartInfo.Arguments));
-            m_Process.WaitForExit();
+            updateProcess.Start();
+            CommonLib.ApplicationLogger.Log(string.Format(" Started process {0} with arguments {1}", updateProcess.StartInfo.FileName, updateProcess.StartInfo.Arguments));
+            updateProcess.WaitForExit();
         }
     }
 }
