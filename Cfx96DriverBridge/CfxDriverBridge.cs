@@ -391,9 +391,7 @@ namespace Cfx96DriverBridge
                 }
                                
             }
-            var realData = retData;
-
-            return realData;
+            return retData;
         }
 
 
