@@ -64,24 +64,24 @@ namespace Cfx96DriverBridge
         /// With several handlers attached, only the last handler's DialogResult is returned. With
         /// none attached the prompt is answered No instead of blocking.
         /// </summary>
-        private DialogResult driverLoader_NeedMessageShow(string arg1, MessageBoxButtons arg2, MessageBoxIcon arg3)
+        private DialogResult driverLoader_NeedMessageShow(string message, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
             if (_NeedMessageShow != null)
-                return _NeedMessageShow(arg1, arg2, arg3);
+                return _NeedMessageShow(message, buttons, icon);
 
             return DialogResult.No;
         }
-        private void driverLoader_MeasureDataChanged(PriviNorCfx96MeasureData obj)
+        private void driverLoader_MeasureDataChanged(PriviNorCfx96MeasureData measureData)
         {
             if (_MeasureDataChanged != null)
-                _MeasureDataChanged(obj);
+                _MeasureDataChanged(measureData);
         }
 
-        private void driverLoader_RunStatusChanged(PriviNorCfx96ExperimentStatusData obj)
+        private void driverLoader_RunStatusChanged(PriviNorCfx96ExperimentStatusData statusData)
         {
             if (_RunStatusChanged != null)
             {
-                _RunStatusChanged(obj);
+                _RunStatusChanged(statusData);
             }
         }
 
