@@ -415,9 +415,9 @@ namespace Cfx96DriverBridge
                     }
                     Thread.Sleep(100);
                 }
+                _canSendCommand = false;
                 _inputStream.WriteLine(command);
                 m_NeedLog(" Sent command for CFX BRIDGE CONSOLE HUB: " + command);
-                _canSendCommand = false;
             }
         }
 
