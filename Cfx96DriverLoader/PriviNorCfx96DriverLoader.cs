@@ -699,13 +699,13 @@ namespace Cfx96DriverLoader
                             {
                                 if (failedResults.ContainsKey(results.Message))
                                 {
-                                    List<string> collection = failedResults[results.Message];
-                                    if (collection == null)
+                                    List<string> failedInstrumentNames = failedResults[results.Message];
+                                    if (failedInstrumentNames == null)
                                     {
-                                        collection = new List<string>();
+                                        failedInstrumentNames = new List<string>();
                                     }
-                                    collection.Add(current);
-                                    instrumentNames = collection;
+                                    failedInstrumentNames.Add(current);
+                                    instrumentNames = failedInstrumentNames;
                                 }
                                 else
                                 {
@@ -718,13 +718,13 @@ namespace Cfx96DriverLoader
                             {
                                 if (warningResults.ContainsKey(results.Message))
                                 {
-                                    List<string> collection2 = warningResults[results.Message];
-                                    if (collection2 == null)
+                                    List<string> warningInstrumentNames = warningResults[results.Message];
+                                    if (warningInstrumentNames == null)
                                     {
-                                        collection2 = new List<string>();
+                                        warningInstrumentNames = new List<string>();
                                     }
-                                    collection2.Add(current);
-                                    instrumentNames = collection2;
+                                    warningInstrumentNames.Add(current);
+                                    instrumentNames = warningInstrumentNames;
                                 }
                                 else
                                 {
